@@ -1,0 +1,40 @@
+using System;
+using System.Management;
+
+namespace IXVEVO.ActiveHealth.Commons.Utils
+{
+    public class WmiUtils
+    {
+
+
+        public static String GetSingleWmiValue(String managementClassPath, String property)
+        {
+            var mgmtClass = new ManagementClass(managementClassPath);
+            ManagementObjectCollection itemCollection;
+            try
+            {
+                itemCollection = mgmtClass.GetInstances();
+                if (itemCollection.Count != 0)
+                {
+                    foreach (ManagementObject iterator in itemCollection)
+                    {
+                        try
+                        {
+                            // Returns the value from the first instance only.
+                            return iterator[property].ToString();
+                        }
+                        catch (Exception )
+                        {
+                            throw new ArgumentException(String.Format("Property '{0}' not found in path '{1}'!", property, managementClassPath));
+                        }
+                    }
+                }
+            }
+            catch (Exception )
+            {
+
+            }
+            throw new ArgumentException(String.Format("Management path '{0}' not found!", managementClassPath));
+        }
+    }
+}

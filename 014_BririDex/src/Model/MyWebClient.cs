@@ -1,0 +1,18 @@
+using System;
+using System.Net;
+
+namespace BririDex.Model
+{
+	/// <summary>
+	/// WebClient with a 5 second request timeout, so a slow feedback server fails LoadSpec quickly.
+	/// </summary>
+	internal class MyWebClient : WebClient
+	{
+        protected override WebRequest GetWebRequest(Uri uri)
+        {
+            WebRequest cwr = base.GetWebRequest(uri);
+            cwr.Timeout = 5000;
+            return cwr;
+        }
+	}
+}
