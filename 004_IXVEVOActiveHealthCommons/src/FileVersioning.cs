@@ -1,3 +1,4 @@
+using IXVEVO.ActiveHealth.Commons.Objects;
 using IXVEVO.ActiveHealth.Commons.Properties;
 using IXVEVO.ActiveHealth.Commons.Security;
 using IXVEVO.ActiveHealth.Commons.Utils;

@@ -322,11 +322,11 @@ namespace IXVEVO.Smarttce.TransferInterface
             foreach (var c in normalized)
             {
                 var cat = CharUnicodeInfo.GetUnicodeCategory(c);
-                if (cat == BririDex.SpaceSeparator)
+                if (cat == UnicodeCategory.SpaceSeparator)
                 {
                     sb.Append("_");
                 }
-                else if (cat != BririDex.NonSpacingMark)
+                else if (cat != UnicodeCategory.NonSpacingMark)
                 {
                     sb.Append(c);
                 }
@@ -499,7 +499,7 @@ namespace IXVEVO.Smarttce.TransferInterface
         public void Dispose()
         {
             Dispose(true);
-            GC.SuppressFinalize(this._currentUploadsFileLock);
+            GC.SuppressFinalize(this);
         }
 
         protected virtual void Dispose(bool b)

@@ -9,7 +9,7 @@ using Amazon.Kinesis;
 using Amazon.Kinesis.Model;
 using IXVEVO.Smarttce.TransferInterface.DependencyManagement;
 using IXVEVO.Smarttce.TransferInterface.DependencyManagement.Interfaces;
-using Snappy;
+using Snappier;
 
 namespace IXVEVO.Smarttce.TransferInterface.Amazon
 {

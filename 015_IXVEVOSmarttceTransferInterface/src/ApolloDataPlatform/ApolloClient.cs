@@ -10,7 +10,7 @@ using System.Net.Security;
 using IXVEVO.Smarttce.TransferInterface.CpsConfig;
 using IXVEVO.Smarttce.TransferInterface.Utils;
 using System.Linq;
-using Snappy;
+using Snappier;
 using IXVEVO.Smarttce.TransferInterface.DependencyManagement.Interfaces;
 
 namespace IXVEVO.Smarttce.TransferInterface.ApolloDataPlatform

@@ -1,6 +1,6 @@
 using System;
 using IXVEVO.Smarttce.TransferInterface.DependencyManagement.Interfaces;
-using log4net;
+
 
 namespace IXVEVO.Smarttce.TransferInterface.DependencyManagement.Impl
 {
