@@ -18,24 +18,19 @@ namespace IXVEVO.Smarttce.TransferInterface.DependencyManagement
 
         /// <summary>
         /// This scans only assemblies already loaded when the type is first touched. If log4net
-        /// loads later, this process keeps the file logger. GetTypes on every assembly can throw if
-        /// any assembly fails to load its types.
+        /// loads later, this process keeps the file logger.
         /// </summary>
         static Logging()
         {
             //Find path of existing log4net 
             _log4netManager = AppDomain.CurrentDomain.GetAssemblies()
-                .SelectMany(assembly => assembly.GetTypes(), (assembly, type) => new { assembly, type })
-                .Where(@t => @t.type.FullName == "log4net.LogManager")
-                .Select(@t => @t.type)
-                .FirstOrDefault();
+                .Select(assembly => assembly.GetType("log4net.LogManager"))
+                .FirstOrDefault(type => type != null);
 
             //Find Interface for log4Net
             _log4netILogInterface = AppDomain.CurrentDomain.GetAssemblies()
-                .SelectMany(assembly => assembly.GetTypes(), (assembly, type) => new { assembly, type })
-                .Where(@t => @t.type.FullName == "log4net.ILog")
-                .Select(@t => @t.type)
-                .FirstOrDefault();
+                .Select(assembly => assembly.GetType("log4net.ILog"))
+                .FirstOrDefault(type => type != null);
 
             //Wrapper which uses the external log4net to expose the log functions
             _log4netWrapper = Type.GetType("IXVEVO.Smarttce.TransferInterface.DependencyManagement.Impl.Log4NetWrapper");
