@@ -1,5 +1,4 @@
 using IXVEVO.ActiveHealth.Commons;
-using IXVEVO.ActiveHealth.Commons.Logging;
 using IXVEVO.ActiveHealth.Commons.Objects;
 using IXVEVO.ActiveHealth.Commons.Properties;
 using IXVEVO.ActiveHealth.Commons.Utils;

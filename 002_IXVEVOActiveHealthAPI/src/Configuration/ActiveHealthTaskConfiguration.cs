@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using IXVEVO.ActiveHealth.Commons.Objects;
-using IXVEVO.ActiveHealth.Commons.Objects.Configuration;
 using IXVEVO.ActiveHealth.Commons.Properties;
 using IXVEVO.ActiveHealth.Commons.Security;
 using IXVEVO.ActiveHealth.Commons.Utils;

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using IXVEVO.ActiveHealth.Commons.Objects.Configuration;
 using IXVEVO.ActiveHealth.Commons.Properties;
 using IXVEVO.ActiveHealth.Commons.Security;
 using IXVEVO.Smarttce.TransferInterface;

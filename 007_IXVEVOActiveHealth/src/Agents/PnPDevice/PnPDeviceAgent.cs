@@ -5,7 +5,6 @@ using log4net;
 using IXVEVO.ActiveHealth.Commons;
 using IXVEVO.ActiveHealth.Commons.Interfaces;
 using IXVEVO.ActiveHealth.Commons.Objects;
-using IXVEVO.ActiveHealth.Commons.Objects.Exceptions;
 using IXVEVO.ActiveHealth.Commons.Utils;
 using IXVEVO.ActiveHealth.DataClasses.PnPDevice;
 using System.Diagnostics;
