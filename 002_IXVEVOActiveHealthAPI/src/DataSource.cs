@@ -3,7 +3,6 @@ using IXVEVO.ActiveHealth.API.History;
 using IXVEVO.ActiveHealth.Commons.Objects;
 using System.Collections.ObjectModel;
 using IXVEVO.ActiveHealth.Commons;
-using IXVEVO.ActiveHealth.API.Agents.OS;
 
 
 namespace IXVEVO.ActiveHealth.API

@@ -44,6 +44,7 @@ namespace IXVEVO.ActiveHealth.API
 
 
             tempFile.Delete();
+            FileVersioning.Instance.AcceptThisThread();
         }
 
 

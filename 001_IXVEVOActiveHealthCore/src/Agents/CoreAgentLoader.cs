@@ -55,7 +55,7 @@ namespace IXVEVO.ActiveHealth.Core.Agents
                     // if there's no property for a certain agent on the CPS, skip it and log
                     string warningMessage = string.Format("Agent {0} not present in the configuration file, skipping...", agent.Name);
                     LOG.Warn(warningMessage);
-                    EventLogUtils.WriteEntryInEvents(warningMessage, System.Diagnostics.EventLogEntryType.Warning, WindowsEventCodes.CPS_CONFIGURATION_NOT_FOUND);
+                    EventLogUtils.WriteEntryInEvents(warningMessage, System.Diagnostics.EventLogEntryType.Warning, WindowsEventCodes.AgentNotInConfiguration);
                     return true;
                 }
 

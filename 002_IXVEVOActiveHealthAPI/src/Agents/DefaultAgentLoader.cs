@@ -114,7 +114,7 @@ namespace IXVEVO.ActiveHealth.API.Agents
             {
                 string message = string.Format("Plugin directory [{0}] was not found!", dir.FullName);
                 LOG.Error(message);
-                EventLogUtils.WriteEntryInEvents(message, EventLogEntryType.Error, WindowsEventCodes.AgentsDirectoryNotFound);
+                EventLogUtils.WriteEntryInEvents(message, EventLogEntryType.Error, WindowsEventCodes.PluginDirectoryNotFound);
             }
 
             LOG.InfoFormat("{0} agents loaded.", _agents.Count);
@@ -159,7 +159,7 @@ namespace IXVEVO.ActiveHealth.API.Agents
                 // before the failure.
                 string message = string.Format("Failed loading agents from file {0}: {1}", fileName, e.ToString());
                 LOG.ErrorFormat(message);
-                EventLogUtils.WriteEntryInEvents(message, EventLogEntryType.Error, WindowsEventCodes.AgentFailedToLoad);
+                EventLogUtils.WriteEntryInEvents(message, EventLogEntryType.Error, WindowsEventCodes.UnableToLoadAgentsFromFile);
             }
 
             return chosenTypes;

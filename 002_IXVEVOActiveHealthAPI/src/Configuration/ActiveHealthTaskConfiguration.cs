@@ -214,7 +214,7 @@ namespace IXVEVO.ActiveHealth.API.Configuration
                }
                catch (Exception)
                {
-                  EventLogUtils.WriteEntryInEvents("Using alternative method to task creation", EventLogEntryType.Warning, WindowsEventCodes.TASK_CREATION_ALTERNATIVE);
+                  EventLogUtils.WriteEntryInEvents("Using alternative method to task creation", EventLogEntryType.Warning, WindowsEventCodes.TaskAlternativeMethod);
 
                   string account = GetAdministratorsGroupName();
                   // Strips everything up to the first backslash, so "BUILTIN\Administrators"

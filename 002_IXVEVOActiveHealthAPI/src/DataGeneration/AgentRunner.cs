@@ -126,7 +126,7 @@ namespace IXVEVO.ActiveHealth.API.DataGeneration
             EventLogUtils.WriteEntryInEvents(
                 string.Format("Agents finished running. {0} total new dataclasses:\n{1}", _collector.TotalDataClasses, string.Join("\n", _agentResult.ToArray())),
                 EventLogEntryType.Information,
-                WindowsEventCodes.AGENTS_FINISHED_COLLECTING);
+                WindowsEventCodes.AgentsFinishedCollecting);
 
             // Must run before Flush, because the status record is added to DataClassesCollected
             // and so reaches the final batch file.
@@ -197,7 +197,7 @@ namespace IXVEVO.ActiveHealth.API.DataGeneration
                 FileInfo stateFile = FindStateFileForAgent(agent);
 
                 LOG.DebugFormat("Checking if state file for agent {0} hasn't been tampered with...", agent.Name);
-                ValidateFileHash(stateFile, WindowsEventCodes.SECURITY_WARNING_STATE_FILE_TAMPERED);
+                ValidateFileHash(stateFile, WindowsEventCodes.SecurityStateTamperedWith);
 
                 // Check history file hash
                 LOG.DebugFormat("Checking if history files for agent {0} hasn't been tampered with...", agent.Name);
@@ -210,13 +210,13 @@ namespace IXVEVO.ActiveHealth.API.DataGeneration
                     appsAgent.AppsMetadata.ForEach(metadata =>
                         ValidateFileHash(HistoryFile.FileForNameAndType(metadata.HistoryFileName,
                             typeof(HPApps.HPAppsBaseDataClass), HistoryFile.DEFAULT_HISTORY_FILE_SIZE).BackingFile,
-                                WindowsEventCodes.SECURITY_WARNING_HISTORY_FILE_TAMPERED)
+                                WindowsEventCodes.SecurityHistoryTamperedWith)
                     );
                 }
                 else
                 {
                     ValidateFileHash(HistoryFile.FileForAgent(agent, HistoryFile.DEFAULT_HISTORY_FILE_SIZE).BackingFile,
-                        WindowsEventCodes.SECURITY_WARNING_HISTORY_FILE_TAMPERED);
+                        WindowsEventCodes.SecurityHistoryTamperedWith);
                 }
 
                 // Collect new events
@@ -251,7 +251,7 @@ namespace IXVEVO.ActiveHealth.API.DataGeneration
                 EventLogUtils.WriteEntryInEvents(
                     string.Format("Agent {0} took too long to finish", agent.Name),
                     EventLogEntryType.Warning,
-                    WindowsEventCodes.AGENT_TIMEOUT
+                    WindowsEventCodes.AgentAborted
                 );
             }
             catch (Exception e)
@@ -281,9 +281,9 @@ namespace IXVEVO.ActiveHealth.API.DataGeneration
             var validationResult = HashStore.Instance.Validate(file.FullName);
             LOG.DebugFormat("Hash validation for {0} is {1}", file.FullName, validationResult);
 
-            if (validationResult != HashStore.HashMatchingResult.MATCH)
+            if (validationResult != HashStore.HashMatchingResult.MATCHES)
             {
-                if (validationResult == HashStore.HashMatchingResult.HASH_MISMATCH)
+                if (validationResult == HashStore.HashMatchingResult.DOESNT_MATCH)
                 {
                     string message = string.Format("-- SECURITY WARNING -- File '{0}' has been tampered with! It will be deleted.", file.FullName);
                     LOG.WarnFormat(message);

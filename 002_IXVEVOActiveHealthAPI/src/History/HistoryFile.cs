@@ -1,3 +1,4 @@
+using IXVEVO.ActiveHealth.Commons;
 using IXVEVO.ActiveHealth.Commons.Objects;
 using IXVEVO.ActiveHealth.Commons.Properties;
 using IXVEVO.ActiveHealth.Commons.Utils;
@@ -21,6 +22,8 @@ namespace IXVEVO.ActiveHealth.API.History
     internal class HistoryFile
     {
         private static readonly ILog LOG = LogManager.GetLogger(typeof(HistoryFile));
+
+        public const int DEFAULT_HISTORY_FILE_SIZE = 10485760; // 10 MB
 
         /// <summary>
         /// Shared by every instance and keyed by the original history path. Once a file has been

@@ -231,7 +231,7 @@ namespace IXVEVO.ActiveHealth.API.Performance
                 catch (Exception ex)
                 {
                     LOG.Warn("Unable to get process performance counters", ex);
-                    EventLogUtils.WriteEntryInEvents("Error getting process performance counters", EventLogEntryType.Warning, WindowsEventCodes.EVENT_ERROR_UNABLE_TO_GET_PROCESS_PERFORMANCE);
+                    EventLogUtils.WriteEntryInEvents("Error getting process performance counters", EventLogEntryType.Warning, WindowsEventCodes.ProcessPerformanceCounter);
                     // Any failure stops both the search and the sampling for good. Only a new
                     // StartCollecting resumes them.
                     if (_processFinderTimer != null)

@@ -37,6 +37,7 @@ namespace IXVEVO.ActiveHealth.Commons.Objects
         TaskAlternativeMethod = 30,
         AgentAborted = 31,
         CaslIncorrectlySigned = 32,
+        AgentsFinishedCollecting = 33,
 
         //Active Health Core
 

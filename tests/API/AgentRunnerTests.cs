@@ -1,0 +1,121 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using ActiveHealth.Tests.Support;
+using IXVEVO.ActiveHealth.API.Agents;
+using IXVEVO.ActiveHealth.API.DataGeneration;
+using IXVEVO.ActiveHealth.API.History;
+using IXVEVO.ActiveHealth.Commons;
+using IXVEVO.ActiveHealth.Commons.Properties;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace ActiveHealth.Tests.API
+{
+    /// <summary>Loads the agent DLLs of a folder; the Authenticode check is the test's list of signed files.</summary>
+    public class FolderAgentLoader : DefaultAgentLoader
+    {
+        private readonly string _folder;
+        private readonly string[] _signed;
+
+        public FolderAgentLoader(string folder, params string[] signedFiles)
+        {
+            _folder = folder;
+            _signed = signedFiles;
+        }
+
+        protected override string GetAgentDirPath() => _folder;
+
+        protected override bool VerifyFileSignature(string file) => _signed.Contains(Path.GetFileName(file));
+    }
+
+    [Collection("ProgramData")]
+    public class AgentRunnerTests
+    {
+        private static readonly string StateFile = Path.Combine(ActiveHealthConstants.AgentStateFolder, typeof(CounterAgent).FullName + ".dat");
+
+        public AgentRunnerTests()
+        {
+            Machine.UseWmi(Machine.DefaultWmi);
+            Machine.ClearProgramData();
+            Machine.RegisterHashes();
+        }
+
+        /// <summary>A run as the program joins it: inside a FileVersioning transaction.</summary>
+        internal static List<FileInfo> Run(IAgentLoader loader, int maxHistoryFileSize = HistoryFile.DEFAULT_HISTORY_FILE_SIZE)
+        {
+            FileVersioning.Instance.BeginTransaction();
+            var files = new AgentRunner(loader) { MaxHistoryFileSize = maxHistoryFileSize }.Run();
+            FileVersioning.Instance.Commit();
+            HistoryFile.ClearTempFiles();
+            return files;
+        }
+
+        internal static FolderAgentLoader LoaderFor(TestFolder folder, params string[] agentDlls)
+        {
+            string agents = Directory.CreateDirectory(Path.Combine(folder.Path, "Agents")).FullName;
+            foreach (string dll in agentDlls)
+            {
+                File.Copy(dll, Path.Combine(agents, Path.GetFileName(dll)));
+            }
+            return new FolderAgentLoader(agents, agentDlls.Select(Path.GetFileName).ToArray());
+        }
+
+        [Fact]
+        public void RunWritesTheUnitTheAgentsRecordsAndTheStatus()
+        {
+            using (var folder = new TestFolder())
+            {
+                var loader = LoaderFor(folder, typeof(CounterAgent).Assembly.Location);
+
+                var batch = JObject.Parse(File.ReadAllText(Assert.Single(Run(loader)).FullName));
+
+                Assert.Equal("5CG1234XYZ", (string)batch["Unit"]["3"]);
+                Assert.Equal("3ZH04UT", (string)batch["Unit"]["4"]);
+                Assert.Equal("8079", (string)batch["Unit"]["13"]);
+                var counter = Assert.Single(batch["DataClasses"]["99.1"]);
+                Assert.Equal("1.0", (string)counter["V"]);
+                Assert.Single(batch["DataClasses"][StatusKey]);
+                Assert.True(File.Exists(Path.Combine(ActiveHealthConstants.HistoryFolder, "Counter.json")));
+                Assert.True(File.Exists(Path.Combine(ActiveHealthConstants.HistoryFolder, "Unit.json")));
+            }
+        }
+
+        [Fact]
+        public void TheLoaderSkipsAFileThatIsNotSigned()
+        {
+            using (var folder = new TestFolder())
+            {
+                var loader = LoaderFor(folder, typeof(CounterAgent).Assembly.Location);
+                File.Copy(typeof(AgentRunner).Assembly.Location, Path.Combine(folder.Path, "Agents", "ActiveHealthAPI.dll"));
+
+                Assert.Equal(new[] { "Counter" }, loader.LoadAgents().Select(agent => agent.Name));
+                Assert.Equal(new[] { "Counter", "HPApps" }, new FolderAgentLoader(Path.Combine(folder.Path, "Agents"), Path.GetFileName(typeof(CounterAgent).Assembly.Location), "ActiveHealthAPI.dll")
+                    .LoadAgents().Select(agent => agent.Name).OrderBy(name => name));
+            }
+        }
+
+        private static string StatusKey => typeof(IXVEVO.ActiveHealth.API.Performance.StatusDataClass)
+            .GetCustomAttributes(typeof(IXVEVO.ActiveHealth.Commons.Objects.Attributes.DataClassKeyAttribute), false)
+            .Cast<IXVEVO.ActiveHealth.Commons.Objects.Attributes.DataClassKeyAttribute>().Single().Key;
+
+        [Fact]
+        public void ATamperedStateFileIsDroppedBeforeTheAgentReadsIt()
+        {
+            using (var folder = new TestFolder())
+            {
+                var loader = LoaderFor(folder, typeof(CounterAgent).Assembly.Location);
+                Directory.CreateDirectory(ActiveHealthConstants.AgentStateFolder);
+                File.WriteAllText(StateFile, "4");
+                Machine.RegisterHashes(StateFile);
+
+                var first = JObject.Parse(File.ReadAllText(Run(loader).Single().FullName));
+                Assert.Equal(5, (int)first["DataClasses"]["99.1"][0]["3"]);
+
+                File.WriteAllText(StateFile, "41");
+                var second = JObject.Parse(File.ReadAllText(Run(loader).Single().FullName));
+                Assert.Equal(1, (int)second["DataClasses"]["99.1"][0]["3"]);
+            }
+        }
+    }
+}

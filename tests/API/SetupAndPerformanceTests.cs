@@ -1,0 +1,74 @@
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using ActiveHealth.Tests.Support;
+using IXVEVO.ActiveHealth.API;
+using IXVEVO.ActiveHealth.API.Performance;
+using Xunit;
+
+namespace ActiveHealth.Tests.API
+{
+    public class SetupAndPerformanceTests
+    {
+        [Fact]
+        public void ApiSetupListsTheInstallsDlls()
+        {
+            using (var folder = new TestFolder())
+            {
+                folder.File("Agents/MemoryAgent.dll", "");
+                folder.File("Agents/SystemAgent.dll", "");
+
+                Assert.Equal(9, ApiSetup.ListRequiredDlls(folder.Path).Count);
+                Assert.Equal(Path.Combine(folder.Path, "log4net.dll"), ApiSetup.ListRequiredDlls(folder.Path).First());
+                Assert.Equal(new[] { "MemoryAgent.dll", "SystemAgent.dll" }, ApiSetup.ListAgentDlls(folder.Path).Select(Path.GetFileName).OrderBy(n => n));
+                Assert.Empty(ApiSetup.ListRequiredDlls(Path.Combine(folder.Path, "missing")));
+                Assert.Empty(ApiSetup.ListAgentDlls(Path.Combine(folder.Path, "missing")));
+            }
+        }
+
+        [Fact]
+        public void PerformanceMonitorWritesItsSnapshotsToCsv()
+        {
+            Machine.UseWmi(@"{ ""root\\cimv2"": { ""Win32_VideoController"": [ { ""CurrentBitsPerPixel"": 32, ""AdapterRAM"": 1073741824 } ] } }");
+            using (var folder = new TestFolder())
+            {
+                var monitor = new PerformanceMonitor();
+                int generated = 0;
+                monitor.SnapshotGenerated += snapshot => Interlocked.Increment(ref generated);
+
+                monitor.Start(Process.GetCurrentProcess().ProcessName, 100);
+                Thread.Sleep(500);
+                monitor.Stop();
+                string csv = Path.Combine(folder.Path, "performance.csv");
+                monitor.SaveCsvFile(csv);
+
+                string[] lines = File.ReadAllLines(csv);
+                Assert.StartsWith("\"DateTime\";\"CPU Load (%)\"", lines[0]);
+                Assert.True(lines.Length >= 3);
+                Assert.True(generated >= 2);
+            }
+        }
+
+        [Fact]
+        public void ProcessCounterMeasuresOnlyARunningProcess()
+        {
+            // Mono's process counters read 0 by process name (it names instances by process id):
+            // what runs here is the finding of the process and the sampling.
+            var running = new ProcessPerformanceCounter(Process.GetCurrentProcess().ProcessName, 100);
+            var missing = new ProcessPerformanceCounter("no-such-process", 100);
+            Assert.Null(running.CurrentMemoryUsage);
+
+            running.StartCollecting();
+            Thread.Sleep(500);
+            running.StopCollecting();
+            missing.StartCollecting();
+            Thread.Sleep(300);
+            missing.StopCollecting();
+
+            Assert.NotNull(running.AverageCpuUsage);
+            Assert.NotNull(running.PeakMemoryUsage);
+            Assert.Null(missing.AverageCpuUsage);
+        }
+    }
+}
