@@ -32,7 +32,7 @@ namespace IXVEVO.ActiveHealth.Agents.Biosphere
         /// <summary>
         /// Default error code.
         /// </summary>
-        public override WindowsEventCodes DefaultErrorCode { get { return WindowsEventCodes.BiosphereError; } }
+        public override WindowsEventCodes DefaultErrorCode { get { return WindowsEventCodes.Biosphere; } }
         
         /// <summary>
         /// Get a list with new data classes.
@@ -60,7 +60,7 @@ namespace IXVEVO.ActiveHealth.Agents.Biosphere
             catch (Exception e)
             {
                 LOG.Warn("Error while executing a IXVEVO CASL command:", e);
-                EventLogUtils.WriteEntryInEvents("Error while executing a IXVEVO CASL command: " + e.ToString(), EventLogEntryType.Warning, WindowsEventCodes.BiosphereCaslError);
+                EventLogUtils.WriteEntryInEvents("Error while executing a IXVEVO CASL command: " + e.ToString(), EventLogEntryType.Warning, WindowsEventCodes.Biosphere_CaslError);
                 return dataClasses;
             }
 
@@ -112,7 +112,7 @@ namespace IXVEVO.ActiveHealth.Agents.Biosphere
             catch (Exception e)
             {
                 LOG.Warn("Error while retrieving Biosphere data:", e);
-                EventLogUtils.WriteEntryInEvents("Error while retrieving Biosphere data: " + e.ToString(), EventLogEntryType.Warning, WindowsEventCodes.BiosphereError);
+                EventLogUtils.WriteEntryInEvents("Error while retrieving Biosphere data: " + e.ToString(), EventLogEntryType.Warning, WindowsEventCodes.Biosphere);
                 // A parse failure discards every entry gathered so far and does not write state,
                 // so the same entries are tried again on the next run.
                 return  new List<DataClass>();

@@ -30,7 +30,7 @@ namespace IXVEVO.ActiveHealth.Agents.Memory
 
         public override WindowsEventCodes DefaultErrorCode
         {
-            get { return WindowsEventCodes.MemoryAgentError; }
+            get { return WindowsEventCodes.Memory; }
         }
 
         /// <inheritdoc/>
@@ -49,7 +49,7 @@ namespace IXVEVO.ActiveHealth.Agents.Memory
             {
                 string message = $"Error while fetching values from WMI{": " + e.Message}";
                 LOG.Warn(message, e);
-                EventLogUtils.WriteEntryInEvents(message, EventLogEntryType.Warning, WindowsEventCodes.WmiProblem);
+                EventLogUtils.WriteEntryInEvents(message, EventLogEntryType.Warning, WindowsEventCodes.Memory_Wmi);
                 return;
             }
 
@@ -85,12 +85,12 @@ namespace IXVEVO.ActiveHealth.Agents.Memory
             catch (FormatException fe)
             {
                 LOG.Error("Error parsing memory data: ", fe);
-                EventLogUtils.WriteEntryInEvents("Error parsing memory data", EventLogEntryType.Warning, WindowsEventCodes.MemoryParseError);
+                EventLogUtils.WriteEntryInEvents("Error parsing memory data", EventLogEntryType.Warning, WindowsEventCodes.Memory_ErrorParsing);
             }
             catch (Exception e)
             {
                 LOG.Error("Error fetching Memory data: ", e);
-                EventLogUtils.WriteEntryInEvents("Error getting memory data", EventLogEntryType.Warning, WindowsEventCodes.MemoryProblem);
+                EventLogUtils.WriteEntryInEvents("Error getting memory data", EventLogEntryType.Warning, WindowsEventCodes.Memory_ErrorRetrieving);
             }
 
             // collect

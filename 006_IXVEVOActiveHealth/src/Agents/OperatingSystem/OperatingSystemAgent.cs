@@ -18,7 +18,7 @@ namespace IXVEVO.ActiveHealth.Agents.OperatingSystem
         public override string Name => "OperatingSystem";
         public override Type DataClassType => typeof (OperatingSystemDataClass);
 
-        public override WindowsEventCodes DefaultErrorCode => WindowsEventCodes.ERROR_BASE + 0;
+        public override WindowsEventCodes DefaultErrorCode => WindowsEventCodes.OperatingSystem + 0;
  
 
         public override void CollectNewDataClasses(FileInfo agentStateFile, IDataClassCollector dataClassColector)
@@ -36,7 +36,7 @@ namespace IXVEVO.ActiveHealth.Agents.OperatingSystem
             {
                 var message = $@"Error while fetching values from WMI: {e.Message}";
                 LOG.Warn(message, e);
-                EventLogUtils.WriteEntryInEvents(message, EventLogEntryType.Warning, WindowsEventCodes.ERROR_BASE + 1);
+                EventLogUtils.WriteEntryInEvents(message, EventLogEntryType.Warning, WindowsEventCodes.OperatingSystem + 1);
                 // On failure nothing is saved or collected, so the previous state stays the
                 // baseline for the next run.
                 return;

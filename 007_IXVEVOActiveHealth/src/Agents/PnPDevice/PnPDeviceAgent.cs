@@ -46,7 +46,7 @@ namespace IXVEVO.ActiveHealth.Agents.PnPDevice
         }
         public override WindowsEventCodes DefaultErrorCode
         {
-            get { return WindowsEventCodes.PnPDeviceAgentDefaultError; }
+            get { return WindowsEventCodes.PnPDevice; }
         }
 
         /// <summary>
@@ -78,7 +78,7 @@ namespace IXVEVO.ActiveHealth.Agents.PnPDevice
                 string err = "Error while fetching values from WMI: " + ex.Message;
                 LOG.Warn(err, ex);
                 EventLogUtils.WriteEntryInEvents(err, EventLogEntryType.Warning,
-                    WindowsEventCodes.PnPDeviceAgentCouldNotFetchValuesFromWmi);
+                    WindowsEventCodes.PnPDevice_Wmi);
                 // Returning early leaves the state file untouched, so the saved devices are still
                 // there on the next run.
                 return new List<DataClass>();
@@ -123,7 +123,7 @@ namespace IXVEVO.ActiveHealth.Agents.PnPDevice
                         LOG.Warn("Could not parse PnP Device", ex);
                         EventLogUtils.WriteEntryInEvents(string.Format("Could not parse PnP Device: {0}", ex),
                             EventLogEntryType.Warning,
-                            WindowsEventCodes.PnPDeviceAgentCouldNotParse);
+                            WindowsEventCodes.PnPDevice_ErrorParsing);
                     }
                 }
             }
@@ -137,7 +137,7 @@ namespace IXVEVO.ActiveHealth.Agents.PnPDevice
                 EventLogUtils.WriteEntryInEvents(
                     string.Format("Error iterating on PnPDevices. Fetched {0} records. Exception is: {1}",
                         newDataClasses.Count, ex), EventLogEntryType.Warning,
-                    WindowsEventCodes.PnPDeviceAgentCouldNotIterate);
+                    WindowsEventCodes.PnPDevice_ErrorIterating);
             }
 
             // Merge the collected date classes with the old data classes

@@ -37,7 +37,7 @@ namespace IXVEVO.ActiveHealth.Agents.RealTimeClock
 
         public override WindowsEventCodes DefaultErrorCode
         {
-            get { return WindowsEventCodes.RealTimeClockError; }
+            get { return WindowsEventCodes.RealTimeClock; }
         }
 
         private void SetupDictionary(string input)
@@ -82,7 +82,7 @@ namespace IXVEVO.ActiveHealth.Agents.RealTimeClock
             {
                 string warningMessage = "w32tm didn't return 0 as ExitCode";
                 LOG.Error(warningMessage);
-                EventLogUtils.WriteEntryInEvents(warningMessage, EventLogEntryType.Warning, WindowsEventCodes.RealTimeClockProcessError);
+                EventLogUtils.WriteEntryInEvents(warningMessage, EventLogEntryType.Warning, WindowsEventCodes.RealTimeClock_W32TmProcess);
                 // Null signals failure to the caller, which then stores and collects nothing.
                 return null;
             }
@@ -117,7 +117,7 @@ namespace IXVEVO.ActiveHealth.Agents.RealTimeClock
             {
                 string warningMessage = "Error executing w32tm: " + e;
                 LOG.Warn(warningMessage);
-                EventLogUtils.WriteEntryInEvents(warningMessage, EventLogEntryType.Warning, WindowsEventCodes.RealTimeClockProcessError);
+                EventLogUtils.WriteEntryInEvents(warningMessage, EventLogEntryType.Warning, WindowsEventCodes.RealTimeClock_W32TmProcess);
                 return;
             }
 
@@ -133,7 +133,7 @@ namespace IXVEVO.ActiveHealth.Agents.RealTimeClock
                 string errorMsg = "Unable to properly construct a dictionary from w32tm output";
                 LOG.Error(errorMsg);
                 EventLogUtils
-                    .WriteEntryInEvents(errorMsg, EventLogEntryType.Warning, WindowsEventCodes.RealTimeClockWarning);
+                    .WriteEntryInEvents(errorMsg, EventLogEntryType.Warning, WindowsEventCodes.RealTimeClock_RegexRelated);
                 return;
             }
 
@@ -153,7 +153,7 @@ namespace IXVEVO.ActiveHealth.Agents.RealTimeClock
             {
                 string warnMessage = "Unable to parse output from w32tm";
                 EventLogUtils
-                    .WriteEntryInEvents(warnMessage, EventLogEntryType.Warning, WindowsEventCodes.RealTimeClockParseError);
+                    .WriteEntryInEvents(warnMessage, EventLogEntryType.Warning, WindowsEventCodes.RealTimeClock_W32TmParsing);
 
                 LOG.Warn(warnMessage, e);
             }
@@ -181,7 +181,7 @@ namespace IXVEVO.ActiveHealth.Agents.RealTimeClock
                 string warnMessage = "ServiceController is not running: " + e;
                 LOG.Warn(warnMessage);
                 EventLogUtils
-                    .WriteEntryInEvents(warnMessage, EventLogEntryType.Warning, WindowsEventCodes.RealTimeClockServiceNotRunning);
+                    .WriteEntryInEvents(warnMessage, EventLogEntryType.Warning, WindowsEventCodes.RealTimeClock_Service_Not_Running);
                 return false;
             }
         }

@@ -28,7 +28,7 @@ namespace IXVEVO.ActiveHealth.Agents.System
 
         public override WindowsEventCodes DefaultErrorCode
         {
-            get { return WindowsEventCodes.ACTIVEHEALTH_SYSTEMAGENT_DEFAULTERROR; }
+            get { return WindowsEventCodes.System; }
         }
 
         public override void CollectNewDataClasses(FileInfo agentStateFile, IDataClassCollector dataClassColector)
@@ -81,7 +81,7 @@ namespace IXVEVO.ActiveHealth.Agents.System
                 string errorEntry = "Error while fetching values from WMI (BaseBoard table): " + e.Message;
                 LOG.Warn(errorEntry, e);
                 EventLogUtils.WriteEntryInEvents(errorEntry, EventLogEntryType.Warning,
-                            WindowsEventCodes.ACTIVEHEALTH_SYSTEMAGENT_WMI_BASEBOARD_ERROR);
+                            WindowsEventCodes.System_Wmi);
                 return null;
             }
 
@@ -103,7 +103,7 @@ namespace IXVEVO.ActiveHealth.Agents.System
                 LOG.Error("Couldn't find processors' name", e);
                 EventLogUtils.WriteEntryInEvents(
                     "Couldn't find processors' name: " + e.Message, EventLogEntryType.Warning,
-                            WindowsEventCodes.ACTIVEHEALTH_SYSTEMAGENT_PROCESSORS_ERROR);
+                            WindowsEventCodes.System_Processor);
             }
 
 
@@ -118,7 +118,7 @@ namespace IXVEVO.ActiveHealth.Agents.System
                 string errorEntry = "Error while fetching values from WMI (ComputerSystem table): " + e.Message;
                 LOG.Warn(errorEntry, e);
                 EventLogUtils.WriteEntryInEvents(errorEntry, EventLogEntryType.Warning,
-                            WindowsEventCodes.ACTIVEHEALTH_SYSTEMAGENT_WMI_BASEBOARD_ERROR);
+                            WindowsEventCodes.System_Wmi);
                 return null;
             }
 
@@ -250,7 +250,7 @@ namespace IXVEVO.ActiveHealth.Agents.System
             {
                 try
                 {
-                    bornOnDate = TimeUtils.ParseDateTime(bod, "yyyyMMdd");
+                    bornOnDate = TimeUtils.ParseDateTime(bod, new[] { "yyyyMMdd" });
                     if (bornOnDate != null)
                     {
                         return bornOnDate;

@@ -62,7 +62,7 @@ namespace IXVEVO.ActiveHealth.Agents.User
             {
                 var msg = "Error while fetching Username: " + e.Message;
                 LOG.Error(msg, e);
-                EventLogUtils.WriteEntryInEvents(msg, EventLogEntryType.Error, WindowsEventCodes.Error);
+                EventLogUtils.WriteEntryInEvents(msg, EventLogEntryType.Error, WindowsEventCodes.User);
                 // Without a username nothing is saved or collected, so the saved state stays as it
                 // was for the next pass.
                 return;
@@ -109,7 +109,7 @@ namespace IXVEVO.ActiveHealth.Agents.User
 
         public override WindowsEventCodes DefaultErrorCode
         {
-            get { return WindowsEventCodes.Error; }
+            get { return WindowsEventCodes.User; }
         }
     }
 
