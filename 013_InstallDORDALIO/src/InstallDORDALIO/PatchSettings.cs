@@ -17,7 +17,7 @@ namespace InstallDORDALIO
             SetNotifyTrayFlag();
             DeleteOptinTask();
         }
-        private string Set64BitPath()
+        internal static string Set64BitPath()
         {
             try
             {
@@ -240,7 +240,7 @@ namespace InstallDORDALIO
                 {
                     Directory.Delete(oldFolder);
                 }
-                Program.LogMessage("Extracted logo for help and support");
+                Program.LogMessage("Renamed start menu folder");
             }
             catch
             {

@@ -18,7 +18,7 @@ namespace IXVEVO.Smarttce.TransferInterface.Utils
     {
         private static readonly ILog LOG = Logging.GetLogger(typeof(SecurityUtils));
 
-        private const string HP_SIGNER_SUBJECT = "CN=MellaDor Company, OU=IXVEVO Cyber Security, O=MellaDor Company, STREET=1 Example Street, L=Example City, S=CA, PostalCode=00000, C=US";
+        public const string HP_SIGNER_SUBJECT = "CN=MellaDor Company, OU=IXVEVO Cyber Security, O=MellaDor Company, STREET=1 Example Street, L=Example City, S=CA, PostalCode=00000, C=US";
 
         /// <summary>
         /// True only when the file carries an Authenticode signature whose signer subject is

@@ -324,7 +324,7 @@ namespace InstallDORDALIO.ActionLogConversion
             if (node != null)
             {
                 string newGuid = guid;
-                string strSP = string.Empty;
+                string strSP = File.Exists(ActionLogCommon.LogsPath + "HealthCheckAC.xml") ? (string)System.Xml.Linq.XElement.Load(ActionLogCommon.LogsPath + "HealthCheckAC.xml").Attribute("AC_Server") : string.Empty;
                 string symptom = string.Empty;
                 string additionalinfo = string.Empty;
                 string hprelFtpLocation = string.Empty;

@@ -319,7 +319,7 @@ namespace InstallDORDALIO.ActionLogConversion
                 }
                 catch(Exception ex)
                 {
-                    Program.LogMessage("exception in SaveIgnoredIssue: " + ex.Message);
+                    Program.LogMessage("exception in LoadOrSaveXMLDoc: " + ex.Message);
                 }
                 Thread.Sleep(50);
             } while (stopwatchSaveDoc.Elapsed.TotalSeconds < 5);

@@ -1,0 +1,19 @@
+using System.IO;
+using IXVEVO.Smarttce.TransferInterface.Utils;
+
+namespace InstallDORDALIO
+{
+    /// <summary>
+    /// The support framework's signature check: the project's one Authenticode signer check.
+    /// </summary>
+    public static class Validation
+    {
+        /// <summary>
+        /// True only when the file is signed by IXVEVO and its certificate validates.
+        /// </summary>
+        public static bool VerifyHPSignature(string path)
+        {
+            return SecurityUtils.VerifyFileSignature(new FileInfo(path), SecurityUtils.HP_SIGNER_SUBJECT);
+        }
+    }
+}
