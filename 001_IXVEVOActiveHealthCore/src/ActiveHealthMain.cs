@@ -44,7 +44,7 @@ namespace IXVEVO.ActiveHealth.Core
             securityTemplate.AddAccessRule(everyoneRule);
 
             singleInstanceMutex = new Mutex(false, @"Global\IXVEVO Active Health Multiple Instance Blocker");
-            singleInstanceMutex.SetAccessControl(securityTemplate);
+            try { singleInstanceMutex.SetAccessControl(securityTemplate); } catch (PlatformNotSupportedException) { /* Mono keeps no access control on a named mutex */ }
         }
 
         private static void Main(string[] args)

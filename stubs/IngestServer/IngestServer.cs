@@ -1,6 +1,7 @@
 // Stand-in for the servers that StorageClient's clients send to: the Apollo ingest service, Amazon
-// Kinesis (PutRecord) and a WebHDFS name/data node. It listens on the loopback address only and
-// keeps what it receives under its store folder, where a test or a run reads it:
+// Kinesis (PutRecord) and a WebHDFS name/data node. The clients reach it at 127.0.0.1, directly or
+// as their HTTP proxy (http_proxy), and it keeps what it receives under its store folder, where a
+// test or a run reads it:
 //   apollo/<container>/<n>.txt     the body of each POST to /<container>/data
 //   kinesis/<stream>/<n>.bin       the data of each PutRecord
 //   hdfs/<path>                    the files written through WebHDFS
@@ -33,7 +34,9 @@ namespace IngestServer
         {
             StoreFolder = Directory.CreateDirectory(storeFolder).FullName;
             Url = $"http://127.0.0.1:{port}/";
-            _listener.Prefixes.Add(Url);
+            // Any host name: a run reaches the stand-in as its HTTP proxy (http_proxy), with the
+            // host name of the real service in each request.
+            _listener.Prefixes.Add($"http://*:{port}/");
             _listener.Start();
             _thread = new Thread(Serve) { IsBackground = true };
             _thread.Start();

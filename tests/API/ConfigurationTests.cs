@@ -37,12 +37,13 @@ namespace ActiveHealth.Tests.API
         [Fact]
         public void GuardedMembersRefuseACallerNotSignedByIxvevo()
         {
+            bool testMode = BaseActiveHealthPropertiesIni.TestMode;
             Assert.Throws<Exception>(() => ActiveHealthGeneralConfiguration.TestMode);
-            Assert.Throws<Exception>(() => ActiveHealthGeneralConfiguration.TestMode = true);
+            Assert.Throws<Exception>(() => ActiveHealthGeneralConfiguration.TestMode = !testMode);
             Assert.Throws<Exception>(() => ActiveHealthTransferConfiguration.Type);
             Assert.Throws<Exception>(() => ActiveHealthTransferConfiguration.TransferProperties);
             Assert.Throws<Exception>(() => ActiveHealthTransferConfiguration.ResetToDefault());
-            Assert.False(BaseActiveHealthPropertiesIni.TestMode);
+            Assert.Equal(testMode, BaseActiveHealthPropertiesIni.TestMode);
         }
     }
 }

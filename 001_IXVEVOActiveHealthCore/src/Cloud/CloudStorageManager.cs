@@ -115,11 +115,11 @@ namespace IXVEVO.ActiveHealth.Core.Cloud
 					// tampering event.
 					_cloudStorage.FlushFailedFiles(_container, delegate (string file)
 					{
-						if (HashStore.Instance.Validate(file) != HashStore.HashMatchingResult.OK)
+						if (HashStore.Instance.Validate(file) != HashStore.HashMatchingResult.MATCHES)
 						{
 							string message = $"-- SECURITY WARNING -- Backlog file {file} has been tampered with, won't be uploaded";
 							LOG.Error(message);
-							EventLogUtils.WriteEntryInEvents(message, EventLogEntryType.Warning, WindowsEventCodes.TAMPERING);
+							EventLogUtils.WriteEntryInEvents(message, EventLogEntryType.Warning, WindowsEventCodes.SecurityBacklogTamperedWith);
 							return false;
 						}
 						return true;
@@ -163,7 +163,7 @@ namespace IXVEVO.ActiveHealth.Core.Cloud
 			{
 				string message = string.Format("Unable to add file '{0}' to backlog", fileToAdd.Name);
 				LOG.Warn(message);
-				EventLogUtils.WriteEntryInEvents(message, EventLogEntryType.Warning, WindowsEventCodes.BACKLOG);
+				EventLogUtils.WriteEntryInEvents(message, EventLogEntryType.Warning, WindowsEventCodes.UnableToAddFileToBacklog);
 			}
 		}
 	}
