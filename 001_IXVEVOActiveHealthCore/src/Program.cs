@@ -34,7 +34,6 @@ namespace IXVEVO.ActiveHealth.Core
     {
         private static readonly ILog LOG = LogManager.GetLogger(typeof(Program));
 
-        private const string SIGNER_SUBJECT = "CN=MellaDor Company, OU=IXVEVO Cyber Security, O=MellaDor Company, STREET=1 Example Street, L=Example City, S=CA, PostalCode=00000, C=US";
 
         internal static string ProgramFilesFolder => ActiveHealthConstants.ProgramFilesFolder;
 
@@ -69,7 +68,7 @@ namespace IXVEVO.ActiveHealth.Core
             if (runChecks)
             {
                 string executable = Assembly.GetEntryAssembly().Location;
-                if (!SecurityUtils.VerifyFileSignature(new FileInfo(executable), SIGNER_SUBJECT))
+                if (!SecurityUtils.VerifyFileSignature(new FileInfo(executable), SecurityUtils.HP_SIGNER_SUBJECT))
                 {
                     LOG.ErrorFormat("{0} isn't signed by IXVEVO", executable);
                     ActiveHealthApplication.Exit(ActiveHealthApplication.ExitCode.SELF_VALIDATION_FAILED, false);
