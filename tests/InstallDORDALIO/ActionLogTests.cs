@@ -4,6 +4,7 @@ using System.Xml;
 using ActiveHealth.Tests.Support;
 using InstallDORDALIO;
 using InstallDORDALIO.ActionLogConversion;
+using IXVEVO.SupportFramework.Common.AppProperties;
 using Xunit;
 
 namespace ActiveHealth.Tests.InstallDORDALIO
@@ -14,11 +15,11 @@ namespace ActiveHealth.Tests.InstallDORDALIO
     {
         private readonly Machine machine = new Machine();
         private readonly TestFolder programFiles = new TestFolder();
-        private readonly string savedProgFilesPath = InstallUtils.progFilesPath;
+        private readonly string savedProgFilesPath = SupportAssistantCommon.progFilesPath;
 
         public ActionLogTests()
         {
-            InstallUtils.progFilesPath = programFiles.Path;
+            SupportAssistantCommon.progFilesPath = programFiles.Path;
             Directory.CreateDirectory(Machine.SupportFramework);
         }
 
@@ -99,7 +100,7 @@ namespace ActiveHealth.Tests.InstallDORDALIO
 
         public void Dispose()
         {
-            InstallUtils.progFilesPath = savedProgFilesPath;
+            SupportAssistantCommon.progFilesPath = savedProgFilesPath;
             programFiles.Dispose();
             machine.Dispose();
         }

@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Text;
 using ActiveHealth.Tests.Support;
 using InstallDORDALIO;
+using IXVEVO.SupportFramework.Common.Utilities;
 using Xunit;
 
 namespace ActiveHealth.Tests.InstallDORDALIO

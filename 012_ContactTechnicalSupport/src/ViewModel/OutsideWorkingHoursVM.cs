@@ -1,3 +1,4 @@
+using ViewModelBase = IXVEVO.SupportFramework.UI.ViewModel.ViewModelBase;
 using ContactTechnicalSupport.CommonHelp;
 using ContactTechnicalSupport.Model;
 using IXVEVO.SupportAssistant.Engine.Contact;

@@ -1,7 +1,8 @@
 using System;
 using System.Resources;
 using Microsoft.Win32;
-using InstallDORDALIO.ActionLogConversion;
+using IXVEVO.SupportFramework.Common.AppProperties;
+using IXVEVO.SupportFramework.Common.Security;
 
 namespace InstallDORDALIO
 {
@@ -10,20 +11,7 @@ namespace InstallDORDALIO
     /// </summary>
     class InstallUtils
     {
-        /// <summary>
-        /// The 32-bit program files folder, without a trailing backslash.
-        /// </summary>
-        internal static string progFilesPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
-
         private readonly ResourceManager translations = new ResourceManager("InstallDORDALIO.Translations", typeof(InstallUtils).Assembly);
-
-        /// <summary>
-        /// "Wow6432Node\" when the product is registered in the 32-bit view of a 64-bit system, else "".
-        /// </summary>
-        internal static string str64RegPath
-        {
-            get { return PatchSettings.Set64BitPath(); }
-        }
 
         internal static bool IsWin10()
         {
@@ -45,7 +33,7 @@ namespace InstallDORDALIO
         /// </summary>
         internal string getMainAppPath()
         {
-            return ActionLogCommon.MainAppPath;
+            return SupportAssistantCommon.MainAppPath;
         }
 
         /// <summary>

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using System.Management;
 using System.ServiceProcess;
+using IXVEVO.SupportFramework.Common.AppProperties;
 
 namespace InstallDORDALIO
 {
@@ -17,26 +18,6 @@ namespace InstallDORDALIO
             SetNotifyTrayFlag();
             DeleteOptinTask();
         }
-        internal static string Set64BitPath()
-        {
-            try
-            {
-                string finalPath = "";
-                if (Registry.LocalMachine.OpenSubKey(@"Software\Wow6432Node\MellaDor\HPActiveSupport") != null)
-                {
-                    if (Registry.LocalMachine.OpenSubKey(@"Software\Wow6432Node\MellaDor\HPActiveSupport").GetValue("Version", null) != null)
-                    {
-                        finalPath = @"Wow6432Node\";
-                    }
-                }
-                return finalPath;
-            }
-            catch
-            {
-                return "";
-            }
-        }
-
 
         internal void HideSystemTray()
         {
@@ -66,11 +47,11 @@ namespace InstallDORDALIO
 
         internal void SetNotifyTrayFlag()
         {
-            if (Registry.LocalMachine.OpenSubKey(@"Software\" + Set64BitPath() + @"MellaDor\HPActiveSupport\HPSF") == null)
+            if (Registry.LocalMachine.OpenSubKey(@"Software\" + SharedCommon.Set64BitPath() + @"MellaDor\HPActiveSupport\HPSF") == null)
             {
-                Registry.LocalMachine.CreateSubKey(@"Software\" + Set64BitPath() + @"MellaDor\HPActiveSupport\HPSF");
+                Registry.LocalMachine.CreateSubKey(@"Software\" + SharedCommon.Set64BitPath() + @"MellaDor\HPActiveSupport\HPSF");
             }
-            Registry.LocalMachine.OpenSubKey(@"Software\" + Set64BitPath() + @"MellaDor\HPActiveSupport\HPSF", true).SetValue("NotifyTray", "0");
+            Registry.LocalMachine.OpenSubKey(@"Software\" + SharedCommon.Set64BitPath() + @"MellaDor\HPActiveSupport\HPSF", true).SetValue("NotifyTray", "0");
             Program.LogMessage("Set Notify Tray Flag to 0");
         }
 
@@ -112,7 +93,7 @@ namespace InstallDORDALIO
 
         internal void SetUpdatesInstallOptin()
         {
-            Registry.LocalMachine.OpenSubKey(@"Software\" + Set64BitPath() + @"MellaDor\HPActiveSupport\HPHC", true).SetValue("Install", "1");
+            Registry.LocalMachine.OpenSubKey(@"Software\" + SharedCommon.Set64BitPath() + @"MellaDor\HPActiveSupport\HPHC", true).SetValue("Install", "1");
             Program.LogMessage("Set Updates Install Optin to 1");
         }
 

@@ -1,6 +1,5 @@
-using Microsoft.Win32;
 using System;
-using System.Threading;
+using IXVEVO.SupportFramework.Common.AppProperties;
 namespace InstallDORDALIO.ActionLogConversion
 {
     /// <summary>
@@ -29,21 +28,14 @@ namespace InstallDORDALIO.ActionLogConversion
             {
                 // progFilesPath is joined with a leading backslash, so it must not end with one
                 // itself.
-                return InstallUtils.progFilesPath + "\\MellaDor\\IXVEVO Health Check\\";
-            }
-        }
-        public static string MainAppPath
-        {
-            get
-            {
-                return (InstallUtils.progFilesPath + "\\MellaDor\\IXVEVO Support Framework\\");
+                return SupportAssistantCommon.progFilesPath + "\\MellaDor\\IXVEVO Health Check\\";
             }
         }
         public static string SolutionsDirectory
         {
             get
             {
-                return MainAppPath + "Solutions\\";
+                return SupportAssistantCommon.MainAppPath + "Solutions\\";
             }
         }
         public static string ActionLogsPath
@@ -55,169 +47,12 @@ namespace InstallDORDALIO.ActionLogConversion
                 return ActionLogCommon.CommonLogPath + "\\Devices\\ActionLog.xml";
             }
         }
-        /// <summary>
-        /// Overwritten on every read of UILanguageFromThread; it holds the last culture name seen,
-        /// not a cached result.
-        /// </summary>
-        private static string languageCultureName { get; set; }
-        public static string UILanguage
-        {
-            get
-            {
-                try
-                {
-                    // The str64RegPath segment is inserted between Software and the vendor key, so
-                    // the stored language is read from wherever that segment points.
-                    string regpath = @"Software\" + InstallUtils.str64RegPath + "MellaDor\\ZalneTo\\BRARONIX";
-                    // CreateSubKey opens the key with write access and creates it when absent, so
-                    // this getter can fail without administrator rights; the catch then uses the
-                    // display culture.
-                    RegistryKey regKey = Registry.LocalMachine.CreateSubKey(regpath);
-                    // A missing Lang value reads as an empty string, which falls back to the
-                    // display culture below.
-                    string language = regKey.GetValue("Lang", "").ToString();
-                    if (String.IsNullOrEmpty(language))
-                    {
-                        language = ActionLogCommon.UILanguageFromThread;
-                    }
-                    return language;
-                }
-                catch
-                {
-                    return ActionLogCommon.UILanguageFromThread;
-                }
-            }
-        }
-        public static string UILanguageFromThread
-        {
-            get
-            {
-                // The name is lowercased before matching, so the comparisons below use "pt-br",
-                // "zh-cn" and so on; an invariant culture gives an empty name and falls through to
-                // en-US.
-                languageCultureName = Thread.CurrentThread.CurrentUICulture.Name.ToLower();
-                if (!String.IsNullOrEmpty(languageCultureName))
-                {
-                    // Only the two-letter prefix picks the language, so "de-AT" and "de-CH" both
-                    // map to de-DE; a name shorter than two characters would throw here rather
-                    // than fall back.
-                    switch (languageCultureName.Substring(0, 2))
-                    {
-                        case "ar":
-                            return "ar-SA";
-                        case "bg":
-                            return "bg-BG";
-                        // Catalan, Galician and Basque have no own language here and are served
-                        // Spanish.
-                        case "ca":
-                        case "gl":
-                        case "eu":
-                            return "es-ES";
-                        case "pt":
-                            // Any Portuguese culture other than Brazil, such as pt-ao, gets
-                            // European Portuguese.
-                            if (languageCultureName == "pt-br")
-                            {
-                                return "pt-BR";
-                            }
-                            return "pt-PT";
-                        case "cs":
-                            return "cs-CZ";
-                        case "da":
-                            return "da-DK";
-                        case "et":
-                            return "et-EE";
-                        case "nl":
-                            return "nl-NL";
-                        case "en":
-                            return "en-US";
-                        case "fi":
-                            return "fi-FI";
-                        case "fr":
-                            return "fr-FR";
-                        case "de":
-                            return "de-DE";
-                        case "el":
-                            return "el-GR";
-                        case "he":
-                            return "he-IL";
-                        case "hr":
-                            return "hr-HR";
-                        case "hu":
-                            return "hu-HU";
-                        case "it":
-                            return "it-IT";
-                        case "ja":
-                            return "ja-JP";
-                        case "ko":
-                            return "ko-KR";
-                        case "lt":
-                            return "lt-LT";
-                        case "lv":
-                            return "lv-LV";
-                        // The Norwegian variants all collapse to Bokmål.
-                        case "nb":
-                        case "no":
-                        case "nn":
-                            return "nb-NO";
-                        case "pl":
-                            return "pl-PL";
-                        case "ro":
-                            return "ro-RO";
-                        case "ru":
-                            return "ru-RU";
-                        case "sk":
-                            return "sk-SK";
-                        case "sl":
-                            return "sl-SI";
-                        case "sr":
-                            return "sr-BA";
-                        case "zh":
-                            // Chinese cultures not listed, such as zh-sg or zh-mo, fall back to
-                            // simplified Chinese.
-                            if (languageCultureName == "zh-cn")
-                            {
-                                return "zh-CN";
-                            }
-                            if (languageCultureName == "zh-hk")
-                            {
-                                return "zh-HK";
-                            }
-                            if (languageCultureName == "zh-tw")
-                            {
-                                return "zh-TW";
-                            }
-                            return "zh-CN";
-                        case "es":
-                            return "es-ES";
-                        case "sv":
-                            return "sv-SE";
-                        case "th":
-                            return "th-TH";
-                        case "tr":
-                            return "tr-TR";
-                        case "uk":
-                            return "uk-UA";
-                        default:
-                            return "en-US";
-                    }
-                }
-                return "en-US";
-            }
-        }
         public static string CommonLogPath
         {
             get
             {
                 return Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) +
                     "\\MellaDor\\IXVEVO Support Framework\\";
-            }
-        }
-        public static string LogsPath
-        {
-            get
-            {
-                return (ActionLogCommon.MainAppPath + "Logs\\");
             }
         }
     }

@@ -10,6 +10,7 @@ using System.Management;
 using System.Diagnostics;
 using Microsoft.Win32;
 using System.ServiceProcess;
+using IXVEVO.SupportFramework.Common.AppProperties;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
@@ -299,11 +300,11 @@ namespace InstallDORDALIO.ActionLogConversion
         private XmlNode GetNodeFromHealthCheckAC(string guid)
         {
             XmlNode node = null;
-            if (File.Exists(ActionLogCommon.LogsPath + "HealthCheckAC.xml"))
+            if (File.Exists(SupportAssistantCommon.LogsPath + "HealthCheckAC.xml"))
             {
                 XmlDocument xmlDocument = new XmlDocument();
                 xmlDocument.XmlResolver = null;
-                xmlDocument.Load(ActionLogCommon.LogsPath + "HealthCheckAC.xml");
+                xmlDocument.Load(SupportAssistantCommon.LogsPath + "HealthCheckAC.xml");
                 if (xmlDocument.DocumentElement != null && xmlDocument.DocumentElement.SelectSingleNode("ISSUE[@GUID='" + guid + "']") != null)
                 {
                     node = xmlDocument.DocumentElement.SelectSingleNode("ISSUE[@GUID='" + guid + "']");
@@ -324,7 +325,7 @@ namespace InstallDORDALIO.ActionLogConversion
             if (node != null)
             {
                 string newGuid = guid;
-                string strSP = File.Exists(ActionLogCommon.LogsPath + "HealthCheckAC.xml") ? (string)System.Xml.Linq.XElement.Load(ActionLogCommon.LogsPath + "HealthCheckAC.xml").Attribute("AC_Server") : string.Empty;
+                string strSP = File.Exists(SupportAssistantCommon.LogsPath + "HealthCheckAC.xml") ? (string)System.Xml.Linq.XElement.Load(SupportAssistantCommon.LogsPath + "HealthCheckAC.xml").Attribute("AC_Server") : string.Empty;
                 string symptom = string.Empty;
                 string additionalinfo = string.Empty;
                 string hprelFtpLocation = string.Empty;
@@ -523,7 +524,7 @@ namespace InstallDORDALIO.ActionLogConversion
         public List<ActionItem> loadActiveCheckResult()
         {
             List<ActionItem> activeCheckResultCollection = new List<ActionItem>();
-            if (File.Exists(ActionLogCommon.LogsPath + "HealthCheckAC.xml"))
+            if (File.Exists(SupportAssistantCommon.LogsPath + "HealthCheckAC.xml"))
             {
                 string guid = string.Empty;
                 string server = string.Empty;
@@ -537,7 +538,7 @@ namespace InstallDORDALIO.ActionLogConversion
                 string activity = string.Empty;
                 XmlDocument healthCheckAC = new XmlDocument();
                 healthCheckAC.XmlResolver = null;
-                healthCheckAC.Load(ActionLogCommon.LogsPath + "HealthCheckAC.xml");
+                healthCheckAC.Load(SupportAssistantCommon.LogsPath + "HealthCheckAC.xml");
                 server = healthCheckAC.SelectSingleNode("HC_ACheck").Attributes["AC_Server"].Value;
 
                 int retryCount = 2;

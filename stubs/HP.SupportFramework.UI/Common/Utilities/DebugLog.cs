@@ -8,7 +8,7 @@ using System.Threading;
 using System.Windows;
 using System.Diagnostics;
 
-namespace InstallDORDALIO
+namespace IXVEVO.SupportFramework.Common.Utilities
 {
     public class DebugLog
     {
@@ -298,7 +298,9 @@ namespace InstallDORDALIO
         {
             None,
             Indent,
-            Outdent
+            Outdent,
+            INDENT_NONE = None,
+            Increase = Indent
         }
 
         public static void LogDebugMessage(string logMessage, IndentType indent = IndentType.None)

@@ -1,7 +1,7 @@
 using System.IO;
 using IXVEVO.Smarttce.TransferInterface.Utils;
 
-namespace InstallDORDALIO
+namespace IXVEVO.SupportFramework.Common.Security
 {
     /// <summary>
     /// The support framework's signature check: the project's one Authenticode signer check.

@@ -2,10 +2,11 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Reflection;
+using IXVEVO.SupportFramework.Common.Security;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
-namespace InstallDORDALIO
+namespace IXVEVO.SupportFramework.Common.Utilities
 {
     /// <summary>
     /// Utility that allows to make calls to .Net assembly and its classes without referencing it in Visual Studio

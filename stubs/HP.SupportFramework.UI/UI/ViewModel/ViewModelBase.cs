@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using System.ComponentModel;
 
-namespace ContactTechnicalSupport.ViewModel
+namespace IXVEVO.SupportFramework.UI.ViewModel
 {
     public abstract class ViewModelBase : INotifyPropertyChanged, IDisposable
     {
