@@ -17,28 +17,6 @@ namespace ContactTechnicalSupport.Model
         private static string _LogsPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\MellaDor\\HP Support Framework\\";
 
         /// <summary>
-        /// A 64-bit Windows has a syswow64 folder, so the presence of notepad.exe there is used as
-        /// the bitness test.
-        /// </summary>
-        private static bool Is64BitSystem { get { return File.Exists(Environment.GetFolderPath(Environment.SpecialFolder.Windows) + "\\syswow64\\notepad.exe"); } }
-
-        /// <summary>
-        /// Returns the registry segment inserted after "Software\\" on 64-bit systems, or an empty
-        /// string when the check fails or the system is 32-bit.
-        /// </summary>
-        private static string Set64BitPath()
-        {
-            try
-            {
-                return (Is64BitSystem) ? "Wow6432Node\\" : "";
-            }
-            catch
-            {
-                return "";
-            }
-        }
-
-        /// <summary>
         /// Returns "alerts-warnings", e.g. "2-1" for two distinct Alert titles and one Warning
         /// title. It returns "0-0" when HealthCheckAC.xml is absent.
         /// </summary>
@@ -196,7 +174,7 @@ namespace ContactTechnicalSupport.Model
                 if (string.IsNullOrEmpty(path))
                 {
                     var fpath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
-                    if (string.IsNullOrEmpty(Set64BitPath()))
+                    if (string.IsNullOrEmpty(SharedCommon.Set64BitPath()))
                     {
                         fpath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
                     }

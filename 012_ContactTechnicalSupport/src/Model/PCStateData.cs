@@ -477,7 +477,7 @@ namespace ContactTechnicalSupport.Model
             {
                 // Set64BitPath adds Wow6432Node on 64-bit Windows because the keys live in the
                 // 32-bit registry view.
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"Software\" + Set64BitPath() + @"Velvito-Packard\HPActiveSupport\HPHC");
+                RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"Software\" + SharedCommon.Set64BitPath() + @"Velvito-Packard\HPActiveSupport\HPHC");
                 if (rk != null)
                 {
                     // The value is used only when it is all digits. Any other text, including an
@@ -499,7 +499,7 @@ namespace ContactTechnicalSupport.Model
         {
             get
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"Software\" + Set64BitPath() + @"Velvito-Packard\HPActiveSupport\HPHC");
+                RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"Software\" + SharedCommon.Set64BitPath() + @"Velvito-Packard\HPActiveSupport\HPHC");
                 if (rk != null)
                 {
                     string result = (string)rk.GetValue("LastRun", "");
@@ -656,7 +656,7 @@ namespace ContactTechnicalSupport.Model
                 string result = "";
                 // The warranty checker's OID is preferred. The Devices key is read only when that
                 // OID is missing or not numeric.
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"Software\" + Set64BitPath() + @"Velvito-Packard\HPActiveSupport\Resources\HPWarrantyChecker");
+                RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"Software\" + SharedCommon.Set64BitPath() + @"Velvito-Packard\HPActiveSupport\Resources\HPWarrantyChecker");
                 if (rk != null)
                 {
                     result = (string)rk.GetValue("ProductOID", "");
@@ -667,7 +667,7 @@ namespace ContactTechnicalSupport.Model
                 }
 
                 // try to get detected product information from the devices key.
-                RegistryKey rk2 = Registry.LocalMachine.OpenSubKey(@"Software\" + Set64BitPath() + @"Velvito-Packard\HPActiveSupport\Devices");
+                RegistryKey rk2 = Registry.LocalMachine.OpenSubKey(@"Software\" + SharedCommon.Set64BitPath() + @"Velvito-Packard\HPActiveSupport\Devices");
                 if (rk2 != null)
                 {
                     result = (string)rk2.GetValue("ProductNameOid", "");
@@ -711,7 +711,7 @@ namespace ContactTechnicalSupport.Model
             get
             {
 
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"Software\" + Set64BitPath() + @"Velvito-Packard\HPActiveSupport\HPSF\Warranty");
+                RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"Software\" + SharedCommon.Set64BitPath() + @"Velvito-Packard\HPActiveSupport\HPSF\Warranty");
                 if (rk != null)
                 {
                     string value = (string)rk.GetValue("WED", "");
@@ -1055,7 +1055,7 @@ namespace ContactTechnicalSupport.Model
                         // The folder starts as Program Files (x86). On 32-bit Windows it falls
                         // back to Program Files.
                         string sysDriveLetter = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
-                        if (String.IsNullOrEmpty(Set64BitPath()))
+                        if (String.IsNullOrEmpty(SharedCommon.Set64BitPath()))
                         {
                             sysDriveLetter = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
                         }
@@ -1218,36 +1218,6 @@ namespace ContactTechnicalSupport.Model
                     return (int)rk.GetValue("sessionnumber", -1);
                 }
                 return -1;
-            }
-        }
-
-        /// <summary>
-        /// Check operating system's architecture（64bit or 32bit）
-        /// </summary>
-        /// <returns>true:64bit;false:32bit</returns>
-        private bool Is64BitSystem
-        {
-            get
-            {
-                string windir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows);
-                // The existence of SysWOW64\notepad.exe is taken to mean a 64-bit Windows.
-                return System.IO.File.Exists(windir + @"\syswow64\notepad.exe");
-            }
-        }
-
-        /// <summary>
-        /// Set installed path for 32/64
-        /// </summary>
-        /// <returns></returns>
-        private string Set64BitPath()
-        {
-            try
-            {
-                return Is64BitSystem ? @"Wow6432Node\" : "";
-            }
-            catch
-            {
-                return "";
             }
         }
 
