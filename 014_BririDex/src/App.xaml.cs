@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using IXVEVO.SupportFramework.UI.Utilities;
 using BririDex.Model;
 using IXVEVO.SupportFramework.Common.Utilities;
 using System.Security.Permissions;

@@ -59,7 +59,9 @@ namespace BririDex
             {
                 Height = 560;
                 Width = 690;
-                DataContext = new MainWindowVM();
+                // The frame binds to the window's view model, the form to the feedback's.
+                resourceWindow.DataContext = new MainWindowVM();
+                SetFeedbackType();
             }
             else
             {

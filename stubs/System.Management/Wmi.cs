@@ -73,6 +73,27 @@ namespace System.Management
     {
         internal ManagementObject(Dictionary<string, object> properties) : base(properties) { }
 
+        /// <summary>
+        /// An object path of root\cimv2 such as Win32_ComputerSystem.Name="PC1": the instance whose
+        /// key has that value; without one it is "Not found".
+        /// </summary>
+        public ManagementObject(string path) : base(Bind(path)) { }
+
+        private static Dictionary<string, object> Bind(string path)
+        {
+            var match = Regex.Match(path, @"^(?<class>\w+)\.(?<key>\w+)=""(?<value>[^""]*)""$");
+            if (!match.Success)
+            {
+                throw new ManagementException("Invalid object path");
+            }
+            var found = Wql.Run(@"root\cimv2", $"SELECT * FROM {match.Groups["class"].Value} WHERE {match.Groups["key"].Value} = '{match.Groups["value"].Value}'");
+            if (found.Count == 0)
+            {
+                throw new ManagementException("Not found");
+            }
+            return found[0].Properties;
+        }
+
         /// <summary>The stand-in holds data only: no WMI method runs here.</summary>
         public object InvokeMethod(string methodName, object[] args)
         {

@@ -172,6 +172,11 @@ namespace BririDex.Model
             }
         }
 
+        /// <summary>
+        /// property privacy visibility
+        /// </summary>
+        public bool PrivacyVisibility { get { return _privacyVisibility; } }
+
         public bool RadioButtonVisibility
         {
             get
