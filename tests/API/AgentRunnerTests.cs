@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using ActiveHealth.Tests.Support;
 using IXVEVO.ActiveHealth.API.Agents;
+using IXVEVO.ActiveHealth.API.Agents.HPApps;
 using IXVEVO.ActiveHealth.API.DataGeneration;
 using IXVEVO.ActiveHealth.API.History;
 using IXVEVO.ActiveHealth.Commons;
@@ -92,6 +93,42 @@ namespace ActiveHealth.Tests.API
                 Assert.Equal(new[] { "Counter" }, loader.LoadAgents().Select(agent => agent.Name));
                 Assert.Equal(new[] { "Counter", "HPApps" }, new FolderAgentLoader(Path.Combine(folder.Path, "Agents"), Path.GetFileName(typeof(CounterAgent).Assembly.Location), "ActiveHealthAPI.dll")
                     .LoadAgents().Select(agent => agent.Name).OrderBy(name => name));
+            }
+        }
+
+        private class AppsLoader : IAgentLoader
+        {
+            public List<IXVEVO.ActiveHealth.Commons.Agent> LoadAgents() => new List<IXVEVO.ActiveHealth.Commons.Agent> { new HPAppsAgent() };
+        }
+
+        [Fact]
+        public void AnAppSessionIsCollectedOnceAgainstItsMetadata()
+        {
+            string app = Path.Combine(HPAppsAgent.AppsFolder, "Tuner");
+            Directory.CreateDirectory(app);
+            try
+            {
+                File.WriteAllText(Path.Combine(app, "metadata.json"), @"[{ ""name"": ""Usage"", ""id"": ""tu1"", ""version"": ""2.0"", ""fields"": [
+                    { ""id"": ""1"", ""name"": ""Feature"", ""type"": ""string"", ""nullable"": false },
+                    { ""id"": ""2"", ""name"": ""Used"", ""type"": ""datetime"", ""nullable"": true } ] }]");
+                File.WriteAllText(Path.Combine(app, "a.session.json"), @"{ ""session"": { ""V"": ""2.0"", ""DT"": ""20240105T090703"", ""1"": ""Tuner"", ""2"": ""s-1"", ""3"": 42 },
+                    ""records"": [ { ""id"": ""tu1"", ""fields"": { ""1"": ""boost"", ""2"": ""2024-01-05T09:00:00"", ""9"": ""dropped"" } },
+                                   { ""id"": ""tu1"", ""fields"": { ""2"": ""2024-01-05T09:00:00"" } },
+                                   { ""id"": ""unknown"", ""fields"": {} } ] }");
+
+                var record = Assert.Single(JObject.Parse(File.ReadAllText(Run(new AppsLoader()).Single().FullName))["DataClasses"]["tu1"]);
+                Assert.Equal("boost", (string)record["1"]);
+                Assert.Equal("20240105T090000", (string)record["2"]);
+                Assert.Null(record["9"]);
+                Assert.Equal("s-1", (string)record["S.2"]);
+                Assert.Equal("20240105T090703", (string)record["S.DT"]);
+
+                Machine.RegisterHashes(Path.Combine(ActiveHealthConstants.AgentStateFolder, typeof(HPAppsAgent).FullName + ".dat"));
+                Assert.Null(JObject.Parse(File.ReadAllText(Run(new AppsLoader()).Single().FullName))["DataClasses"]["tu1"]);
+            }
+            finally
+            {
+                Directory.Delete(HPAppsAgent.AppsFolder, true);
             }
         }
 
