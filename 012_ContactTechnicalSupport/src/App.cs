@@ -6,7 +6,6 @@ using System.Windows.Data;
 using System.Collections.Generic;
 using Microsoft.Win32;
 using IXVEVO.SupportFramework.Common;
-using IXVEVO.SupportFramework.UI.Resources;
 using IXVEVO.SupportFramework.Common.Utilities;
 using ContactTechnicalSupport.Model;
 using IXVEVO.SupportFramework.Common.SystemInformation;
@@ -188,11 +187,12 @@ namespace ContactTechnicalSupport
                 // The single-instance check comes after the LMIChatCallback branch, so a
                 // post-session callback can run while a contact window is already open.
                 _activeHandle = new EventWaitHandle(false, EventResetMode.AutoReset, "Global\\ContactTechnicalSupportEvent", out cts_created);
-                // If the event already existed, another instance owns it. Opening it signals
-                // nothing, and this process just exits.
+                // If the event already existed, another instance owns it. Signalling it brings
+                // that window to the front, and this process exits.
                 if (!cts_created)
                 {
                     // hint=only one cts window.
+                    ((EventWaitHandle)_activeHandle).Set();
                     Environment.Exit(0);
                 }
                 // The wait stays registered (executeOnlyOnce false), so every signal from a later
@@ -652,9 +652,7 @@ namespace ContactTechnicalSupport
             string[] splitArray = command.Split('"');
 
             string arguments = string.Empty;
-            // Index 2 is read when there are only two pieces, for example a string with exactly
-            // one quote.
-            if (1 < splitArray.Length)
+            if (2 < splitArray.Length)
             {
                 arguments = splitArray[2];
             }

@@ -48,11 +48,16 @@ namespace System.Management
 
     public class ManagementBaseObject
     {
-        internal readonly Dictionary<string, object> Properties;
+        internal readonly Dictionary<string, object> Values;
 
         internal ManagementBaseObject(Dictionary<string, object> properties)
         {
-            Properties = properties;
+            Values = properties;
+        }
+
+        public PropertyDataCollection Properties
+        {
+            get { return new PropertyDataCollection(this); }
         }
 
         public object this[string propertyName]
@@ -60,13 +65,38 @@ namespace System.Management
             get
             {
                 object value;
-                if (!Properties.TryGetValue(propertyName, out value))
+                if (!Values.TryGetValue(propertyName, out value))
                 {
                     throw new ManagementException("Not found");
                 }
                 return value;
             }
         }
+    }
+
+    public class PropertyDataCollection
+    {
+        private readonly ManagementBaseObject _owner;
+
+        internal PropertyDataCollection(ManagementBaseObject owner)
+        {
+            _owner = owner;
+        }
+
+        public PropertyData this[string propertyName]
+        {
+            get { return new PropertyData(_owner[propertyName]); }
+        }
+    }
+
+    public class PropertyData
+    {
+        internal PropertyData(object value)
+        {
+            Value = value;
+        }
+
+        public object Value { get; }
     }
 
     public class ManagementObject : ManagementBaseObject
@@ -91,7 +121,7 @@ namespace System.Management
             {
                 throw new ManagementException("Not found");
             }
-            return found[0].Properties;
+            return found[0].Values;
         }
 
         /// <summary>The stand-in holds data only: no WMI method runs here.</summary>

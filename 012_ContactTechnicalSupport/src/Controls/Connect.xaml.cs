@@ -2,7 +2,6 @@ namespace ContactTechnicalSupport.Controls
 {
     using System.Windows;
     using System.Windows.Controls;
-    using IXVEVO.SupportFramework.UI.Resources;
     using ContactTechnicalSupport.Model;
 
     /// <summary>

@@ -3,7 +3,6 @@ namespace ContactTechnicalSupport.Controls
     using System;
     using System.Windows;
     using System.Windows.Controls;
-    using IXVEVO.SupportFramework.UI.Resources;
     using ContactTechnicalSupport.Model;
 
     /// <summary>

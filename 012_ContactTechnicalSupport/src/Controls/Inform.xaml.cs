@@ -1,6 +1,5 @@
 using System;
 using IXVEVO.SupportFramework.UI.Controls;
-using IXVEVO.SupportFramework.UI.Resources;
 using IXVEVO.SupportFramework.Common.AppProperties;
 using ContactTechnicalSupport.Model;
 using ContactTechnicalSupport.ViewModel;

@@ -62,7 +62,7 @@ namespace ContactTechnicalSupport.Model
             {
                 // Checked before any request is built, so no callback is registered and no wait
                 // happens when offline.
-                if (AppProperties.SharedCommon.IsNetworkAvailable == false)
+                if (SharedCommon.IsNetworkAvailable == false)
                 {
                     errorInfo.ErrorCode = ErrorCode.UNKNOWN;
                     errorInfo.Message = "Network is not available";
@@ -150,7 +150,7 @@ namespace ContactTechnicalSupport.Model
             int cclTimeout = 60000;
             try
             {
-                RegistryKey localRegistryKey = Registry.LocalMachine.OpenSubKey(@"Software\" + AppProperties.SharedCommon.Set64BitPath() + @"MellaDor\HPActiveSupport\HPSF\ContactOption");
+                RegistryKey localRegistryKey = Registry.LocalMachine.OpenSubKey(@"Software\" + SharedCommon.Set64BitPath() + @"MellaDor\HPActiveSupport\HPSF\ContactOption");
                 if (localRegistryKey == null)
                 {
                     return 0;
@@ -175,7 +175,7 @@ namespace ContactTechnicalSupport.Model
         }
         private static string GetWebServiceRUL()
         {
-            RegistryKey localRegistryKey = Registry.LocalMachine.OpenSubKey(@"Software\" + AppProperties.SharedCommon.Set64BitPath() + @"MellaDor\HPActiveSupport\HPSF\ContactOption");
+            RegistryKey localRegistryKey = Registry.LocalMachine.OpenSubKey(@"Software\" + SharedCommon.Set64BitPath() + @"MellaDor\HPActiveSupport\HPSF\ContactOption");
             if (localRegistryKey == null)
             {
                 return null;

@@ -1,6 +1,5 @@
 using IXVEVO.SupportFramework.Common.AppProperties;
 using IXVEVO.SupportFramework.HPSFWarranty;
-using IXVEVO.SupportFramework.CoreDataExchange;
 using IXVEVO.SupportFramework.ServiceManager;
 using System;
 using System.Globalization;

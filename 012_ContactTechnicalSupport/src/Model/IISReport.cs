@@ -58,7 +58,7 @@ namespace ContactTechnicalSupport.Model
 
         /// <summary>
         /// Builds "?key=value&amp;...end". Every field is optional, and the trailing "end" absorbs
-        /// the last "&amp;". Values such as errMsg are appended without URL encoding.
+        /// the last "&amp;". The server's errMsg is URL-encoded.
         /// </summary>
         private static string GetCTSReportParameters()
         {
@@ -121,7 +121,7 @@ namespace ContactTechnicalSupport.Model
 
             if (!string.IsNullOrEmpty(errMsg))
             {
-                ctsParameters.Append("errMsg=" + errMsg + "&");
+                ctsParameters.Append("errMsg=" + Uri.EscapeDataString(errMsg) + "&");
             }
 
             // noCO is reported once: after it is appended, the device's value is deleted.

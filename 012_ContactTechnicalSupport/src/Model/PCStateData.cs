@@ -1,7 +1,3 @@
-using EncodingHelper;
-using IXVEVO.SupportFramework.AnalysisHost;
-using IXVEVO.SupportFramework.APPPageFramework;
-using IXVEVO.SupportFramework.APPPageFramework.Pages;
 using IXVEVO.SupportFramework.Common;
 using IXVEVO.SupportFramework.Common.AppProperties;
 using IXVEVO.SupportFramework.Common.Config;
@@ -129,7 +125,7 @@ namespace ContactTechnicalSupport.Model
         {
             get
             {
-                return AppProperties.SupportAssistantCommon.ApplicationVersion;
+                return SupportAssistantCommon.ApplicationVersion;
             }
         }
 
@@ -552,7 +548,7 @@ namespace ContactTechnicalSupport.Model
         {
             get
             {
-                string productLine = AppProperties.SharedCommon.ProductLine;
+                string productLine = SharedCommon.ProductLine;
                 // Characters 9 and 10 of the product line string are used, so the string needs at
                 // least 11 characters.
                 if (!String.IsNullOrEmpty(productLine) && productLine.Length >= 11)
@@ -699,7 +695,7 @@ namespace ContactTechnicalSupport.Model
         {
             get
             {
-                return AppProperties.SharedCommon.UserLocation;
+                return SharedCommon.UserLocation;
             }
         }
 

@@ -339,7 +339,7 @@ namespace ContactTechnicalSupport.Model
                 // connect fails.
                 RemoveSystemRebootSetting();
 
-                using (NamedPipeClientStream stream = new NamedPipeClientStream("localhost",
+                using (NamedPipeClientStream stream = new NamedPipeClientStream(".",
                     _pipeName, PipeDirection.Out, PipeOptions.None))
                 {
                     using (StreamWriter writer = new StreamWriter(stream))

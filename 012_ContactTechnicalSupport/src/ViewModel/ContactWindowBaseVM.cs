@@ -1,4 +1,5 @@
 using ViewModelBase = IXVEVO.SupportFramework.UI.ViewModel.ViewModelBase;
+using RelayCommand = IXVEVO.SupportFramework.UI.ViewModel.RelayCommand;
 using ContactTechnicalSupport.Model;
 using IXVEVO.SupportAssistant.Engine.Contact;
 using IXVEVO.SupportFramework.Common.Utilities;
@@ -75,7 +76,7 @@ namespace ContactTechnicalSupport.ViewModel
             get
             {
                 if (_closeCommand == null)
-                    _closeCommand = new CommonHelp.RelayCommand(param => OnCloseCommand());
+                    _closeCommand = new RelayCommand(param => OnCloseCommand());
                 return _closeCommand;
             }
         }
@@ -85,7 +86,7 @@ namespace ContactTechnicalSupport.ViewModel
             get
             {
                 if (_feedbackCommand == null)
-                    _feedbackCommand = new CommonHelp.RelayCommand(param => RunFeedback());
+                    _feedbackCommand = new RelayCommand(param => RunFeedback());
                 return _feedbackCommand;
             }
         }

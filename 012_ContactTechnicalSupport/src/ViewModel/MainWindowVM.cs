@@ -7,7 +7,6 @@ using IXVEVO.SupportFramework.Common.Utilities;
 using IXVEVO.SupportFramework.Localization;
 using IXVEVO.SupportFramework.ServiceManager;
 using IXVEVO.SupportFramework.UI.Navigation;
-using IXVEVO.SupportFramework.UI.Themes;
 using System;
 using System.Threading;
 using System.Windows;

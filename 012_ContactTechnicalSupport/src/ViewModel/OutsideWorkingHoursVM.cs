@@ -1,5 +1,5 @@
 using ViewModelBase = IXVEVO.SupportFramework.UI.ViewModel.ViewModelBase;
-using ContactTechnicalSupport.CommonHelp;
+using RelayCommand = IXVEVO.SupportFramework.UI.ViewModel.RelayCommand;
 using ContactTechnicalSupport.Model;
 using IXVEVO.SupportAssistant.Engine.Contact;
 using IXVEVO.SupportFramework.Common.Utilities;

@@ -1,6 +1,7 @@
 // Stand-in for the support framework's Translations: the UI strings of the running program, read from
 // the translations file that ships beside it (Translations.xml, English):
 //   <Translations><String Key="FDK_Title">Feedback</String>...</Translations>
+// TranslationsDoc gives them to XAML bindings as <LOCALIZATION><FDK_Title>Feedback</FDK_Title>...
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,7 +16,12 @@ namespace IXVEVO.SupportFramework.Localization
 
         public static Translations Instance
         {
-            get { return _instance ?? (_instance = new Translations(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Translations.xml"))); }
+            get { return _instance ?? (_instance = new Translations()); }
+        }
+
+        public Translations()
+            : this(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Translations.xml"))
+        {
         }
 
         private Translations(string file)
@@ -25,6 +31,23 @@ namespace IXVEVO.SupportFramework.Localization
             foreach (XmlElement node in doc.DocumentElement.SelectNodes("String"))
             {
                 _strings[node.GetAttribute("Key")] = node.InnerText;
+            }
+        }
+
+        /// <summary>
+        /// The strings as elements named by their keys under LOCALIZATION, for XPath bindings.
+        /// </summary>
+        public XmlDocument TranslationsDoc
+        {
+            get
+            {
+                var doc = new XmlDocument();
+                XmlElement root = (XmlElement)doc.AppendChild(doc.CreateElement("LOCALIZATION"));
+                foreach (KeyValuePair<string, string> text in _strings)
+                {
+                    root.AppendChild(doc.CreateElement(text.Key)).InnerText = text.Value;
+                }
+                return doc;
             }
         }
 

@@ -3,7 +3,9 @@
 using Microsoft.Win32;
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.Net.NetworkInformation;
 
 namespace IXVEVO.SupportFramework.Common.AppProperties
 {
@@ -82,6 +84,21 @@ namespace IXVEVO.SupportFramework.Common.AppProperties
             catch (Exception)
             {
             }
+        }
+        /// <summary>
+        /// True when a network connection is up.
+        /// </summary>
+        public static bool IsNetworkAvailable
+        {
+            get { return NetworkInterface.GetIsNetworkAvailable(); }
+        }
+
+        /// <summary>
+        /// The two-letter code of the user's country, as Windows' region setting gives it.
+        /// </summary>
+        public static string UserLocation
+        {
+            get { return RegionInfo.CurrentRegion.TwoLetterISORegionName; }
         }
     }
 

@@ -3,6 +3,7 @@
 // what the support application keeps in the registry.
 using Microsoft.Win32;
 using System;
+using System.Diagnostics;
 using System.Threading;
 
 namespace IXVEVO.SupportFramework.Common.AppProperties
@@ -242,6 +243,50 @@ namespace IXVEVO.SupportFramework.Common.AppProperties
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\" + SharedCommon.Set64BitPath() + @"MellaDor\HPActiveSupport\HPSF"))
                 {
                     return key == null ? "" : (string)key.GetValue("Country", "");
+                }
+            }
+        }
+
+        /// <summary>
+        /// True when the support application runs against its test services (HPSF value TestMode "1").
+        /// </summary>
+        public static bool IsTestMode
+        {
+            get
+            {
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\" + SharedCommon.Set64BitPath() + @"MellaDor\HPActiveSupport\HPSF"))
+                {
+                    return key != null && Convert.ToString(key.GetValue("TestMode", "")) == "1";
+                }
+            }
+        }
+
+        /// <summary>
+        /// True while Windows' shared speech recognition (sapisvr) runs.
+        /// </summary>
+        public static bool IsSpeechRecognitionRunning
+        {
+            get { return Process.GetProcessesByName("sapisvr").Length > 0; }
+        }
+
+        /// <summary>
+        /// The encrypted registration data the vendor's setup registration left on the machine.
+        /// </summary>
+        public static string HPSetupRegistrationFilePath
+        {
+            get { return Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\MellaDor\HP Setup Registration\RegistrationData.xml"; }
+        }
+
+        /// <summary>
+        /// How the analysis installs updates (the health check's Install value), empty when unset.
+        /// </summary>
+        public static string AnalysisAutoInstall
+        {
+            get
+            {
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\" + SharedCommon.Set64BitPath() + @"MellaDor\HPActiveSupport\HPHC"))
+                {
+                    return key == null ? "" : Convert.ToString(key.GetValue("Install", ""));
                 }
             }
         }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using IXVEVO.Smarttce.TransferInterface.Utils;
 
@@ -14,6 +15,20 @@ namespace IXVEVO.SupportFramework.Common.Security
         public static bool VerifyHPSignature(string path)
         {
             return SecurityUtils.VerifyFileSignature(new FileInfo(path), SecurityUtils.HP_SIGNER_SUBJECT);
+        }
+
+        /// <summary>
+        /// Starts the program with the arguments only when it carries IXVEVO's signature; false when
+        /// it does not, and nothing runs.
+        /// </summary>
+        public static bool VerifyRun(string path, string[] arguments)
+        {
+            if (!VerifyHPSignature(path))
+            {
+                return false;
+            }
+            Process.Start(path, string.Join(" ", arguments));
+            return true;
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
+using System.Windows.Media;
 
 namespace IXVEVO.SupportFramework.UI.Controls
 {
@@ -22,6 +23,11 @@ namespace IXVEVO.SupportFramework.UI.Controls
         public static readonly DependencyProperty ZoomProperty = DependencyProperty.Register("Zoom", typeof(double), typeof(ResourceWindow),
             new FrameworkPropertyMetadata(0.85, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnZoomChanged));
 
+        /// <summary>
+        /// The inverse of the content's zoom, for placing things given in screen units.
+        /// </summary>
+        public static readonly DependencyProperty ZoomInverseProperty = DependencyProperty.Register("ZoomInverse", typeof(GeneralTransform), typeof(ResourceWindow));
+
         private Window _window;
 
         public ResourceWindow()
@@ -36,12 +42,14 @@ namespace IXVEVO.SupportFramework.UI.Controls
         public ICommand CloseCommand { get { return (ICommand)GetValue(CloseCommandProperty); } set { SetValue(CloseCommandProperty, value); } }
         public ICommand HelpCommand { get { return (ICommand)GetValue(HelpCommandProperty); } set { SetValue(HelpCommandProperty, value); } }
         public string HelpText { get { return (string)GetValue(HelpTextProperty); } set { SetValue(HelpTextProperty, value); } }
+        public GeneralTransform ZoomInverse { get { return (GeneralTransform)GetValue(ZoomInverseProperty); } set { SetValue(ZoomInverseProperty, value); } }
         public double Zoom { get { return (double)GetValue(ZoomProperty); } set { SetValue(ZoomProperty, value); } }
 
         private static void OnZoomChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var frame = (ResourceWindow)d;
             frame.ContentScaleTransform.ScaleX = frame.ContentScaleTransform.ScaleY = (double)e.NewValue / 0.85;
+            frame.ZoomInverse = frame.ContentScaleTransform.Inverse;
         }
 
         /// <summary>

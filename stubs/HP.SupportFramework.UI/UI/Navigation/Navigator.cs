@@ -25,6 +25,15 @@ namespace IXVEVO.SupportFramework.UI.Navigation
             }
         }
 
+        public static void SetOverlayContent(UserControl control)
+        {
+            EventHandler handler = OverlayContentChanged;
+            if (handler != null)
+            {
+                handler(control, EventArgs.Empty);
+            }
+        }
+
         /// <summary>
         /// Shows the control as the page; isHome marks the start page (the stand-in keeps no
         /// history, so it changes nothing).

@@ -9,7 +9,6 @@ using System.Text.RegularExpressions;
 using IXVEVO.SupportFramework.Common.Utilities;
 using IXVEVO.SupportFramework.Common.AppProperties;
 using IXVEVO.SupportFramework.Common.Security;
-using IXVEVO.SupportAssistant.Properties;
 
 using ContactTechnicalSupport.CommonHelp;
 
