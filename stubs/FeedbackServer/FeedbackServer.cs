@@ -1,10 +1,18 @@
-// Stand-in for the servers BririDex (014) calls: the feedback server (http://<ServerName>/CustomerFeedback/,
-// the spec CFNPSSpecs2.xml and the survey pages under the UI language) and the usage report
-// endpoint (GET .../helpandsupport/NPSFeedback.html?<query>). It listens on the loopback address
-// only and answers any host, so a run reaches it through the registry's ServerName
-// (127.0.0.1:<port>) or through http_proxy=http://127.0.0.1:<port>/:
-//   GET <path>                        the file site/<path> beside this program, or 404
-//   GET .../NPSFeedback.html?<query>  kept as reports/<n>.txt (the query) in the store folder
+// Stand-in for the servers BririDex (014) and ContactTechnicalSupport (012) call: the feedback server
+// (http://<ServerName>/CustomerFeedback/, the spec CFNPSSpecs2.xml and the survey pages under the UI
+// language), the report endpoints (GET .../helpandsupport/NPSFeedback.html, cts.html and
+// GetAssist.html with a query), the CCLS service (POST .../GetWorkingHours) and the case proxy (POST
+// .../SfdcCaseCreate). It listens on the loopback address only and answers any host, so a run
+// reaches it through the registry's ServerName, WebService and TestMode-SFDCProxy values
+// (http://127.0.0.1:<port>/...) or through http_proxy=http://127.0.0.1:<port>/:
+//   GET <path>                   the file site/<path> beside this program, or 404
+//   GET .../<report>.html?<q>    kept as reports/<n>.txt (the query) in the store folder
+//   POST .../GetWorkingHours     kept as ccls/<n>.json; answers working-hours/<ServiceType>.json
+//                                of the store folder (the contact options of that service type), or 404
+//   POST .../SfdcCaseCreate      opens case <n>: kept as cases/<n>.json (the request); answers
+//                                {"Id","CaseNumber","ReturnMessage":"success","Estimated_Wait_Time"}
+//                                (a wait time for a call-back), or without a case number when the
+//                                request names no incomingChannel
 // Start: mono FeedbackServer.exe <port> <store folder>
 using System;
 using System.IO;
@@ -12,6 +20,8 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Web.Script.Serialization;
+using System.Collections.Generic;
 
 namespace FeedbackServer
 {
@@ -72,10 +82,20 @@ namespace FeedbackServer
 
         private void Handle(NetworkStream stream)
         {
-            var reader = new StreamReader(stream, Encoding.ASCII);
+            var reader = new StreamReader(stream, Encoding.UTF8);
             string[] requestLine = (reader.ReadLine() ?? "").Split(' ');
-            while (!string.IsNullOrEmpty(reader.ReadLine()))
+            int length = 0;
+            for (string header = reader.ReadLine(); !string.IsNullOrEmpty(header); header = reader.ReadLine())
             {
+                if (header.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
+                {
+                    length = int.Parse(header.Substring(15).Trim());
+                }
+                else if (header.StartsWith("Expect: 100-continue", StringComparison.OrdinalIgnoreCase))
+                {
+                    byte[] goOn = Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n");
+                    stream.Write(goOn, 0, goOn.Length);
+                }
             }
             if (requestLine.Length < 2)
             {
@@ -86,10 +106,19 @@ namespace FeedbackServer
             Uri url = target.StartsWith("http") ? new Uri(target) : new Uri(new Uri("http://localhost"), target);
             string path = Uri.UnescapeDataString(url.AbsolutePath);
 
-            if (path.EndsWith("/NPSFeedback.html", StringComparison.OrdinalIgnoreCase) && url.Query.Length > 1)
+            if (requestLine[0] == "POST")
             {
-                string folder = Directory.CreateDirectory(Path.Combine(StoreFolder, "reports")).FullName;
-                File.WriteAllText(Path.Combine(folder, $"{Interlocked.Increment(ref _counter):D6}.txt"), url.Query.Substring(1));
+                var body = new StringBuilder();
+                for (int bytes = 0, c; bytes < length && (c = reader.Read()) >= 0; bytes += Encoding.UTF8.GetByteCount(((char)c).ToString()))
+                {
+                    body.Append((char)c);
+                }
+                Post(stream, path, body.ToString());
+                return;
+            }
+            if (Array.Exists(Reports, name => path.EndsWith("/" + name, StringComparison.OrdinalIgnoreCase)) && url.Query.Length > 1)
+            {
+                Keep("reports", ".txt", url.Query.Substring(1));
                 Answer(stream, "200 OK", "text/html", Encoding.UTF8.GetBytes("<html><body></body></html>"));
                 return;
             }
@@ -102,6 +131,52 @@ namespace FeedbackServer
             {
                 Answer(stream, "404 Not Found", "text/html", Encoding.UTF8.GetBytes("Not found"));
             }
+        }
+
+        private static readonly string[] Reports = { "NPSFeedback.html", "cts.html", "GetAssist.html" };
+
+        private string Keep(string folder, string extension, string content)
+        {
+            string number = $"{Interlocked.Increment(ref _counter):D6}";
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(StoreFolder, folder)).FullName, number + extension), content);
+            return number;
+        }
+
+        private void Post(Stream stream, string path, string body)
+        {
+            var json = new JavaScriptSerializer();
+            var request = json.Deserialize<Dictionary<string, object>>(body) ?? new Dictionary<string, object>();
+            object value;
+            if (path.EndsWith("/GetWorkingHours", StringComparison.OrdinalIgnoreCase))
+            {
+                Keep("ccls", ".json", body);
+                string serviceType = request.TryGetValue("ServiceType", out value) ? Convert.ToString(value) : "";
+                string answer = Path.Combine(StoreFolder, "working-hours", serviceType + ".json");
+                if (serviceType.Length > 0 && serviceType.IndexOfAny(Path.GetInvalidFileNameChars()) < 0 && File.Exists(answer))
+                {
+                    Answer(stream, "200 OK", "application/json", File.ReadAllBytes(answer));
+                    return;
+                }
+            }
+            else if (path.EndsWith("/SfdcCaseCreate", StringComparison.OrdinalIgnoreCase))
+            {
+                var caseInfo = new Dictionary<string, object>();
+                if (request.TryGetValue("incomingChannel", out value) && !string.IsNullOrEmpty(value as string))
+                {
+                    string number = Keep("cases", ".json", body);
+                    caseInfo["Id"] = "500" + number;
+                    caseInfo["CaseNumber"] = number;
+                    caseInfo["ReturnMessage"] = "success";
+                    caseInfo["Estimated_Wait_Time"] = request.TryGetValue("CallBack", out value) && (value as string) == "1" ? "15" : null;
+                }
+                else
+                {
+                    caseInfo["ReturnMessage"] = "incomingChannel is required";
+                }
+                Answer(stream, "200 OK", "application/json", Encoding.UTF8.GetBytes(json.Serialize(caseInfo)));
+                return;
+            }
+            Answer(stream, "404 Not Found", "text/html", Encoding.UTF8.GetBytes("Not found"));
         }
 
         private static void Answer(Stream stream, string status, string contentType, byte[] body)
