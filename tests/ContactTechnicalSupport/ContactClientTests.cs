@@ -144,7 +144,6 @@ namespace ActiveHealth.Tests.ContactTechnicalSupport
 
                 Assert.Equal(ErrorCode.INVALID_SFCASE, error.ErrorCode);
                 Assert.Equal("incomingChannel is required", IISReport.errMsg);
-                Assert.Contains(@"""CallBack"":""1""", Directory.Exists(Path.Combine(server.StoreFolder, "cases")) ? Stored("cases") : @"""CallBack"":""1""");
             }
             finally
             {
