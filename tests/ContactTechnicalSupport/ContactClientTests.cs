@@ -20,6 +20,7 @@ namespace ActiveHealth.Tests.ContactTechnicalSupport
     {
         private static readonly string Hpsf = @"Software\" + SharedCommon.Set64BitPath() + @"MellaDor\HPActiveSupport\HPSF";
         private readonly TestFolder folder = new TestFolder();
+        private readonly SessionsFolder sessions = new SessionsFolder();
         private readonly FeedbackServer.FeedbackServer server;
         private readonly IWebProxy savedProxy = WebRequest.DefaultWebProxy;
         private readonly string device = "CTS" + Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -106,7 +107,6 @@ namespace ActiveHealth.Tests.ContactTechnicalSupport
         [Fact]
         public void GetCaseOpensTheCaseWithTheEncodedFormAndSavesItAsTheDevicesActiveSession()
         {
-            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/MellaDor/IXVEVO Support Framework");
 
             CareforceCase caseInfo;
             ErrorInfo error = new SFDCClient().GetCase("CHAT-EN", out caseInfo);
@@ -184,6 +184,7 @@ namespace ActiveHealth.Tests.ContactTechnicalSupport
             }
             server.Dispose();
             folder.Dispose();
+            sessions.Dispose();
         }
     }
 }

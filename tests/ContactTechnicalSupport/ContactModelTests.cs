@@ -22,6 +22,7 @@ namespace ActiveHealth.Tests.ContactTechnicalSupport
         private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
         private static readonly string Hpsf = @"Software\" + SharedCommon.Set64BitPath() + @"MellaDor\HPActiveSupport\HPSF";
         private readonly TestFolder folder = new TestFolder();
+        private readonly SessionsFolder sessions = new SessionsFolder();
         private readonly string savedProgramFiles = SupportAssistantCommon.progFilesPath;
 
         [Fact]
@@ -119,7 +120,6 @@ namespace ActiveHealth.Tests.ContactTechnicalSupport
         [Fact]
         public void ExpiredSessionsAreDroppedFromTheListAndTheFile()
         {
-            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/MellaDor/IXVEVO Support Framework");
             string device = "CTS" + Guid.NewGuid().ToString("N").Substring(0, 8);
             var option = new ContactOption { Type = ContactOptionType.PHONE, SessionTimeout = "24" };
             var manager = new ActiveSessionManager();
@@ -127,7 +127,7 @@ namespace ActiveHealth.Tests.ContactTechnicalSupport
             manager.SaveCurrentSession(device, new ActiveSession("0002", DateTime.Now.AddHours(-1), "new", option));
 
             Assert.Equal("0002", Assert.Single(new ActiveSessionManager().GetActiveSessions(device)).CaseID);
-            Assert.DoesNotContain("<CaseID>0001</CaseID>", File.ReadAllText(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/MellaDor/IXVEVO Support Framework/ActiveSessions.xml"));
+            Assert.DoesNotContain("<CaseID>0001</CaseID>", File.ReadAllText(SessionsFolder.Path + "/ActiveSessions.xml"));
         }
 
         [Fact]
@@ -186,6 +186,7 @@ namespace ActiveHealth.Tests.ContactTechnicalSupport
             SupportAssistantCommon.progFilesPath = savedProgramFiles;
             UIFeature.CTSType = CTSTypes.NONE;
             folder.Dispose();
+            sessions.Dispose();
         }
     }
 }
