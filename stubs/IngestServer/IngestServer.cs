@@ -7,7 +7,6 @@
 //   hdfs/<path>                    the files written through WebHDFS
 // Start: mono IngestServer.exe <port> <store folder>
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -211,10 +210,6 @@ namespace IngestServer
                         File.Delete(local);
                     }
                     Answer(response, HttpStatusCode.OK, $"{{\"boolean\":{(deleted ? "true" : "false")}}}");
-                    return;
-                case "MKDIRS":
-                    Directory.CreateDirectory(local);
-                    Answer(response, HttpStatusCode.OK, "{\"boolean\":true}");
                     return;
             }
             Answer(response, HttpStatusCode.BadRequest, "{\"RemoteException\":{\"exception\":\"UnsupportedOperationException\"}}");
