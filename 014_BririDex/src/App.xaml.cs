@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using IXVEVO.SupportFramework.UI.Utilities;
 using BririDex.Model;
 using IXVEVO.SupportFramework.Common.Utilities;
 using System.Security.Permissions;

@@ -1,8 +1,12 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Resources;
+using System.Runtime.CompilerServices;
+using System.Xml.Linq;
 using ActiveHealth.Tests.Support;
 using BririDex.Model;
 using IXVEVO.SupportFramework.UI.Navigation;
@@ -120,6 +124,22 @@ namespace ActiveHealth.Tests.BririDex
             Assert.True(form.PrivacyVisibility);
             Assert.Equal(true, overlay);
         }
+
+        [Fact]
+        public void TheWindowThatTheProgramStartsWithIsCompiledIntoIt()
+        {
+            string app = Path.Combine(Path.GetDirectoryName(ThisFile()), "..", "..", "014_BririDex", "src", "App.xaml");
+            string startupUri = XDocument.Load(app).Root.Attribute("StartupUri").Value;
+            // WPF resolves it from the application's root, to the BAML named in lower case.
+            string baml = Path.ChangeExtension(new Uri(new Uri("http://root/"), startupUri).AbsolutePath.TrimStart('/'), ".baml").ToLowerInvariant();
+
+            using (var reader = new ResourceReader(typeof(CfProcessing).Assembly.GetManifestResourceStream("BririDex.g.resources")))
+            {
+                Assert.Contains(baml, reader.Cast<DictionaryEntry>().Select(entry => (string)entry.Key));
+            }
+        }
+
+        private static string ThisFile([CallerFilePath] string path = null) => path;
 
         public void Dispose()
         {
