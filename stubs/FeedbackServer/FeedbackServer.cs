@@ -11,11 +11,13 @@
 //                                of the store folder (the contact options of that service type), or 404
 //   POST .../SfdcCaseCreate      opens case <n>: kept as cases/<n>.json (the request); answers
 //                                {"Id","CaseNumber","ReturnMessage":"success","Estimated_Wait_Time"}
-//                                (a wait time for a call-back), or without a case number when the
-//                                request names no incomingChannel
+//                                (for a call-back, the wait in minutes: MinutesPerCallBack for each
+//                                call-back case held, this one included), or without a case number
+//                                when the request names no incomingChannel
 // Start: mono FeedbackServer.exe <port> <store folder>
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -27,6 +29,8 @@ namespace FeedbackServer
 {
     public class FeedbackServer : IDisposable
     {
+        // The minutes that each call-back case held adds to the wait of the next one.
+        private const int MinutesPerCallBack = 5;
         private readonly TcpListener _listener;
         private int _counter;
 
@@ -167,7 +171,12 @@ namespace FeedbackServer
                     caseInfo["Id"] = "500" + number;
                     caseInfo["CaseNumber"] = number;
                     caseInfo["ReturnMessage"] = "success";
-                    caseInfo["Estimated_Wait_Time"] = request.TryGetValue("CallBack", out value) && (value as string) == "1" ? "15" : null;
+                    if (IsCallBack(request))
+                    {
+                        int callBacks = Directory.GetFiles(Path.Combine(StoreFolder, "cases"))
+                            .Count(file => IsCallBack(json.Deserialize<Dictionary<string, object>>(File.ReadAllText(file))));
+                        caseInfo["Estimated_Wait_Time"] = (callBacks * MinutesPerCallBack).ToString();
+                    }
                 }
                 else
                 {
@@ -177,6 +186,12 @@ namespace FeedbackServer
                 return;
             }
             Answer(stream, "404 Not Found", "text/html", Encoding.UTF8.GetBytes("Not found"));
+        }
+
+        private static bool IsCallBack(Dictionary<string, object> request)
+        {
+            object value;
+            return request != null && request.TryGetValue("CallBack", out value) && (value as string) == "1";
         }
 
         private static void Answer(Stream stream, string status, string contentType, byte[] body)

@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Runtime.CompilerServices;
+using System.Xml.Linq;
 using ActiveHealth.Tests.Support;
 using ContactTechnicalSupport.Model;
 using IXVEVO.SupportAssistant.Engine.Contact;
@@ -150,6 +152,37 @@ namespace ActiveHealth.Tests.ContactTechnicalSupport
                 UIFeature.CTSType = CTSTypes.LMIChat;
             }
         }
+
+        [Fact]
+        public void ACallMeCaseUnderTheUSMaskCarriesTheNumberTypedInInform()
+        {
+            // Under a mask, Inform's code-behind returns before its explicit update, so the phone
+            // box's binding must hand the typed number to InformVM.PhoneNumber by itself.
+            string inform = Path.Combine(Path.GetDirectoryName(ThisFile()), "..", "..", "012_ContactTechnicalSupport", "src", "Controls", "Inform.xaml");
+            XElement phoneBox = XDocument.Load(inform).Descendants().Single(e => (string)e.Attribute(XNamespace.Get("http://schemas.microsoft.com/winfx/2006/xaml") + "Name") == "PhoneNumberInput");
+            Assert.StartsWith("{Binding PhoneNumber,", phoneBox.Attribute("Text").Value);
+            Assert.DoesNotContain("Explicit", phoneBox.Attribute("Text").Value);
+
+            UIFeature.CTSType = CTSTypes.CallMe;
+            try
+            {
+                Assert.Equal("(iii) iii-iiii", UIFeature.PhoneNumberMask);
+                RegistrationInfo.Instance.Phone = "(555) 010-4477";
+                CareforceCase caseInfo;
+                ErrorInfo error = new SFDCClient().GetCase("CALLBACK-EN", out caseInfo);
+
+                Assert.Equal(ErrorCode.SUCCEED, error.ErrorCode);
+                Assert.Contains(@"""phone"":""(555)+010-4477""", Stored("cases"));
+                Assert.Contains(@"""CallBack"":""1""", Stored("cases"));
+            }
+            finally
+            {
+                UIFeature.CTSType = CTSTypes.LMIChat;
+                RegistrationInfo.Instance.Phone = null;
+            }
+        }
+
+        private static string ThisFile([CallerFilePath] string path = null) => path;
 
         [Fact]
         public void TheCTSReportCarriesTheEncodedServerMessageAndTheDevicesNoCOOnce()

@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 using System.IO.Pipes;
+using System.Linq;
+using System.Reflection.Metadata;
+using System.Reflection.Metadata.Ecma335;
+using System.Reflection.PortableExecutable;
 using System.Threading.Tasks;
 using ActiveHealth.Tests.Support;
 using ContactTechnicalSupport.CommonHelp;
@@ -179,6 +183,25 @@ namespace ActiveHealth.Tests.ContactTechnicalSupport
         {
             return "<element><attribute name=\"a0\" value=\"" + test + "\" /><attribute name=\"p0\" value=\"" + start + "\" />" +
                 "<attribute name=\"" + result + "\" value=\"" + value + "\" /></element>";
+        }
+
+        [Fact]
+        public void TheMainWindowStartsWithItsOverlayHidden()
+        {
+            // The window binds its overlay to IsOverlayVisible, whose field the base view model
+            // starts. The view models need WPF, which Mono lacks, so the built program is read:
+            // the constructor must store Visibility.Collapsed (2) in that field.
+            using (var program = new PEReader(File.OpenRead(typeof(UIFeature).Assembly.Location)))
+            {
+                MetadataReader reader = program.GetMetadataReader();
+                TypeDefinition baseVM = reader.TypeDefinitions.Select(reader.GetTypeDefinition).Single(t => reader.GetString(t.Name) == "ContactWindowBaseVM");
+                FieldDefinitionHandle field = baseVM.GetFields().Single(f => reader.GetString(reader.GetFieldDefinition(f).Name) == "_overlayvisible");
+                MethodDefinition constructor = baseVM.GetMethods().Select(reader.GetMethodDefinition).Single(m => reader.GetString(m.Name) == ".ctor");
+                byte[] il = program.GetMethodBody(constructor.RelativeVirtualAddress).GetILBytes();
+                byte[] storeCollapsed = new byte[] { 0x18 /* ldc.i4.2 */, 0x7D /* stfld */ }.Concat(BitConverter.GetBytes(MetadataTokens.GetToken(field))).ToArray();
+
+                Assert.Contains(BitConverter.ToString(storeCollapsed), BitConverter.ToString(il));
+            }
         }
 
         public void Dispose()

@@ -210,7 +210,7 @@ namespace ContactTechnicalSupport.ViewModel
             }
         }
 
-        private Visibility _overlayvisible;
+        private Visibility _overlayvisible = Visibility.Collapsed;
         public Visibility IsOverlayVisible
         {
             get { return _overlayvisible; }
