@@ -87,17 +87,6 @@ namespace ActiveHealth.Tests.InstallDORDALIO
             Assert.Equal(new[] { "2024-01-04T10:00:00", "2024-01-05T10:00:00" }, updates.ConvertAll(u => u.PersistantTime));
         }
 
-        [Fact]
-        public void AMessagesUrlResultIsAPathOnTheHealthChecksServer()
-        {
-            Log("hc_solutions.xml", "<S><S GUID=\"m1\"><TITLE>Clean the fan</TITLE><START>2024-01-03T10:00:00</START><RETURNCODE>0</RETURNCODE></S></S>");
-            HealthCheck("<ISSUE GUID=\"m1\"><STATUS>Detected</STATUS><FREEINFO><TITLE>Clean the fan</TITLE><URLRESULT>/fan.html</URLRESULT></FREEINFO></ISSUE>");
-
-            var messages = new ActionsLoader().GetAppliedMessages();
-
-            Assert.Equal("http://ac.example/fan.html", messages[0].UrlResult);
-        }
-
         public void Dispose()
         {
             SupportAssistantCommon.progFilesPath = savedProgFilesPath;

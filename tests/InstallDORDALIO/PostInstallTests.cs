@@ -1,6 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection.Metadata;
+using System.Reflection.PortableExecutable;
 using System.Text;
+using System.Xml.Linq;
 using InstallDORDALIO;
 using Microsoft.Win32;
 using Xunit;
@@ -62,6 +66,43 @@ namespace ActiveHealth.Tests.InstallDORDALIO
 
             Assert.Equal("mshelp://OEM/?id=own.page", Machine.Get(Registry.LocalMachine, escalation, "RedirectUrl"));
             Assert.Null(Machine.Get(Registry.LocalMachine, escalation, "CSS"));
+        }
+
+        [Fact]
+        public void TheProgramsManifestDeclaresWindows10SoThatItsOEMInformationBranchRuns()
+        {
+            // Without it, .NET Framework reports Windows 10 and 11 as 6.2 and IsWin10 is never true.
+            XNamespace compatibility = "urn:schemas-microsoft-com:compatibility.v1";
+            XDocument manifest = XDocument.Parse(Manifest(typeof(Program).Assembly.Location));
+
+            Assert.Contains("{8e0f7a12-bfb3-4fe8-b9a5-48fd50a15a9a}", manifest.Descendants(compatibility + "supportedOS").Select(os => (string)os.Attribute("Id")));
+        }
+
+        /// <summary>The exe's RT_MANIFEST resource: type 24, then its first name and first language.</summary>
+        private static string Manifest(string exe)
+        {
+            using (var pe = new PEReader(File.OpenRead(exe)))
+            {
+                BlobReader table = pe.GetSectionData(pe.PEHeaders.PEHeader.ResourceTableDirectory.RelativeVirtualAddress).GetReader();
+                table.Offset = ResourceEntry(ref table, ResourceEntry(ref table, ResourceEntry(ref table, 0, 24), -1), -1);
+                int address = table.ReadInt32(), size = table.ReadInt32();
+                return Encoding.UTF8.GetString(pe.GetSectionData(address).GetContent(0, size).ToArray()).TrimStart('\uFEFF');
+            }
+        }
+
+        private static int ResourceEntry(ref BlobReader table, int directory, int id)
+        {
+            table.Offset = directory + 12;
+            int entries = table.ReadUInt16() + table.ReadUInt16();
+            for (int i = 0; i < entries; i++)
+            {
+                int name = table.ReadInt32(), offset = table.ReadInt32() & 0x7FFFFFFF;
+                if (id < 0 || name == id)
+                {
+                    return offset;
+                }
+            }
+            throw new InvalidDataException("The program has no resource " + id);
         }
 
         public void Dispose()

@@ -325,7 +325,7 @@ namespace InstallDORDALIO.ActionLogConversion
             if (node != null)
             {
                 string newGuid = guid;
-                string strSP = File.Exists(SupportAssistantCommon.LogsPath + "HealthCheckAC.xml") ? (string)System.Xml.Linq.XElement.Load(SupportAssistantCommon.LogsPath + "HealthCheckAC.xml").Attribute("AC_Server") : string.Empty;
+                string strSP = string.Empty;
                 string symptom = string.Empty;
                 string additionalinfo = string.Empty;
                 string hprelFtpLocation = string.Empty;
