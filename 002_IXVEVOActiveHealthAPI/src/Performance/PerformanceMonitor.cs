@@ -211,7 +211,7 @@ namespace IXVEVO.ActiveHealth.API.Performance
                 SystemNetworkOut = systemNetworkBytesOut / 1024 //in KB/s
             };
             // The list grows by one item per tick until a flush clears it.
-            AllSnapshots.Add(item);
+            lock (AllSnapshots) AllSnapshots.Add(item);
             if (SnapshotGenerated != null)
             {
                 SnapshotGenerated(item);
@@ -246,8 +246,8 @@ namespace IXVEVO.ActiveHealth.API.Performance
                 }
             }
 
-            // The lock keeps a concurrent flush from writing or clearing the same snapshots twice.
-            // SnapshotTick adds items without taking this lock.
+            // The lock keeps a concurrent flush from writing or clearing the same snapshots twice,
+            // and a tick from adding one while they are written.
             lock (AllSnapshots)
             {
                 using (StreamWriter streamWriter = new StreamWriter(fileName, true))
