@@ -87,11 +87,12 @@ namespace IXVEVO.ActiveHealth.API.Agents.HPApps
                     statuses.Add(status = new AppCollectionStatus { AppName = app.AppName });
                 }
 
+                DateTime collectedUntil = status.LastCollectionDate;
                 foreach (var sessionFile in Directory.GetFiles(Path.Combine(AppsFolder, app.AppName), SESSION_FILES))
                 {
                     var content = JObject.Parse(File.ReadAllText(sessionFile));
                     var session = content["session"].ToObject<AppSession>();
-                    if (session.Date <= status.LastCollectionDate)
+                    if (session.Date <= collectedUntil)
                     {
                         continue;
                     }
