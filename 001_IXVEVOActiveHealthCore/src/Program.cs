@@ -119,7 +119,7 @@ namespace IXVEVO.ActiveHealth.Core
             {
                 if (File.Exists(file))
                 {
-                    File.Copy(file, Path.Combine(BackupFolder, Path.GetFileName(new FileInfo(file).FullName)), true);
+                    File.Copy(file, Path.Combine(BackupFolder, Path.GetFileName(file)), true);
                 }
             }
             LOG.Info("Uninstall backup created");
@@ -223,9 +223,10 @@ namespace IXVEVO.ActiveHealth.Core
             {
                 return;
             }
+            string backupFolder = new DirectoryInfo(BackupFolder).FullName;
             foreach (FileSystemInfo entry in dataFolder.GetFileSystemInfos())
             {
-                if (!removeBackup && entry.FullName == new DirectoryInfo(BackupFolder).FullName)
+                if (!removeBackup && entry.FullName == backupFolder)
                 {
                     continue;
                 }

@@ -191,7 +191,7 @@ namespace FeedbackServer
         private static bool IsCallBack(Dictionary<string, object> request)
         {
             object value;
-            return request != null && request.TryGetValue("CallBack", out value) && (value as string) == "1";
+            return request.TryGetValue("CallBack", out value) && (value as string) == "1";
         }
 
         private static void Answer(Stream stream, string status, string contentType, byte[] body)

@@ -278,7 +278,7 @@ namespace System.Management
                 }
                 if (selected != null)
                 {
-                    foreach (string name in selected.Where(n => !properties.ContainsKey(n)))
+                    if (selected.Any(n => !properties.ContainsKey(n)))
                     {
                         throw new ManagementException("Invalid query");
                     }

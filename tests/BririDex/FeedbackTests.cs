@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Resources;
-using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 using ActiveHealth.Tests.Support;
 using BririDex.Model;
@@ -128,7 +127,7 @@ namespace ActiveHealth.Tests.BririDex
         [Fact]
         public void TheWindowThatTheProgramStartsWithIsCompiledIntoIt()
         {
-            string app = Path.Combine(Path.GetDirectoryName(ThisFile()), "..", "..", "014_BririDex", "src", "App.xaml");
+            string app = Repository.File("014_BririDex", "src", "App.xaml");
             string startupUri = XDocument.Load(app).Root.Attribute("StartupUri").Value;
             // WPF resolves it from the application's root, to the BAML named in lower case.
             string baml = Path.ChangeExtension(new Uri(new Uri("http://root/"), startupUri).AbsolutePath.TrimStart('/'), ".baml").ToLowerInvariant();
@@ -138,8 +137,6 @@ namespace ActiveHealth.Tests.BririDex
                 Assert.Contains(baml, reader.Cast<DictionaryEntry>().Select(entry => (string)entry.Key));
             }
         }
-
-        private static string ThisFile([CallerFilePath] string path = null) => path;
 
         public void Dispose()
         {

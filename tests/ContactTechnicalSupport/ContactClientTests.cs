@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 using ActiveHealth.Tests.Support;
 using ContactTechnicalSupport.Model;
@@ -158,7 +157,7 @@ namespace ActiveHealth.Tests.ContactTechnicalSupport
         {
             // Under a mask, Inform's code-behind returns before its explicit update, so the phone
             // box's binding must hand the typed number to InformVM.PhoneNumber by itself.
-            string inform = Path.Combine(Path.GetDirectoryName(ThisFile()), "..", "..", "012_ContactTechnicalSupport", "src", "Controls", "Inform.xaml");
+            string inform = Repository.File("012_ContactTechnicalSupport", "src", "Controls", "Inform.xaml");
             XElement phoneBox = XDocument.Load(inform).Descendants().Single(e => (string)e.Attribute(XNamespace.Get("http://schemas.microsoft.com/winfx/2006/xaml") + "Name") == "PhoneNumberInput");
             Assert.StartsWith("{Binding PhoneNumber,", phoneBox.Attribute("Text").Value);
             Assert.DoesNotContain("Explicit", phoneBox.Attribute("Text").Value);
@@ -181,8 +180,6 @@ namespace ActiveHealth.Tests.ContactTechnicalSupport
                 RegistrationInfo.Instance.Phone = null;
             }
         }
-
-        private static string ThisFile([CallerFilePath] string path = null) => path;
 
         [Fact]
         public void TheCTSReportCarriesTheEncodedServerMessageAndTheDevicesNoCOOnce()
