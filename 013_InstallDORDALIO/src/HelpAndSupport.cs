@@ -43,7 +43,7 @@ class HelpAndSupport
         RegistryKey regkey = Registry.LocalMachine.OpenSubKey(strHelpKey, true);
         bool bFoundHomePage = false;
         bool bFoundEscalationPage = false;
-        foreach (var subdirectory in Directory.GetDirectories(HelpOemFolder))
+        foreach (var subdirectory in Directory.Exists(HelpOemFolder) ? Directory.GetDirectories(HelpOemFolder) : new string[0])
         {
             string HelpOemProductGUID = subdirectory.Substring(subdirectory.LastIndexOf(@"\") + 1);
             if (HelpOemProductGUID.ToLower() != "scripts")

@@ -87,6 +87,29 @@ namespace ActiveHealth.Tests.InstallDORDALIO
             Assert.Equal(new[] { "2024-01-04T10:00:00", "2024-01-05T10:00:00" }, updates.ConvertAll(u => u.PersistantTime));
         }
 
+        [Fact]
+        public void ADetectedUpdateWithoutASilentCommandLeavesThePendingIssuesConverted()
+        {
+            Log("GARRIRA_Pending.xml", "<F><GUID Value=\"p1\" /></F>");
+            HealthCheck("<ISSUE GUID=\"s1\"><STATUS>Detected</STATUS><FREEINFO><TITLE>Driver</TITLE><TYPE id=\"1\" WinPackFtpLocation=\"ftp.example/sp1.exe\" spname=\"sp1\" type=\"Driver\" version=\"1.0\" /></FREEINFO></ISSUE>"
+                + "<ISSUE GUID=\"p1\"><STATUS>Detected</STATUS><FREEINFO><TITLE>Battery</TITLE></FREEINFO></ISSUE>");
+
+            Program.ConvertActionLog();
+
+            var log = new XmlDocument();
+            log.Load(Path.Combine(Machine.SupportFramework, "Devices", "ActionLog.xml"));
+            Assert.Equal("True", log.SelectSingleNode("Actions/Action[@GUID='p1']/IsPending").InnerText);
+        }
+
+        [Fact]
+        public void AnAppliedMessagesResultLinkWithoutASymptomIsOnTheHealthChecksServer()
+        {
+            Log("hc_solutions.xml", "<S><S GUID=\"m1\"><TITLE>Clean the fan</TITLE><START>2024-01-03T10:00:00</START><RETURNCODE>0</RETURNCODE></S></S>");
+            HealthCheck("<ISSUE GUID=\"m1\"><STATUS>Detected</STATUS><FREEINFO><TITLE>Fan</TITLE><URLRESULT>/kb/fan</URLRESULT></FREEINFO></ISSUE>");
+
+            Assert.Equal("http://ac.example/kb/fan", new ActionsLoader().GetAppliedMessages()[0].UrlResult);
+        }
+
         public void Dispose()
         {
             SupportAssistantCommon.progFilesPath = savedProgFilesPath;

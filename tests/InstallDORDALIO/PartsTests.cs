@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -64,6 +65,23 @@ namespace ActiveHealth.Tests.InstallDORDALIO
 
             Assert.False(InstallUtils.verifyHPSignature(unsigned));
             Assert.Null(DynamicInvoke.Invoke(unsigned, "InstallDORDALIO.ActionLogConversion.ActionLogCommon", "CommonLogPath"));
+        }
+
+        [Fact]
+        public void DynamicInvokeParsesAnEnumFromTheNameItIsGiven()
+        {
+            typeof(DynamicInvoke).GetField("debugLogFlag", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, -1);
+            // Begins behind the signature check: the assembly stands in the cache that a verified load fills.
+            var assemblies = (Hashtable)typeof(DynamicInvoke).GetField("AssemblyReferences", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            assemblies["HP.SupportFramework.UI"] = typeof(DynamicInvoke).Assembly;
+            try
+            {
+                Assert.Equal(DebugLog.IndentType.Outdent, DynamicInvoke.Invoke("HP.SupportFramework.UI", "IXVEVO.SupportFramework.Common.Utilities.DebugLog+IndentType", null, "Outdent"));
+            }
+            finally
+            {
+                assemblies.Remove("HP.SupportFramework.UI");
+            }
         }
 
         public void Dispose()

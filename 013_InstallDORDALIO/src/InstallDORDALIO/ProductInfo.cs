@@ -35,6 +35,7 @@ namespace InstallDORDALIO
                 {
                     String rStonePost = Convert.ToString(roamingKey.GetValue("RStonePost", ""));
                     PCSUBBRAND = getINIValue(rStonePost, "PCSUBBRAND=");
+                    roamingKey.Close();
                 }
             }
             catch (Exception e)
@@ -132,6 +133,7 @@ namespace InstallDORDALIO
                     if (mssmbios == null)
                         return string.Empty;
                     byte[] smbiosData = (byte[])mssmbios.GetValue("SMBiosData");
+                    mssmbios.Close();
                     string smbiosString = Encoding.Default.GetString(smbiosData);
 
                     int s = smbiosString.IndexOf("FBYTE#");

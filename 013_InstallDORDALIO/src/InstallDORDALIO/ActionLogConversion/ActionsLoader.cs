@@ -325,7 +325,7 @@ namespace InstallDORDALIO.ActionLogConversion
             if (node != null)
             {
                 string newGuid = guid;
-                string strSP = string.Empty;
+                string strSP = File.Exists(SupportAssistantCommon.LogsPath + "HealthCheckAC.xml") ? (string)System.Xml.Linq.XElement.Load(SupportAssistantCommon.LogsPath + "HealthCheckAC.xml").Attribute("AC_Server") : string.Empty;
                 string symptom = string.Empty;
                 string additionalinfo = string.Empty;
                 string hprelFtpLocation = string.Empty;
@@ -652,10 +652,9 @@ namespace InstallDORDALIO.ActionLogConversion
                         if (AConeList[i].SelectSingleNode("FREEINFO/TYPE") != null)
                         {
                             IsSoftpaqIssue = true;
-                            // A SoftPaq with an empty SILENT command is marked Fail, yet it is
-                            // still listed because of the IsSoftpaqIssue condition below. The
-                            // SILENT node is read without a null check here.
-                            if (AConeList[i].SelectSingleNode("FREEINFO/SILENT").InnerText == "")
+                            // A SoftPaq with an empty or missing SILENT command is marked Fail,
+                            // yet it is still listed because of the IsSoftpaqIssue condition below.
+                            if (AConeList[i].SelectSingleNode("FREEINFO/SILENT") == null || AConeList[i].SelectSingleNode("FREEINFO/SILENT").InnerText == "")
                             {
                                 Status = "Fail";
                             }

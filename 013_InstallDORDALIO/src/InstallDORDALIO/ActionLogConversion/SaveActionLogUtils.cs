@@ -31,7 +31,10 @@ namespace InstallDORDALIO.ActionLogConversion
                     actionNode = AddXmlNode(ref logXmlDoc, "Actions", null, logXmlDoc);
                 }
 
-                LoadOrSaveXMLDoc(ref logXmlDoc, ActionLogCommon.ActionLogsPath);
+                if (!LoadOrSaveXMLDoc(ref logXmlDoc, ActionLogCommon.ActionLogsPath))
+                {
+                    return null;
+                }
                 actionNode = actionNode ?? logXmlDoc.SelectSingleNode(@"Actions");
 
                 XmlNode ActionLogNode = logXmlDoc.SelectSingleNode(@"Actions/Action[@GUID='" + guid + "']");
@@ -110,7 +113,10 @@ namespace InstallDORDALIO.ActionLogConversion
                     actionNode = AddXmlNode(ref logXmlDoc, "Actions", null, logXmlDoc);
                 }
 
-                LoadOrSaveXMLDoc(ref logXmlDoc, ActionLogCommon.ActionLogsPath);
+                if (!LoadOrSaveXMLDoc(ref logXmlDoc, ActionLogCommon.ActionLogsPath))
+                {
+                    return null;
+                }
                 actionNode = actionNode ?? logXmlDoc.SelectSingleNode(@"Actions");
 
                 XmlNode ActionLogNode = logXmlDoc.SelectSingleNode(@"Actions/Action[@GUID='" + guid + "']");

@@ -209,13 +209,13 @@ namespace IXVEVO.SupportFramework.Common.Utilities
 		{
             try
             {
-                Registry.ClassesRoot.DeleteSubKeyTree(UrlProtocol);
+                Registry.ClassesRoot.DeleteSubKeyTree(UrlProtocol, false);
 
-				Registry.LocalMachine.DeleteSubKeyTree(@"Software\Microsoft\Internet Explorer\ProtocolExecute\" + UrlProtocol);
+				Registry.LocalMachine.DeleteSubKeyTree(@"Software\Microsoft\Internet Explorer\ProtocolExecute\" + UrlProtocol, false);
 
 				if (Is64Bit())
 				{
-					Registry.LocalMachine.DeleteSubKeyTree(@"Software\Wow6432Node\Microsoft\Internet Explorer\ProtocolExecute\" + UrlProtocol);
+					Registry.LocalMachine.DeleteSubKeyTree(@"Software\Wow6432Node\Microsoft\Internet Explorer\ProtocolExecute\" + UrlProtocol, false);
 				}
 
 				AddOrRemoveSecurityWarningKey(@"Software\Microsoft\Internet Explorer\Low Rights\ElevationPolicy", exePath, false);

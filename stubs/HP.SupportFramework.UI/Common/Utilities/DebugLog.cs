@@ -103,7 +103,11 @@ namespace IXVEVO.SupportFramework.Common.Utilities
 
         public static void Init(string debugFlagRegKeyPath, string logFolder, string logFileName, bool clearLog = false)
         {
-            if (m_DebugFlagRegKeyPath == string.Empty)
+            if (!string.IsNullOrEmpty(debugFlagRegKeyPath))
+            {
+                m_DebugFlagRegKeyPath = debugFlagRegKeyPath;
+            }
+            else if (m_DebugFlagRegKeyPath == string.Empty)
             {
                 if (File.Exists(Path.GetPathRoot(Environment.SystemDirectory) + @"windows\syswow64\notepad.exe"))
                 {
@@ -115,7 +119,11 @@ namespace IXVEVO.SupportFramework.Common.Utilities
                 }
             }
             debugFlagRegKeyPath = m_DebugFlagRegKeyPath;
-            if (m_LogFolder == string.Empty)
+            if (!string.IsNullOrEmpty(logFolder))
+            {
+                m_LogFolder = logFolder;
+            }
+            else if (m_LogFolder == string.Empty)
             {
                 m_LogFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\MellaDor\IXVEVO Support Framework\Debug";
             }

@@ -458,9 +458,10 @@ namespace IXVEVO.SupportFramework.Common.Utilities
                     {
                         if (debugLogFlag == 1)
                             DebugLog.LogDebugMessage(calledFrom + " instantiating " + className, DebugLog.IndentType.None);
-                        // Constructor arguments are passed only when a constructor was requested;
-                        // for instance members a parameterless constructor is used.
-                        classObject = Activator.CreateInstance(type, isConstructor ? LastParameterSet : null);
+                        // Constructor arguments are passed only when a constructor was requested
+                        // and the type is no enum, whose argument is parsed below; for instance
+                        // members a parameterless constructor is used.
+                        classObject = Activator.CreateInstance(type, isConstructor && !type.IsEnum ? LastParameterSet : null);
                         // For enum types the string argument is parsed into an enum value instead
                         // of using the default instance; a non-string argument throws here and
                         // ends in the catch below.
