@@ -346,7 +346,7 @@ namespace IXVEVO.Smarttce.TransferInterface
             {
                 throw new Exception(
                     string.Format("Error while executing a request. Server returned '{0}' with message: {1}",
-                        we.Status, we.Response), we);
+                        we.Status, we.Response == null ? "" : ReadContentFromResponse((HttpWebResponse)we.Response)), we);
             }
         }
 
@@ -504,7 +504,7 @@ namespace IXVEVO.Smarttce.TransferInterface
 
         protected virtual void Dispose(bool b)
         {
-            _currentUploadsFileLock.Close();
+            _currentUploadsFileLock?.Close();
             _currentUploadsFileLock = null;
         }
         #endregion

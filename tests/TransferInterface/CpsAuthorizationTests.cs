@@ -64,6 +64,15 @@ namespace ActiveHealth.Tests.TransferInterface
                 AuthorizationController.DoAuthorization(Cached("Hold", ("TransferDataHold", "true")))).InterventionLevel);
         }
 
+        [Fact]
+        public void AnOrderAfterASuccessfulAuthorizationLeavesItUnauthorized()
+        {
+            AuthorizationController.DoAuthorization(Cached("Clean", ("AppUninstall", "false")));
+            Assert.Throws<AuthorizationControlException>(() => AuthorizationController.DoAuthorization(Cached("Hold", ("TransferDataHold", "true"))));
+
+            Assert.False(AuthorizationController.IsAuthenticated);
+        }
+
         public void Dispose()
         {
             _folder.Dispose();

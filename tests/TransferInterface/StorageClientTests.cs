@@ -96,6 +96,17 @@ namespace ActiveHealth.Tests.TransferInterface
         }
 
         [Fact]
+        public void ApolloUploadKeepsTextBeyondAscii()
+        {
+            string payload = _folder.File("out/batch 2.json", "{\"user\":\"Zo\u00eb\"}");
+            using (StorageClient client = new ConnectionBuilder().SetApolloProperties(_properties).Build(ConnectionPolicy.APOLLO2))
+            {
+                Assert.True(client.UploadFile("HPActiveHealth", new FileInfo(payload)));
+            }
+            Assert.Equal("{\"user\":\"Zo\u00eb\"}", File.ReadAllText(Assert.Single(Received("apollo/HPActiveHealth"))));
+        }
+
+        [Fact]
         public void KinesisPutRecordCarriesTheFile()
         {
             Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_KINESIS", _server.Url);
@@ -123,6 +134,15 @@ namespace ActiveHealth.Tests.TransferInterface
                 Assert.True(client.FileExists("smarttce", "batch_1.json"));
                 Assert.Equal("{\"a\":1}\n{\"b\":2}", File.ReadAllText(Path.Combine(_server.StoreFolder, "hdfs", "smarttce", "batch_1.json")));
                 Assert.Equal("", File.ReadAllText(client.FolderManager.CurrentUploadsFile.FullName));
+            }
+        }
+
+        [Fact]
+        public void AnHdfsErrorCarriesTheServersText()
+        {
+            using (StorageClient client = new ConnectionBuilder().SetHadoopProperties(_properties).Build(ConnectionPolicy.HADOOP))
+            {
+                Assert.Contains("FileNotFoundException", Assert.Throws<Exception>(() => client.ListFiles("missing")).Message);
             }
         }
 

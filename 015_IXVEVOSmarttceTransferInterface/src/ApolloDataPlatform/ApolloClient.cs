@@ -124,19 +124,19 @@ namespace IXVEVO.Smarttce.TransferInterface.ApolloDataPlatform
                     HttpWebRequest req = CreateRequest(container, HttpMethod.POST, utcTime);
                     SecurityUtils.AddCheckpointForNextConnection();
 
-                    //Send the request to the server.
-                    var stream = req.GetRequestStream();
-
                     //get the data
                     //ADP Specific requirements:  Each message must be a single line
-                    byte[] buffer = AdpUtils.GetBytesFromEncodedString(String.Join("\n", File.ReadAllLines(fileToUpload.FullName)), Encoding.ASCII);
+                    byte[] buffer = AdpUtils.GetBytesFromEncodedString(String.Join("\n", File.ReadAllLines(fileToUpload.FullName)), Encoding.UTF8);
+
+                    //setup for authorization: a header, so it is added before the request stream is written
+                    DoAuthenticationForRequest(this._secretKey, req, buffer, utcFormattedTime);
+
+                    //Send the request to the server.
+                    var stream = req.GetRequestStream();
 
                     //now write the data
                     stream.Write(buffer, 0, buffer.Length);
                     stream.Close();
-
-                    //setup for authorization
-                    DoAuthenticationForRequest(this._secretKey, req, buffer, utcFormattedTime);
 
                     var transferResponse = req.GetResponse();
 
@@ -151,6 +151,7 @@ namespace IXVEVO.Smarttce.TransferInterface.ApolloDataPlatform
                 }
             } catch (Exception ex)
             {
+                (ex as WebException)?.Response?.Close();
                 LOG.ErrorFormat ("Error while uploading file {0} \n {1}", fileToUpload, ex.ToString());
                 return false;
             }

@@ -32,6 +32,9 @@ namespace IXVEVO.Smarttce.TransferInterface.AuthorizationControl
         {
             lock (_MUTEX)
             {                
+                // Cleared first, so an order or a failed read below leaves the state unauthorized.
+                _AUTHENTICATED = false;
+
                 // The file is reread on every call, so a changed order takes effect on the next
                 // authorization.
                 CpsConfigFile cpsConfigFile = new CpsConfigFile(properties, true);
@@ -66,8 +69,6 @@ namespace IXVEVO.Smarttce.TransferInterface.AuthorizationControl
 
                 if (transferDisabledProp != null && transferDisabledProp == true)
                 {
-                    // A failed check leaves the previous authenticated state unchanged, so an
-                    // earlier success is never cleared here.
                     throw new AuthorizationControlException(ERROR_MESSAGE_APP_DISABLED, ControlInterventionLevel.HOLD);
                 }
 

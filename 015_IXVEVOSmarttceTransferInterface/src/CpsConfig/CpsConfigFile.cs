@@ -250,6 +250,7 @@ namespace IXVEVO.Smarttce.TransferInterface.CpsConfig
                     return true;
                 } else {
                     LOG.WarnFormat("Non-OK return from CPS server: {0} - {1}", response.StatusCode, response.StatusDescription);
+                    response.Close();
                 }
             } catch (Exception e) {
                 // Every failure, including a rejected certificate and a non-OK status, ends here
@@ -348,10 +349,10 @@ namespace IXVEVO.Smarttce.TransferInterface.CpsConfig
             try {
                 return (HttpWebResponse)request.GetResponse();
             } catch (WebException e) {
-                // This wraps the WebException so the status appears in the message. e.Response is
-                // inserted as an object, so it shows its type name rather than the body.
+                // This wraps the WebException so the status and the server's text appear in the
+                // message; reading the text closes the error response.
                 throw new Exception(string.Format("Error while executing a request. Server returned '{0}' with message: {1}",
-                    e.Status.ToString(), e.Response), e);
+                    e.Status.ToString(), e.Response == null ? "" : ReadContentFromResponse((HttpWebResponse)e.Response)), e);
             }
         }
 

@@ -41,8 +41,9 @@ namespace IXVEVO.Smarttce.TransferInterface.CpsConfig
             //Create the XmlReader object.
             _reader = XmlReader.Create(reader, new XmlReaderSettings(){DtdProcessing = DtdProcessing.Prohibit, CloseInput = true});
 
-            _document = new XmlDocument();
-            _document.Load(_reader);
+            XmlDocument document = new XmlDocument();
+            document.Load(_reader);
+            _document = document;
 
             _manager = new XmlNamespaceManager(_document.NameTable);
             _manager.AddNamespace(CFG_NAMESPACE_PREFIX, CFG_NAMESPACE_URI);

@@ -84,6 +84,7 @@ namespace IXVEVO.Smarttce.TransferInterface.DependencyManagement.Impl
             }
             catch
             {
+                logFile = null;
                 return false;
             }
 
@@ -118,6 +119,7 @@ namespace IXVEVO.Smarttce.TransferInterface.DependencyManagement.Impl
             }
             catch
             {
+                logFile = null;
                 return false;
             }
 
@@ -151,6 +153,7 @@ namespace IXVEVO.Smarttce.TransferInterface.DependencyManagement.Impl
             }
             catch
             {
+                logFile = null;
                 return false;
             }
 
