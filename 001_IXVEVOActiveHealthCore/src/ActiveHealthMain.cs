@@ -61,7 +61,8 @@ namespace IXVEVO.ActiveHealth.Core
                         if (Convert.ToBase64String(sha512.ComputeHash(File.ReadAllBytes(dllPath))) != pair.Value)
                         {
                             WriteLog("Invalid or tampered assembly", 99);
-                            ActiveHealthApplication.Exit(ActiveHealthApplication.ExitCode.INVALID_ASSEMBLY);
+                            // no hash update: it would load and run the commons library, which may be the one that failed
+                            ActiveHealthApplication.Exit(ActiveHealthApplication.ExitCode.INVALID_ASSEMBLY, false);
                         }
                     }
                 }

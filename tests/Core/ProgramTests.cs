@@ -134,6 +134,23 @@ namespace ActiveHealth.Tests.Core
         }
 
         [Fact]
+        public void AStartThatFailsTheHashTableEndsWithoutLoadingTheCommonsLibrary()
+        {
+            // A build's libraries are not the shipped ones; Mono's loader log names each library it loads.
+            string exe = Path.Combine(Path.GetDirectoryName(typeof(ProgramTests).Assembly.Location), "ActiveHealth.exe");
+            var start = new ProcessStartInfo("mono", $"\"{exe}\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            start.EnvironmentVariables["MONO_LOG_LEVEL"] = "info";
+            start.EnvironmentVariables["MONO_LOG_MASK"] = "asm";
+            using (var process = Process.Start(start))
+            {
+                string loaded = process.StandardOutput.ReadToEnd();
+                Assert.True(process.WaitForExit(120000));
+                Assert.Equal(0x63, process.ExitCode);
+                Assert.DoesNotContain("ActiveHealthCommons", loaded);
+            }
+        }
+
+        [Fact]
         public void InstallServiceRunsTheServiceInstaller()
         {
             // Mono's service installer registers nothing; what runs is the transacted install.
