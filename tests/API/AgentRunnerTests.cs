@@ -123,8 +123,19 @@ namespace ActiveHealth.Tests.API
                 Assert.Equal("s-1", (string)record["S.2"]);
                 Assert.Equal("20240105T090703", (string)record["S.DT"]);
 
-                Machine.RegisterHashes(Path.Combine(ActiveHealthConstants.AgentStateFolder, typeof(HPAppsAgent).FullName + ".dat"));
+                string state = Path.Combine(ActiveHealthConstants.AgentStateFolder, typeof(HPAppsAgent).FullName + ".dat");
+                string history = Path.Combine(ActiveHealthConstants.HistoryFolder, "HPApp-Tuner.json");
+                Machine.RegisterHashes(state, history);
                 Assert.Null(JObject.Parse(File.ReadAllText(Run(new AppsLoader()).Single().FullName))["DataClasses"]["tu1"]);
+
+                // A later session, which names no application, joins the first one in the app's history.
+                Machine.RegisterHashes(state, history);
+                File.WriteAllText(Path.Combine(app, "b.session.json"), @"{ ""session"": { ""V"": ""2.0"", ""DT"": ""20240106T090703"", ""2"": ""s-2"", ""3"": 7 },
+                    ""records"": [ { ""id"": ""tu1"", ""fields"": { ""1"": ""eco"" } } ] }");
+                record = Assert.Single(JObject.Parse(File.ReadAllText(Run(new AppsLoader()).Single().FullName))["DataClasses"]["tu1"]);
+                Assert.Equal(new[] { null, "s-2" }, new[] { (string)record["S.1"], (string)record["S.2"] });
+                Assert.Equal(new[] { "boost/s-1/20240105T090703", "eco/s-2/20240106T090703" },
+                    JArray.Parse(File.ReadAllText(history)).Select(r => $"{r["1"]}/{r["S.2"]}/{r["S.DT"]}"));
             }
             finally
             {

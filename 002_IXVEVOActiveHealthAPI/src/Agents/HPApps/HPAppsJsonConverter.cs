@@ -8,8 +8,8 @@ using System.Reflection;
 namespace IXVEVO.ActiveHealth.API.Agents.HPApps
 {
     /// <summary>
-    /// A serialize-only converter. CanRead is false, so Json.NET uses its default deserialization
-    /// and never calls ReadJson.
+    /// Writes a record as one flat object and reads it back, so that a history file that is loaded
+    /// and rewritten keeps its records.
     /// </summary>
     class HPAppsJsonConverter : JsonConverter
     {
@@ -18,29 +18,51 @@ namespace IXVEVO.ActiveHealth.API.Agents.HPApps
 
         public override bool CanConvert(Type objectType)
         {
-            // The purpose of this Converter is to override serialization, which will happen RARELY,
-            // so it doesn't matter that deserialization won't be handled.
             return objectType == typeof(HPAppsBaseDataClass);
         }
 
         public override bool CanRead
         {
-            get { return false; }
+            get { return true; }
         }
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            throw new NotSupportedException();
+            if (reader.TokenType == JsonToken.Null)
+            {
+                return null;
+            }
+
+            // the S. keys go back into the session, the Instance key into Instance, the rest into Fields
+            var instancePropertyAttribute = (JsonPropertyAttribute)Attribute.GetCustomAttribute(typeof(DataClass).GetProperty("Instance"), typeof(JsonPropertyAttribute));
+            var sessionCollection = new JObject();
+            var hpAppsDataClass = new HPAppsBaseDataClass();
+            foreach (var property in JObject.Load(reader).Properties())
+            {
+                if (property.Name.StartsWith("S."))
+                {
+                    sessionCollection.Add(property.Name.Substring(2), property.Value);
+                }
+                else if (property.Name == instancePropertyAttribute.PropertyName)
+                {
+                    hpAppsDataClass.Instance = (int)property.Value;
+                }
+                else
+                {
+                    hpAppsDataClass.Fields[property.Name] = property.Value.ToObject<object>();
+                }
+            }
+            hpAppsDataClass.AppSession = sessionCollection.ToObject<AppSession>();
+            return hpAppsDataClass;
         }
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
             HPAppsBaseDataClass hpAppsDataClass = (HPAppsBaseDataClass)value;
-            // A null record or a record without a session writes nothing, which can leave the JSON
-            // without a value at that position.
+            // A null record or a record without a session is written as null.
             if (hpAppsDataClass == null || hpAppsDataClass.AppSession == null)
             {
-                // I don't know how to handle this
+                writer.WriteNull();
                 return;
             }
 
@@ -63,10 +85,11 @@ namespace IXVEVO.ActiveHealth.API.Agents.HPApps
                     string dateTime = string.Format("{0:yyyyMMdd'T'HHmmss}", property.GetValue(session));
                     metadataCollection.Add("S." + property2.PropertyName, JToken.FromObject(dateTime));
                 }
-                else
+                else if (property.GetValue(session) != null)
                 {
                    // Session keys carry an S. prefix so they cannot collide with field keys. If a
-                   // field uses the same name, JObject.Add throws.
+                   // field uses the same name, JObject.Add throws. A null value is left out, as a
+                   // null field is.
                    metadataCollection.Add("S." + property2.PropertyName, JToken.FromObject(property.GetValue(session)));
                 }
             }
