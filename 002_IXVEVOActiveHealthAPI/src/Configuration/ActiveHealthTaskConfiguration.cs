@@ -92,8 +92,8 @@ namespace IXVEVO.ActiveHealth.API.Configuration
 
       public static void Setup ()
       {
-         // Returns with the scan task registered in its own folder, and with the initial run task
-         // and its binary removed.
+         // Returns with the scan task of this version registered in its own folder. Registering
+         // it also removes the initial run task and its binary.
          using (TaskService ts = new TaskService ())
          {
             LOG.Info("Validating scheduled task");
@@ -110,8 +110,6 @@ namespace IXVEVO.ActiveHealth.API.Configuration
                t.Folder.DeleteTask(t.Name, false);
                doCreate = true;
             }
-
-            doCreate = true;
 
             if (doCreate)
             {
