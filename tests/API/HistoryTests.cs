@@ -3,6 +3,7 @@ using System.Linq;
 using ActiveHealth.Tests.Support;
 using IXVEVO.ActiveHealth.API;
 using IXVEVO.ActiveHealth.Commons.Properties;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace ActiveHealth.Tests.API
@@ -34,6 +35,40 @@ namespace ActiveHealth.Tests.API
                 Assert.Equal(new[] { 1, 2 }, new DataSource<CounterAgent, CounterDataClass>().Select(record => record.Run).OrderBy(run => run));
                 Assert.Equal(new[] { 2 }, new DataSource<CounterAgent, CounterDataClass>(false).Select(record => record.Run));
                 Assert.Equal(new[] { 2 }, new DataSource<CounterAgent, CounterDataClass>(true, record => record.Run > 1).Select(record => record.Run));
+            }
+        }
+
+        [Fact]
+        public void AnAppendArchivesTheHistoryItCannotReadInsteadOfOverwritingIt()
+        {
+            using (var folder = new TestFolder())
+            {
+                var loader = AgentRunnerTests.LoaderFor(folder, typeof(CounterAgent).Assembly.Location);
+                string history = Path.Combine(ActiveHealthConstants.HistoryFolder, "Counter.json");
+                Directory.CreateDirectory(ActiveHealthConstants.HistoryFolder);
+                File.WriteAllText(history, "[ { \"3\": 1 ");
+                Machine.RegisterHashes(history);
+
+                AgentRunnerTests.Run(loader);
+
+                Assert.Single(Directory.GetFiles(Path.Combine(ActiveHealthConstants.HistoryFolder, "Compressed"), "Counter_*.zip"));
+                Assert.Equal(new[] { 1 }, new DataSource<CounterAgent, CounterDataClass>(false).Select(record => record.Run));
+            }
+        }
+
+        [Fact]
+        public void AnAppendPastTheSizeLimitStartsTheLiveFileAnew()
+        {
+            using (var folder = new TestFolder())
+            {
+                var loader = AgentRunnerTests.LoaderFor(folder);
+                AgentRunnerTests.Run(loader);
+                Machine.UseWmi(Machine.DefaultWmi.Replace("5CG1234XYZ", "5CG9876XYZ"));
+                AgentRunnerTests.Run(loader, 50);
+
+                Assert.Single(Directory.GetFiles(Path.Combine(ActiveHealthConstants.HistoryFolder, "Compressed"), "Unit_*.zip"));
+                var units = JArray.Parse(File.ReadAllText(Path.Combine(ActiveHealthConstants.HistoryFolder, "Unit.json")));
+                Assert.Equal(new[] { "5CG9876XYZ" }, units.Select(unit => (string)unit["3"]));
             }
         }
 

@@ -38,6 +38,7 @@ namespace IXVEVO.ActiveHealth.API.History
         private string _identifier;
         private int _maxFileSize;
         private bool _loadedWithCriteria;
+        private bool _unreadable;
 
         /// <summary>
         /// The default maximum is 10485760 bytes, which is 10 MB. HPApps agents get the facade,
@@ -219,6 +220,11 @@ namespace IXVEVO.ActiveHealth.API.History
             try
             {
                 _deserealizedClasses = CreateListInstance();
+                // This flag records a filtered load, or one with the archives, so that AppendToFile
+                // reloads the live file alone first. Otherwise the rewrite would drop the records
+                // the filter excluded, or copy the archived ones into the live file.
+                _loadedWithCriteria = listingCriteria != null || loadCompressed;
+                _unreadable = false;
 
                 IList temp;
 
@@ -274,9 +280,6 @@ namespace IXVEVO.ActiveHealth.API.History
 
                 if (temp != null)
                 {
-                    // This flag records a filtered load so that AppendToFile reloads the full list
-                    // first. Otherwise the rewrite would drop the records the filter excluded.
-                    _loadedWithCriteria = !(listingCriteria == null);
                     foreach (var item in temp)
                     {
                         if (listingCriteria == null || listingCriteria((DC)item))
@@ -289,6 +292,7 @@ namespace IXVEVO.ActiveHealth.API.History
             catch(Exception e)
             {
                 LOG.ErrorFormat("[{0}] Error while loading data from history file '{1}': {2}", _identifier, _file.FullName, e);
+                _unreadable = true;
             }
         }
 
@@ -318,6 +322,7 @@ namespace IXVEVO.ActiveHealth.API.History
                 if (_file.Exists && _file.Length > _maxFileSize)
                 {
                     CompressToOldHistory();
+                    _deserealizedClasses = null;
                 }
 
                 if (_deserealizedClasses == null || _loadedWithCriteria)
@@ -325,6 +330,12 @@ namespace IXVEVO.ActiveHealth.API.History
                     // This reload is unfiltered and skips archives, because after compression the
                     // live file holds only what remains uncompressed.
                     LoadFromFile(false);
+                }
+
+                if (_unreadable)
+                {
+                    // A live file that can't be read is kept among the archives, not overwritten.
+                    CompressToOldHistory();
                 }
 
                 foreach (var item in newData)
