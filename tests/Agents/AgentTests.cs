@@ -38,6 +38,7 @@ namespace ActiveHealth.Tests.Agents
 
         private const string Camera = @"{ ""Name"": ""Camera"", ""Status"": ""OK"", ""DeviceID"": ""USB\\CAM"", ""Service"": ""usbvideo"", ""ConfigManagerErrorCode"": 0 }";
         private const string Mouse = @"{ ""Name"": ""Mouse"", ""Status"": ""Error"", ""DeviceID"": ""HID\\MOUSE"", ""Service"": ""mouhid"", ""ConfigManagerErrorCode"": 22 }";
+        private const string Disk = @"{ ""Name"": ""Disk"", ""Status"": ""Pred Fail"", ""DeviceID"": ""SCSI\\DISK"", ""Service"": ""disk"", ""ConfigManagerErrorCode"": 0 }";
 
         private const string Warranty = @"SOFTWARE\Wow6432Node\MellaDor\HPActiveSupport\HPSF\Warranty";
 
@@ -125,13 +126,13 @@ namespace ActiveHealth.Tests.Agents
             using (var folder = new TestFolder())
             {
                 var loader = AgentRunnerTests.LoaderFor(folder, typeof(PnPDeviceAgent).Assembly.Location);
-                UseWmi("10.0.19045", Camera, Mouse);
+                UseWmi("10.0.19045", Camera, Mouse, Disk);
                 var first = Run(loader)["7.3"];
-                Assert.Equal(new[] { "Camera", "Mouse" }, first.Select(device => (string)device["3"]));
-                Assert.Equal("error", (string)first[1]["7"]);
+                Assert.Equal(new[] { "Camera", "Mouse", "Disk" }, first.Select(device => (string)device["3"]));
+                Assert.Equal(new[] { "error", "pred fail" }, first.Skip(1).Select(device => (string)device["7"]));
 
                 Machine.RegisterHashes(StateOf<PnPDeviceAgent>());
-                UseWmi("10.0.19045", Camera);
+                UseWmi("10.0.19045", Camera, Disk);
                 var missing = Run(loader)["7.3"].Single();
                 Assert.Equal(new[] { "missing", "Mouse" }, new[] { (string)missing["2"], (string)missing["3"] });
             }

@@ -26,7 +26,7 @@ namespace IXVEVO.ActiveHealth.Agents.PnPDevice
             "stressed",
             "unknown",
             "error",
-            "pred error",
+            "pred fail",
             "starting",
             "stopping",
             "service",
