@@ -137,8 +137,7 @@ namespace IXVEVO.ActiveHealth.Agents.RealTimeClock
                 return;
             }
 
-            // If any value fails to parse, the fields set before it are kept and the ones after
-            // stay null, and the record is still compared and possibly stored below.
+            // If any value fails to parse, nothing is stored or collected.
             try
             {
                 newDataClass.LastSyncError = CalculateLastSyncError(_dictionary);
@@ -156,6 +155,7 @@ namespace IXVEVO.ActiveHealth.Agents.RealTimeClock
                     .WriteEntryInEvents(warnMessage, EventLogEntryType.Warning, WindowsEventCodes.RealTimeClock_W32TmParsing);
 
                 LOG.Warn(warnMessage, e);
+                return;
             }
 
             // Equality ignores DateTime, so a sample that differs only in time is neither stored
