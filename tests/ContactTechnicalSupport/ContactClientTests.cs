@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -121,6 +122,30 @@ namespace ActiveHealth.Tests.ContactTechnicalSupport
             Assert.Contains(@"""CallBack"":""0""", request);
             Assert.Contains(@"""state"":""""", request);
             Assert.Equal(caseInfo.CaseNumber, Assert.Single(new ActiveSessionManager().GetActiveSessions(device)).CaseID);
+        }
+
+        [Fact]
+        public void TheCaseAndTheCCLSQuerySendGregorianDatesWhateverTheUsersCulture()
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\" + SharedCommon.Set64BitPath() + @"MellaDor\HPActiveSupport\Devices\" + device + @"\Warranty"))
+            {
+                key.SetValue("OSHardware", "2030-06-30");
+            }
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("th-TH");
+            try
+            {
+                CareforceCase caseInfo;
+                new SFDCClient().GetCase("CHAT-EN", out caseInfo);
+                ChatContactOptions info;
+                new CCLSClient().GetContactOptionInfo(out info);
+
+                Assert.Contains(@"""utcDateTimetoCallTZ"":""" + DateTime.UtcNow.Year + "-", Stored("cases"));
+                Assert.Contains(@"""Bod"":""2030-06-30""", Stored("ccls"));
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
         }
 
         [Fact]

@@ -1,4 +1,6 @@
 using System;
+using System.CodeDom.Compiler;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
@@ -11,6 +13,7 @@ using ContactTechnicalSupport.CommonHelp;
 using ContactTechnicalSupport.Model;
 using IXVEVO.SupportAssistant.Engine.Contact;
 using IXVEVO.SupportFramework.Common.AppProperties;
+using Microsoft.CSharp;
 using Microsoft.Win32;
 using Xunit;
 
@@ -60,6 +63,29 @@ namespace ActiveHealth.Tests.ContactTechnicalSupport
             using (RegistryKey run = Registry.CurrentUser.OpenSubKey(RunKey))
             {
                 Assert.Null(run.GetValue("CTS"));
+            }
+        }
+
+        [Fact]
+        public void TheAppStillExitsWhenTheRemoteAssistanceClientNeverCallsBack()
+        {
+            // A program that starts the pipe's wait for the callback and then ends, as the app does
+            // when the user closes it before the client calls back, must not be held open by it.
+            string exe = Path.Combine(folder.Path, "CloseBeforeCallback.exe");
+            CompilerResults compiled = new CSharpCodeProvider().CompileAssemblyFromSource(
+                new CompilerParameters(new[] { typeof(RescueClientMgr).Assembly.Location }, exe) { GenerateExecutable = true },
+                "static class Program { static void Main() { ContactTechnicalSupport.Model.RescueClientMgr.MonitorRescueClientCallback(); } }");
+            Assert.False(compiled.Errors.HasErrors);
+            var start = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false };
+            start.EnvironmentVariables["MONO_PATH"] = Path.GetDirectoryName(typeof(RescueClientMgr).Assembly.Location);
+            using (Process program = Process.Start(start))
+            {
+                bool exited = program.WaitForExit(30000);
+                if (!exited)
+                {
+                    program.Kill();
+                }
+                Assert.True(exited);
             }
         }
 

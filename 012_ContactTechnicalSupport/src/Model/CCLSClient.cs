@@ -249,15 +249,17 @@ namespace ContactTechnicalSupport.Model
             try
             {
                 HttpWebRequest request = (HttpWebRequest)asynchronousResult.AsyncState;
-                HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(asynchronousResult);
-                Stream streamResponse = response.GetResponseStream();
+                using (HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(asynchronousResult))
+                {
+                    Stream streamResponse = response.GetResponseStream();
 
-                // Reads the whole response body from the stream; a malformed body throws and is
-                // reported through _exceptionMessage.
-                _serviceInfo = JsonHelper.JsonDeserialize<ChatContactOptions>(streamResponse);
-                streamResponse.Close();
+                    // Reads the whole response body from the stream; a malformed body throws and
+                    // is reported through _exceptionMessage, with the response closed.
+                    _serviceInfo = JsonHelper.JsonDeserialize<ChatContactOptions>(streamResponse);
+                    streamResponse.Close();
 
-                response.Close();
+                    response.Close();
+                }
 
                 if (_serviceInfo != null)
                 {

@@ -165,8 +165,8 @@ namespace ContactTechnicalSupport.Model
 
             System.DateTime warrantyExpirationDate = HPWarranty.GetWarrantyDate(HPWarranty.WarrantyCategory.OSHardware, RegistrationInfo.Instance.SelectDeviceSN);
             // Empty when no OSHardware warranty date is known, which the warranty lookup signals
-            // with DateTime.MinValue.
-            this.Bod = warrantyExpirationDate != System.DateTime.MinValue ? warrantyExpirationDate.ToString("yyyy-MM-dd") : "";
+            // with DateTime.MinValue. The date is in the Gregorian calendar, whatever the culture.
+            this.Bod = warrantyExpirationDate != System.DateTime.MinValue ? warrantyExpirationDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : "";
         }
 
         /// <summary>

@@ -20,7 +20,7 @@ namespace ContactTechnicalSupport.Model
         public static string ChatStatus { get; set; }
         public static string errMsg { get; set; }
         /// <summary>
-        /// Sends a GET request with query parameters and discards the response. Any exception,
+        /// Sends a GET request with query parameters and closes the response unread. Any exception,
         /// including a timeout after 10 seconds, is swallowed.
         /// </summary>
         public static void SendCTSReport()
@@ -41,7 +41,7 @@ namespace ContactTechnicalSupport.Model
                     
                     WebRequest webRequest = WebRequest.Create(url + ctsParameters);
                     webRequest.Timeout = 10000;
-                    webRequest.GetResponse();
+                    webRequest.GetResponse().Close();
                 }
                 else
                 {

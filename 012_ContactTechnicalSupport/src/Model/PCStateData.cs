@@ -955,16 +955,18 @@ namespace ContactTechnicalSupport.Model
                 try
                 {
                     SelectQuery query = new SelectQuery("SELECT * FROM Win32_NetworkAdapter WHERE NetConnectionId != NULL");
-                    ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
-                    ManagementObjectCollection netAdapters = searcher.Get();
-                    foreach (ManagementObject netAdapter in netAdapters)
+                    using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
+                    using (ManagementObjectCollection netAdapters = searcher.Get())
                     {
-                        string netAdapterNetConnectionID = (string)netAdapter["NetConnectionId"];
-                        // The WMI query excludes adapters whose NetConnectionId is null, so
-                        // ToLowerInvariant has a non-null string to work on here.
-                        if (netAdapterNetConnectionID.ToLowerInvariant().Contains("bluetooth"))
+                        foreach (ManagementObject netAdapter in netAdapters)
                         {
-                            return "1";
+                            string netAdapterNetConnectionID = (string)netAdapter["NetConnectionId"];
+                            // The WMI query excludes adapters whose NetConnectionId is null, so
+                            // ToLowerInvariant has a non-null string to work on here.
+                            if (netAdapterNetConnectionID.ToLowerInvariant().Contains("bluetooth"))
+                            {
+                                return "1";
+                            }
                         }
                     }
                 }
@@ -1090,21 +1092,22 @@ namespace ContactTechnicalSupport.Model
             {
                 try
                 {
-                    ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from Win32_Volume");
-                    foreach (ManagementObject objvol in searcher.Get())
+                    using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from Win32_Volume"))
                     {
-                        string volLabel = (string)objvol["Label"];
-                        if (!String.IsNullOrEmpty(volLabel))
+                        foreach (ManagementObject objvol in searcher.Get())
                         {
-                            // Any volume whose label contains RECOVERY, or equals FACTORY_IMAGE,
-                            // counts as a recovery partition.
-                            if (volLabel.ToUpper().Contains("RECOVERY") || (volLabel.ToUpper() == "FACTORY_IMAGE"))
+                            string volLabel = (string)objvol["Label"];
+                            if (!String.IsNullOrEmpty(volLabel))
                             {
-                                return "1";
+                                // Any volume whose label contains RECOVERY, or equals FACTORY_IMAGE,
+                                // counts as a recovery partition.
+                                if (volLabel.ToUpper().Contains("RECOVERY") || (volLabel.ToUpper() == "FACTORY_IMAGE"))
+                                {
+                                    return "1";
+                                }
                             }
                         }
                     }
-                    searcher.Dispose();
                 }
                 catch (Exception)
                 {

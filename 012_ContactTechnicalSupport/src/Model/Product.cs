@@ -42,9 +42,11 @@ namespace ContactTechnicalSupport.Model
                 if (subKey != null)
                 {
                     productName = (string)subKey.GetValue("ProductName", "");
+                    subKey.Close();
                 }
             }
 
+            parentKey.Close();
             return productName;
         }
 
@@ -73,6 +75,7 @@ namespace ContactTechnicalSupport.Model
             if (subKey != null)
             {
                 string productLine = (string)subKey.GetValue("ProductLineCode", "");
+                subKey.Close();
                 // Registry values with characters other than letters and digits, or empty values,
                 // are rejected and give "".
                 if (Regex.IsMatch(productLine, "^[A-Za-z0-9]+$"))

@@ -150,7 +150,8 @@ namespace ContactTechnicalSupport.Model
 
         /// <summary>
         /// The server thread blocks in WaitForConnection until some client writes to the pipe, so
-        /// it must be started before any callback can arrive.
+        /// it must be started before any callback can arrive. It is a background thread, so a wait
+        /// that no callback ends does not keep the process alive when the app exits.
         /// </summary>
         public static void MonitorRescueClientCallback()
         {
@@ -160,6 +161,7 @@ namespace ContactTechnicalSupport.Model
             }
 
             Thread serverThr = new Thread(NamedPipeServerThread);
+            serverThr.IsBackground = true;
             serverThr.Start();
         }
 
@@ -185,6 +187,7 @@ namespace ContactTechnicalSupport.Model
                 string lmichatKey = (string)ctsKey.GetValue("CTS", "");
                 if (!string.IsNullOrEmpty(lmichatKey))
                 {
+                    ctsKey.Close();
                     return;
                 }
 
@@ -204,6 +207,7 @@ namespace ContactTechnicalSupport.Model
                 }
 
                 ctsKey.SetValue("CTS", ctsValue);
+                ctsKey.Close();
             }
             catch (Exception)
             {

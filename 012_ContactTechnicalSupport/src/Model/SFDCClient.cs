@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Net;
 using System.Threading;
 using System.IO;
@@ -207,20 +208,22 @@ namespace ContactTechnicalSupport.Model
             {
                 // State of request is asynchronous.
                 HttpWebRequest webrequest = (HttpWebRequest)asynchronousResult.AsyncState;
-                HttpWebResponse webresponse = (HttpWebResponse)webrequest.EndGetResponse(asynchronousResult);
-                Stream streamResponse = webresponse.GetResponseStream();
-
-                // A null deserialization result makes the debug log line throw, and that is caught
-                // below as an exception message.
-                _CFCase = JsonHelper.JsonDeserialize<CareforceCase>(streamResponse);
-
-                if (DebugLog.IsDebug)
+                using (HttpWebResponse webresponse = (HttpWebResponse)webrequest.EndGetResponse(asynchronousResult))
                 {
-                    DebugLog.LogDebugMessage("[SFDCClient] [GetResponseCallback] Case number: " + _CFCase.CaseNumber);
-                }
+                    Stream streamResponse = webresponse.GetResponseStream();
 
-                streamResponse.Close();
-                webresponse.Close();
+                    // A null deserialization result makes the debug log line throw, and that is
+                    // caught below as an exception message, with the response closed.
+                    _CFCase = JsonHelper.JsonDeserialize<CareforceCase>(streamResponse);
+
+                    if (DebugLog.IsDebug)
+                    {
+                        DebugLog.LogDebugMessage("[SFDCClient] [GetResponseCallback] Case number: " + _CFCase.CaseNumber);
+                    }
+
+                    streamResponse.Close();
+                    webresponse.Close();
+                }
 
                 _allDone.Set();
             }
@@ -295,8 +298,9 @@ namespace ContactTechnicalSupport.Model
                 parameters.CallBack = "0";
             }
 
-            // Sent as UTC with a literal Z suffix, for example "2024-03-05T14:07:09Z".
-            parameters.utcDateTimetoCallTZ = System.DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            // Sent as UTC with a literal Z suffix in the Gregorian calendar, whatever the user's
+            // culture, for example "2024-03-05T14:07:09Z".
+            parameters.utcDateTimetoCallTZ = System.DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
 
             return JsonHelper.JsonSerializer<SFDCProxyParameters>(parameters);
         }

@@ -97,6 +97,7 @@ namespace ContactTechnicalSupport.Model
                     if (keyHPSF != null)
                     {
                         string country = (string)keyHPSF.GetValue("Country", "");
+                        keyHPSF.Close();
                         if (!string.IsNullOrEmpty(country) 
                             && country.Length == 2 
                             && Regex.IsMatch(country, "^[A-Za-z]+$"))

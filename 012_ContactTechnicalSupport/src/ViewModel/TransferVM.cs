@@ -46,8 +46,8 @@ namespace ContactTechnicalSupport.ViewModel
         {
             _mainWindow = mainWindow;
 
-            // Hooked so the worker is stopped when the app exits; this handler is never
-            // unsubscribed.
+            // Hooked so the worker is stopped when the app exits; Stop unhooks it, as it leaves
+            // this step for a new one.
             Application.Current.Exit += new ExitEventHandler(Current_Exit);
 
             _transferThread = new Thread(TransferThreadProc);
@@ -125,6 +125,15 @@ namespace ContactTechnicalSupport.ViewModel
             {
                 if (DebugLog.IsDebug)
                     DebugLog.LogDebugMessage("[TransferVM] [TransferThreadProc] Exception: " + ex.ToString(), DebugLog.IndentType.None);
+                // A failure shows the exception overlay, unless Stop or exit aborted the thread.
+                if (!_stopEvent.WaitOne(0))
+                {
+                    Application.Current.Dispatcher.Invoke(new Action(() =>
+                    {
+                        _mainWindow.ExceptionDetail = new ExceptionInfo(new ErrorInfo(ex.Message, ErrorCode.UNKNOWN, false), ContactPageID.END);
+                        _mainWindow.Next(ContactPageID.EXCEPTION);
+                    }));
+                }
             }
         }
 
@@ -153,6 +162,7 @@ namespace ContactTechnicalSupport.ViewModel
         private void OnStopCommand()
         {
             StopTransferThread();
+            Application.Current.Exit -= new ExitEventHandler(Current_Exit);
             // Cancelling returns the user to step 1.
             _mainWindow.Next(ContactPageID.STEP_1);
         }

@@ -170,10 +170,17 @@ namespace IXVEVO.SupportAssistant.Engine.Contact
                 using (FileStream fs = new FileStream(_filePath, FileMode.Open, FileAccess.Read))
                 {
                     // Deserializes a whole manager and copies only its group list; the path of the
-                    // loaded instance is discarded.
+                    // loaded instance is discarded. An empty or partial file, left by a failed
+                    // save, holds no sessions, so the next save writes it anew.
                     XmlSerializer activeSessionsSerializer = new XmlSerializer(typeof(ActiveSessionManager));
-                    ActiveSessionManager _activeSessionsManager = (ActiveSessionManager)activeSessionsSerializer.Deserialize(fs);
-                    _activeSessionGroupList = _activeSessionsManager.ActiveSessionGroupList;
+                    try
+                    {
+                        ActiveSessionManager _activeSessionsManager = (ActiveSessionManager)activeSessionsSerializer.Deserialize(fs);
+                        _activeSessionGroupList = _activeSessionsManager.ActiveSessionGroupList;
+                    }
+                    catch (InvalidOperationException)
+                    {
+                    }
                 }
             }
         }
@@ -181,7 +188,8 @@ namespace IXVEVO.SupportAssistant.Engine.Contact
         void Save()
         {
             // FileMode.Create truncates the existing file before writing, so a failure during
-            // serialization can leave it empty or partial.
+            // serialization can leave it empty or partial. The data folder is created if missing.
+            Directory.CreateDirectory(Path.GetDirectoryName(_filePath));
             using (FileStream fs = new FileStream(_filePath, FileMode.Create, FileAccess.Write))
             {
                 XmlSerializer activeSessionSerializer = new XmlSerializer(typeof(ActiveSessionManager));

@@ -110,17 +110,23 @@ namespace IXVEVO.SupportAssistant.Engine.Contact
                     if (File.Exists(decryptedFilePath))
                     {
                         // The using block closes the stream before File.Delete below, which could
-                        // not delete a file that is still open.
-                        using (FileStream Load_fs = new FileStream(decryptedFilePath, FileMode.Open, FileAccess.Read))
+                        // not delete a file that is still open. The plain text is deleted even
+                        // when it does not deserialize.
+                        try
                         {
-                            // XmlSerializer fills only public read/write properties. CountryISO
-                            // has no setter, so it is never stored and always comes from the
-                            // registry.
-                            XmlSerializer xs = new XmlSerializer(typeof(RegistrationInfo));
-                            regInfo = (RegistrationInfo)xs.Deserialize(Load_fs);
+                            using (FileStream Load_fs = new FileStream(decryptedFilePath, FileMode.Open, FileAccess.Read))
+                            {
+                                // XmlSerializer fills only public read/write properties. CountryISO
+                                // has no setter, so it is never stored and always comes from the
+                                // registry.
+                                XmlSerializer xs = new XmlSerializer(typeof(RegistrationInfo));
+                                regInfo = (RegistrationInfo)xs.Deserialize(Load_fs);
+                            }
                         }
-
-                        File.Delete(decryptedFilePath);
+                        finally
+                        {
+                            File.Delete(decryptedFilePath);
+                        }
                     }
                 }
                 else
