@@ -104,8 +104,10 @@ namespace BririDex
             }
             else
             {
-                // Any other target id is read as "key=value" and the part after the first '='
-                // becomes the locale id; with no '=' the index throws and the locale stays empty.
+                // Any other target id is sent as given. It is read as "key=value" and the part
+                // after the first '=' becomes the locale id; with no '=' the index throws and the
+                // locale stays empty.
+                saveData.PcTargetId = pcTargetId;
                 String[] LocaleAry = pcTargetId.Split('=');
                 try
                 {
@@ -221,9 +223,8 @@ namespace BririDex
                     //PCBRAND is defined as PCBRAND=[""|SEDNA|COMPAQ|...]We check for substring value first to avoid finding  pcbrandfilename
                     int pcBrandPos = sTempContents.IndexOf(searchStr.ToLower());
 
-                    // A match at position 0 is ignored, so an entry on the very first character of
-                    // the file is never read.
-                    if (pcBrandPos > 0)
+                    // A match at position 0, an entry on the file's first line, is read too.
+                    if (pcBrandPos >= 0)
                     {
                         int iLinePos = sContents.IndexOf("\r", pcBrandPos);
                         // The value must end with "\r"; an entry on a last line with no line break

@@ -197,9 +197,10 @@ namespace BririDex
             }
             catch
             {
-                // Resets the backing field without raising PropertyChanged, so a bound control can
-                // still show the rejected value.
+                // Resets the zoom and tells the bound control, so it no longer shows the rejected
+                // value.
                 _zoomValue = 0.85;
+                OnPropertyChanged("ZoomViewer");
             }
 
         }

@@ -156,6 +156,9 @@ namespace BririDex {
         [DispId(503)]
         void ShowBrowserBar([In] ref object pvaClsid, [In] ref object pvarShow, [In] ref object pvarSize);
 
+        [DispId(-525)]
+        System.Windows.Forms.WebBrowserReadyState ReadyState { get; }
+
         [DispId(550)]
         bool Offline { get; set; }
 

@@ -1,12 +1,19 @@
 using System;
 using System.Collections;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Reflection.Metadata;
+using System.Reflection.Metadata.Ecma335;
+using System.Reflection.PortableExecutable;
 using System.Resources;
+using System.Runtime.InteropServices;
+using System.Threading;
 using System.Xml.Linq;
 using ActiveHealth.Tests.Support;
+using BririDex;
 using BririDex.Model;
 using IXVEVO.SupportFramework.UI.Navigation;
 using Microsoft.Win32;
@@ -92,6 +99,24 @@ namespace ActiveHealth.Tests.BririDex
         }
 
         [Fact]
+        public void TheFormsDateIsGregorianWhateverTheUsersCulture()
+        {
+            CultureInfo saved = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("th-TH");
+            try
+            {
+                var payload = new PayloadVM();
+                CfProcessing.SaveInput(new CustomerFeedbackVM(), payload, "EliteBook 840");
+
+                Assert.StartsWith(DateTime.UtcNow.Year + "-", payload.DateCollected);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = saved;
+            }
+        }
+
+        [Fact]
         public void ChoosingAnAnswerClearsTheOtherAndEnablesSubmit()
         {
             var form = new CustomerFeedbackVM { RadioYes1IsCheck = true };
@@ -136,6 +161,36 @@ namespace ActiveHealth.Tests.BririDex
             {
                 Assert.Contains(baml, reader.Cast<DictionaryEntry>().Select(entry => (string)entry.Key));
             }
+        }
+
+        [Fact]
+        public void ATargetIdOtherThanSysConfigGoesWithTheFeedbackAsGiven()
+        {
+            // App is a WPF application, which Mono cannot load, so the built program is read: the
+            // start must hand the argument's target id (the field pcTargetId) to the payload.
+            using (var program = new PEReader(File.OpenRead(typeof(CfProcessing).Assembly.Location)))
+            {
+                MetadataReader reader = program.GetMetadataReader();
+                Func<string, TypeDefinition> type = name => reader.TypeDefinitions.Select(reader.GetTypeDefinition).Single(t => reader.GetString(t.Name) == name);
+                FieldDefinitionHandle targetId = type("App").GetFields().Single(f => reader.GetString(reader.GetFieldDefinition(f).Name) == "pcTargetId");
+                MethodDefinitionHandle setter = type("PayloadVM").GetMethods().Single(m => reader.GetString(reader.GetMethodDefinition(m).Name) == "set_PcTargetId");
+                MethodDefinition startup = type("App").GetMethods().Select(reader.GetMethodDefinition).Single(m => reader.GetString(m.Name) == "Application_Startup");
+                byte[] il = program.GetMethodBody(startup.RelativeVirtualAddress).GetILBytes();
+                byte[] handOver = new byte[] { 0x7B /* ldfld */ }.Concat(BitConverter.GetBytes(MetadataTokens.GetToken(targetId)))
+                    .Concat(new byte[] { 0x6F /* callvirt */ }).Concat(BitConverter.GetBytes(MetadataTokens.GetToken(setter))).ToArray();
+
+                Assert.Contains(BitConverter.ToString(handOver), BitConverter.ToString(il));
+            }
+        }
+
+        [Fact]
+        public void TheBrowsersPropertiesAreCalledInTheirNativeSlots()
+        {
+            // IWebBrowser2's vtable (exdisp.idl): IDispatch's 7 slots, then GoBack at 7 ... ExecWB
+            // at 54, ShowBrowserBar 55, get_ReadyState 56, get_Offline 57, put_Resizable 70.
+            Assert.Equal(54, Marshal.GetComSlotForMethodInfo(typeof(IWebBrowser2).GetMethod("ExecWB")));
+            Assert.Equal(57, Marshal.GetComSlotForMethodInfo(typeof(IWebBrowser2).GetProperty("Offline").GetGetMethod()));
+            Assert.Equal(70, Marshal.GetComSlotForMethodInfo(typeof(IWebBrowser2).GetProperty("Resizable").GetSetMethod()));
         }
 
         public void Dispose()

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Web;
 using System.Windows;
 
@@ -50,7 +51,7 @@ namespace BririDex.Model
 
         /// <summary>
         /// The chosen option ("yes1", "yes2", "no1" to "no5", empty when none), the comment, the
-        /// model and the time go into the saved values.
+        /// model and the time (UTC, in the Gregorian calendar) go into the saved values.
         /// </summary>
         internal static void SaveInput(CustomerFeedbackVM input, PayloadVM saved, string model)
         {
@@ -66,7 +67,7 @@ namespace BririDex.Model
             saved.QuestionaireInfo = answer;
             saved.Comments = input.CommentsText;
             saved.ModelNumber = model;
-            saved.DateCollected = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            saved.DateCollected = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
         }
 
         /// <summary>

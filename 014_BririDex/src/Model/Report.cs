@@ -139,10 +139,12 @@ namespace BririDex.Model
                 string uuid = "";
                 try
                 {
-                    var regKey = Registry.LocalMachine.OpenSubKey(@"Software\" + SharedCommon.Set64BitPath() + @"MellaDor\System Properties");
-                    if (regKey != null)
+                    using (var regKey = Registry.LocalMachine.OpenSubKey(@"Software\" + SharedCommon.Set64BitPath() + @"MellaDor\System Properties"))
                     {
-                        return (string)regKey.GetValue("UUID", "");
+                        if (regKey != null)
+                        {
+                            return (string)regKey.GetValue("UUID", "");
+                        }
                     }
 
                     return string.Empty;

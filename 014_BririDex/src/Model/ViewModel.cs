@@ -127,9 +127,15 @@ namespace BririDex.Model
         /// <param name="obj">reserved not used</param>
         private void CloseApp(object obj)
         {
-            // Environment.Exit ends the process at once. It skips Application shutdown, and with
-            // it the reporting flags that MainWindowVM.HandleAppExit sets.
-            Environment.Exit(0);
+            // As MainWindowVM.HandleAppExit: the report flags are set before the application
+            // shuts down, so the exit report is sent.
+            if (HPSFReporting.CIPOptin == "1")
+            {
+                Report.SubmitClicked = false;
+                Report.NeedToSendReport = true;
+            }
+
+            Application.Current.Shutdown();
         }
 
         /// <summary>
@@ -273,19 +279,18 @@ namespace BririDex.Model
         {
             get
             {
-                // The first read returns the default text without checking the feedback type.
                 if (_optionYes1 == null)
                 {
                     _optionYes1 = Translations.Instance.GetTranslationFromKey("Cust_Fbck_loc_fine_as_is");
-                    return _optionYes1;
                 }
-                // Later reads check FeedbackType on the App's saveData, which is a different
-                // source from FeedbackType2. The cast requires Application.Current to be an App.
+                // Every read, the first included, checks FeedbackType on the App's saveData, which
+                // is a different source from FeedbackType2. The cast requires Application.Current
+                // to be an App.
                 var app = Application.Current as App;
                 if (app.saveData.FeedbackType == "4")
                 {
-                    // For type "4" the text is fetched again on every read after the first,
-                    // replacing any value that was set.
+                    // For type "4" the text is fetched again on every read, replacing any value
+                    // that was set.
                     _optionYes1 = Translations.Instance.GetTranslationFromKey("Cust_Fbck_loc_fine_as_is_BNBGen");
                     return _optionYes1;
                 }

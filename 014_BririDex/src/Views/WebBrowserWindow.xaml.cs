@@ -463,7 +463,7 @@ namespace BririDex.Views {
                             queryStr += "&" + keyRadioGroup + "=" + HttpUtility.UrlEncode(el.GetAttribute("value")); 
                         }
                     }
-                    if (!queryStr.Contains(keyRadioGroup))
+                    if (!queryStr.Contains("&" + keyRadioGroup + "="))
                     {
                         //append it
                         queryStr += "&" + keyRadioGroup + "=";
@@ -604,10 +604,13 @@ namespace BririDex.Views {
                 Win32.ClientToScreen(source.Handle, ref topleftInScreen);
 
                 var bottomrightInScreen = new Win32.POINT(bottomright);
+                var topleftInClient = new Win32.POINT(topleft);
 
+                // MoveWindow takes a width and a height: the distances between the two corners in
+                // the owner's client area.
                 Win32.MoveWindow(
                     ((HwndSource)PresentationSource.FromVisual(this)).Handle,
-                    topleftInScreen.X, topleftInScreen.Y, bottomrightInScreen.X, bottomrightInScreen.Y,
+                    topleftInScreen.X, topleftInScreen.Y, bottomrightInScreen.X - topleftInClient.X, bottomrightInScreen.Y - topleftInClient.Y,
                     true);
                 if (reResize)
                 {
