@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Text;
 using ActiveHealth.Tests.Support;
@@ -35,6 +36,14 @@ namespace ActiveHealth.Tests.Commons
             }
             File.Delete(HashFile);
             HashStore.Instance.LoadHashesFromFile();
+        }
+
+        [Fact]
+        public void AStoreInAnUnsignedProcessFindsNoFileRegistered()
+        {
+            // The test host isn't signed by IXVEVO: a new store loads no hashes.
+            var store = (HashStore)Activator.CreateInstance(typeof(HashStore), true);
+            Assert.Equal(HashStore.HashMatchingResult.MISSING, store.Validate(HashFile));
         }
     }
 }

@@ -28,7 +28,11 @@ namespace IXVEVO.ActiveHealth.Commons.Security
 		private const string REFRESH_HASH_PASSWORD = "REFRESH_PASSWORD_HASH_PLACEHOLDER";
 
 
-		private Dictionary<string, string> _fileHashes;
+		/// <summary>
+		/// Stays empty in a process that fails the signed-process check, so Validate answers
+		/// MISSING for every path there.
+		/// </summary>
+		private Dictionary<string, string> _fileHashes = new Dictionary<string, string>();
 		private readonly string _hashFilePath = Path.Combine(ActiveHealthConstants.CommonDataFolderPath, "ssfh.bin");
 
 		public enum HashMatchingResult
