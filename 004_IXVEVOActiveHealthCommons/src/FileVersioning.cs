@@ -35,7 +35,11 @@ namespace IXVEVO.ActiveHealth.Commons
         /// same path are separate entries.
         /// </summary>
         private Dictionary<FileInfo, Object> _objectsToSerialize;
-        private Dictionary<FileInfo, string> _stringsToWrite;
+        /// <summary>
+        /// Keyed by full path, so strings set or appended through separate FileInfo objects for
+        /// one file go to a single entry.
+        /// </summary>
+        private Dictionary<string, string> _stringsToWrite;
         /// <summary>
         /// Key is original file, Value is temporary file
         /// </summary>
@@ -94,7 +98,7 @@ namespace IXVEVO.ActiveHealth.Commons
         public void BeginTransaction()
         {
             _objectsToSerialize = new Dictionary<FileInfo, object>();
-            _stringsToWrite = new Dictionary<FileInfo, string>();
+            _stringsToWrite = new Dictionary<string, string>();
             _temporaryFiles = new Dictionary<string, string>();
             _filesToDelete = new List<FileInfo>();
         }
@@ -145,8 +149,8 @@ namespace IXVEVO.ActiveHealth.Commons
 
             lock( _stringsToWrite )
             {
-                // The last value set for a FileInfo wins.
-                this._stringsToWrite[ file ] = newValue;
+                // The last value set for a path wins.
+                this._stringsToWrite[ file.FullName ] = newValue;
             }
         }
 
@@ -164,14 +168,14 @@ namespace IXVEVO.ActiveHealth.Commons
             string precedentValue;
             lock( _stringsToWrite )
             {
-                if( _stringsToWrite.TryGetValue( file, out precedentValue ) )
+                if( _stringsToWrite.TryGetValue( file.FullName, out precedentValue ) )
                 {
                     // Joined with Environment.NewLine, e.g. "a" then "b" gives "a\r\nb".
-                    _stringsToWrite[ file ] = precedentValue + Environment.NewLine + newValue;
+                    _stringsToWrite[ file.FullName ] = precedentValue + Environment.NewLine + newValue;
                 }
                 else
                 {
-                    _stringsToWrite.Add( file, newValue );
+                    _stringsToWrite.Add( file.FullName, newValue );
                 }
             }
         }
@@ -257,10 +261,10 @@ namespace IXVEVO.ActiveHealth.Commons
 
                 foreach( var file in this._stringsToWrite )
                 {
-                    string path = file.Key.FullName;
+                    string path = file.Key;
                     LOG.DebugFormat( "Writing to: {0}", path );
                     File.WriteAllText( path, file.Value );
-                    HashStore.Instance.UpdateHash( file.Key.FullName );
+                    HashStore.Instance.UpdateHash( path );
                 }
 
                 foreach( var file in this._temporaryFiles )

@@ -140,9 +140,8 @@ namespace IXVEVO.ActiveHealth.Commons.Utils
                                 if (keyPair.Length > 1)
                                     value = keyPair[1];
 
-                                // Hashtable.Add throws on a duplicate section/key pair, so a file
-                                // that repeats a key fails to load.
-                                _keyPairs.Add(pair, value);
+                                // A key that repeats within a section keeps its last value.
+                                _keyPairs[pair] = value;
                             }
                         }
 
@@ -231,13 +230,18 @@ namespace IXVEVO.ActiveHealth.Commons.Utils
 
         public void AddSetting(String sectionName, String settingName, object settingValue)
         {
-            // A null value changes nothing, but the file is still saved.
-            if (settingValue != null)
+            // Added and saved under the lock that every read reloads the table under, so a read
+            // in between cannot drop the new value.
+            lock (_FILE_CONTENTS)
             {
-                AddSetting(sectionName, settingName, settingValue.ToString());
-            }
+                // A null value changes nothing, but the file is still saved.
+                if (settingValue != null)
+                {
+                    AddSetting(sectionName, settingName, settingValue.ToString());
+                }
 
-            SaveSettings();
+                SaveSettings();
+            }
         }
 
         public void SaveSettings()
