@@ -323,17 +323,26 @@ namespace IXVEVO.ActiveHealth.Commons
 
         public void IgnoreThisThread()
         {
-            this._ignoredThreads.Add( Thread.CurrentThread.ManagedThreadId );
+            lock( _ignoredThreads )
+            {
+                this._ignoredThreads.Add( Thread.CurrentThread.ManagedThreadId );
+            }
         }
 
         public void AcceptThisThread()
         {
-            this._ignoredThreads.Remove( Thread.CurrentThread.ManagedThreadId );
+            lock( _ignoredThreads )
+            {
+                this._ignoredThreads.Remove( Thread.CurrentThread.ManagedThreadId );
+            }
         }
 
         private bool IsCurrentThreadIgnored()
         {
-            return this._ignoredThreads.Contains( Thread.CurrentThread.ManagedThreadId );
+            lock( _ignoredThreads )
+            {
+                return this._ignoredThreads.Contains( Thread.CurrentThread.ManagedThreadId );
+            }
         }
 
         public void ScheduleForDeletion( FileInfo file )

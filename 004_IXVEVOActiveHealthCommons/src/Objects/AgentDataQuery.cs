@@ -87,10 +87,10 @@ namespace IXVEVO.ActiveHealth.Commons.Objects
                 }
                 catch( Exception e )
                 {
-                    // Any failure ends the iteration as if the result set were exhausted. It is
-                    // logged only at debug level, so a caller sees the same result for a failure
-                    // and an empty set.
-                    LOG.Debug( "Error while iterating on a WMI result set", e );
+                    // Any failure ends the iteration as if the result set were exhausted, so a
+                    // caller sees the same result for a failure and an empty set; the log tells
+                    // them apart.
+                    LOG.Warn( "Error while iterating on a WMI result set", e );
                     return false;
                 }
             }

@@ -189,11 +189,12 @@ namespace IXVEVO.ActiveHealth.Commons.Objects
                 try
                 {
                     // Reads the 32-bit registry view. Any exception here is swallowed and falls
-                    // through to the ActiveHealth ID. A key without a UUID value returns null
-                    // instead.
-                    var openBaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-                    var subKey      = openBaseKey.CreateSubKey("Software\\MellaDor\\System Properties");
-                    return (string) subKey.GetValue("UUID");
+                    // through to the ActiveHealth ID, as does a key without a UUID value.
+                    using (var openBaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+                    using (var subKey      = openBaseKey.CreateSubKey("Software\\MellaDor\\System Properties"))
+                    {
+                        return (string) subKey.GetValue("UUID") ?? activeHealthId;
+                    }
                 }
                 catch {}
             }

@@ -205,13 +205,9 @@ namespace IXVEVO.ActiveHealth.Commons.Objects
         DordalioUpdates_Classes_Not_Loaded = 3102,
         DordalioUpdates_Search = 3103,
 
-        /// <summary>
-        /// DordalioMessages repeats the DordalioUpdates values, so events from both write the same IDs and
-        /// cannot be told apart.
-        /// </summary>
-        DordalioMessages = 3100,
-        DordalioMessages_Classes_Not_Loaded = 3102,
-        DordalioMessages_Search = 3103,
+        DordalioMessages = 3000,
+        DordalioMessages_Classes_Not_Loaded = 3002,
+        DordalioMessages_Search = 3003,
 
         HPApps = 10000,
         HPApps_ConfigurationString = 10001,

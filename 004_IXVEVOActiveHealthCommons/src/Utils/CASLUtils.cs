@@ -410,13 +410,18 @@ namespace IXVEVO.ActiveHealth.Commons.Utils
         }
 
         /// <summary>
-        /// Clears only the reflection handles.
+        /// Clears the reflection handles under the calls' lock; later calls return default as
+        /// when uninitialized.
         /// </summary>
         public static void Unload()
         {
-            _caslCommandType = null;
-            _caslAssembly = null;
-            _caslCommand = null;
+            lock (_mutexLock)
+            {
+                _initialized = false;
+                _caslCommandType = null;
+                _caslAssembly = null;
+                _caslCommand = null;
+            }
         }
 
         public static string CaslVersionFromExe()

@@ -94,7 +94,7 @@ namespace IXVEVO.ActiveHealth.Commons.Utils
             LOG.DebugFormat("Executing {0}, generating output {1}...", exeFile.FullName, outputFilePath.FullName);
             // UseShellExecute must be false for CreateNoWindow to apply. A missing executable
             // throws here and out of GetData.
-            Process process =
+            using (Process process =
                         Process.Start(new ProcessStartInfo(exeFile.FullName)
                         {
                                 UseShellExecute = false,
@@ -103,11 +103,12 @@ namespace IXVEVO.ActiveHealth.Commons.Utils
                                 CreateNoWindow = true,
                                 WindowStyle = ProcessWindowStyle.Hidden,
                                 WorkingDirectory = Path.GetDirectoryName(outputFilePath.FullName),
-                            });
-
-            // There is no timeout and no exit-code check, so the lock is held until the tool
-            // exits.
-            process.WaitForExit();
+                            }))
+            {
+                // There is no timeout and no exit-code check, so the lock is held until the tool
+                // exits.
+                process.WaitForExit();
+            }
             LOG.DebugFormat("Process {0} finished", exeFile.FullName);
         }
 

@@ -38,11 +38,13 @@ namespace IXVEVO.ActiveHealth.Commons.Utils
             // Now attempt to get the value
             try
             {
-                RegistryKey path = rootKey.OpenSubKey(subKey);
-                // Registry value names match case-insensitively, so upper-casing still finds the
-                // value. A missing value gives null, and a non-string value such as a DWORD fails
-                // the cast and is logged.
-                return path == null ? null : (string)path.GetValue(keyName.ToUpper());
+                using (RegistryKey path = rootKey.OpenSubKey(subKey))
+                {
+                    // Registry value names match case-insensitively, so upper-casing still finds the
+                    // value. A missing value gives null, and a non-string value such as a DWORD fails
+                    // the cast and is logged.
+                    return path == null ? null : (string)path.GetValue(keyName.ToUpper());
+                }
             }
             catch (Exception e)
             {
@@ -62,8 +64,10 @@ namespace IXVEVO.ActiveHealth.Commons.Utils
         public static bool SubKeyExists(RegistryKey rootKey, string subKey)
         {
             // There is no catch here, so a null subKey or a denied access throws to the caller.
-            RegistryKey key = rootKey.OpenSubKey(subKey);
-            return (key != null);
+            using (RegistryKey key = rootKey.OpenSubKey(subKey))
+            {
+                return (key != null);
+            }
         }
     }
 }

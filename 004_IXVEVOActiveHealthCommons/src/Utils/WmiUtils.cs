@@ -9,30 +9,37 @@ namespace IXVEVO.ActiveHealth.Commons.Utils
 
         public static String GetSingleWmiValue(String managementClassPath, String property)
         {
-            var mgmtClass = new ManagementClass(managementClassPath);
-            ManagementObjectCollection itemCollection;
-            try
+            using (var mgmtClass = new ManagementClass(managementClassPath))
             {
-                itemCollection = mgmtClass.GetInstances();
-                if (itemCollection.Count != 0)
+                try
                 {
-                    foreach (ManagementObject iterator in itemCollection)
+                    using (ManagementObjectCollection itemCollection = mgmtClass.GetInstances())
                     {
-                        try
+                        if (itemCollection.Count != 0)
                         {
-                            // Returns the value from the first instance only.
-                            return iterator[property].ToString();
-                        }
-                        catch (Exception )
-                        {
-                            throw new ArgumentException(String.Format("Property '{0}' not found in path '{1}'!", property, managementClassPath));
+                            foreach (ManagementObject iterator in itemCollection)
+                            {
+                                try
+                                {
+                                    // Returns the value from the first instance only.
+                                    return iterator[property].ToString();
+                                }
+                                catch (Exception )
+                                {
+                                    throw new ArgumentException(String.Format("Property '{0}' not found in path '{1}'!", property, managementClassPath));
+                                }
+                            }
                         }
                     }
                 }
-            }
-            catch (Exception )
-            {
+                catch (ArgumentException)
+                {
+                    throw;
+                }
+                catch (Exception )
+                {
 
+                }
             }
             throw new ArgumentException(String.Format("Management path '{0}' not found!", managementClassPath));
         }
