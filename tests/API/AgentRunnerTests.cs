@@ -43,10 +43,10 @@ namespace ActiveHealth.Tests.API
         }
 
         /// <summary>A run as the program joins it: inside a FileVersioning transaction.</summary>
-        internal static List<FileInfo> Run(IAgentLoader loader, int maxHistoryFileSize = HistoryFile.DEFAULT_HISTORY_FILE_SIZE)
+        internal static List<FileInfo> Run(IAgentLoader loader, int maxHistoryFileSize = HistoryFile.DEFAULT_HISTORY_FILE_SIZE, int? maxConcurrentAgents = null)
         {
             FileVersioning.Instance.BeginTransaction();
-            var files = new AgentRunner(loader) { MaxHistoryFileSize = maxHistoryFileSize }.Run();
+            var files = new AgentRunner(loader) { MaxHistoryFileSize = maxHistoryFileSize, MaxConcurrentAgents = maxConcurrentAgents ?? System.Environment.ProcessorCount }.Run();
             FileVersioning.Instance.Commit();
             HistoryFile.ClearTempFiles();
             return files;
@@ -141,6 +141,27 @@ namespace ActiveHealth.Tests.API
             {
                 Directory.Delete(HPAppsAgent.AppsFolder, true);
             }
+        }
+
+        private class ListLoader : IAgentLoader
+        {
+            private readonly IXVEVO.ActiveHealth.Commons.Agent[] _agents;
+            public ListLoader(params IXVEVO.ActiveHealth.Commons.Agent[] agents) { _agents = agents; }
+            public List<IXVEVO.ActiveHealth.Commons.Agent> LoadAgents() => _agents.ToList();
+        }
+
+        [Fact]
+        public void ARecordOfATypeDerivedFromTheAgentsIsCollected()
+        {
+            var record = Assert.Single(JObject.Parse(File.ReadAllText(Run(new ListLoader(new DerivedCounterAgent())).Single().FullName))["DataClasses"]["99.2"]);
+            Assert.Equal(1, (int)record["I"]);
+        }
+
+        [Fact]
+        public void AnAbortedAgentFreesItsSlotForTheNext()
+        {
+            var loader = new ListLoader(new DerivedCounterAgent { Aborted = true }, new DerivedCounterAgent { Aborted = true });
+            Assert.Equal(2, JObject.Parse(File.ReadAllText(Run(loader, maxConcurrentAgents: 1).Single().FullName))["DataClasses"]["99.2"].Count());
         }
 
         private static string StatusKey => typeof(IXVEVO.ActiveHealth.API.Performance.StatusDataClass)

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using IXVEVO.ActiveHealth.Commons;
 using IXVEVO.ActiveHealth.Commons.Interfaces;
 using IXVEVO.ActiveHealth.Commons.Objects;
@@ -31,6 +32,27 @@ namespace ActiveHealth.Tests.API
             int run = DataClassUtils.DeserializeFromJson<int>(agentStateFile) + 1;
             collector.Collect(this, new CounterDataClass { DateTime = DateTime.Now, Run = run });
             FileVersioning.Instance.AddJsonSerializable(agentStateFile, run);
+        }
+    }
+
+    /// <summary>A record of a type derived from the declared DataClassType.</summary>
+    [DataClassKey("99.2")]
+    internal class LateCounterDataClass : CounterDataClass
+    {
+    }
+
+    /// <summary>Collects a record of a derived type; when Aborted, its thread is then aborted, as Run aborts an agent past its time.</summary>
+    internal class DerivedCounterAgent : CounterAgent
+    {
+        public bool Aborted { get; set; }
+
+        public override void CollectNewDataClasses(FileInfo agentStateFile, IDataClassCollector collector)
+        {
+            collector.Collect(this, new LateCounterDataClass { DateTime = DateTime.Now, Run = 1 });
+            if (Aborted)
+            {
+                Thread.CurrentThread.Abort();
+            }
         }
     }
 }

@@ -224,9 +224,13 @@ namespace IXVEVO.ActiveHealth.API.DataGeneration
 
                 var ellapsedTime = DateTime.UtcNow - startTime;
 
-                // Only counts the agent's DataClassType. Data classes of other types collected by
-                // the agent are not included here.
-                var dataClassCount = _collector.TotalNumberOfDataClassesOfType[agent.DataClassType];
+                // Counts every data class the agent collected, since Collect counts them under its
+                // DataClassType.
+                int dataClassCount;
+                lock (_collector.TotalNumberOfDataClassesOfType)
+                {
+                    dataClassCount = _collector.TotalNumberOfDataClassesOfType[agent.DataClassType];
+                }
 
                 if (dataClassCount > 0)
                 {
@@ -253,6 +257,9 @@ namespace IXVEVO.ActiveHealth.API.DataGeneration
                     EventLogEntryType.Warning,
                     WindowsEventCodes.AgentAborted
                 );
+                // Without this the abort is thrown again at the end of the catch, and the slot
+                // below is never released for the agents still waiting.
+                Thread.ResetAbort();
             }
             catch (Exception e)
             {
@@ -412,9 +419,9 @@ namespace IXVEVO.ActiveHealth.API.DataGeneration
 
                 lock (TotalNumberOfDataClassesOfType)
                 {
-                    // Instance numbers run from 1 per data-class type for this run. The type must
-                    // be registered by InitializeAgent first.
-                    dataClass.Instance = ++TotalNumberOfDataClassesOfType[dataClass.GetType()];
+                    // Instance numbers run from 1 per agent data-class type for this run, whatever
+                    // the record's own type. The type must be registered by InitializeAgent first.
+                    dataClass.Instance = ++TotalNumberOfDataClassesOfType[collectorAgent.DataClassType];
                 }
 
                 lock (DataClassesOfAgent)
