@@ -51,6 +51,62 @@ namespace ActiveHealth.Tests.API
         }
 
         [Fact]
+        public void PerformanceMonitorFlushesWhileItMonitors()
+        {
+            Machine.UseWmi(@"{ ""root\\cimv2"": { ""Win32_VideoController"": [] } }");
+            using (var folder = new TestFolder())
+            {
+                var monitor = new PerformanceMonitor();
+                string csv = Path.Combine(folder.Path, "performance.csv");
+
+                monitor.Start(Process.GetCurrentProcess().ProcessName, 50);
+                var monitoring = Stopwatch.StartNew();
+                int flushes = 0;
+                for (; monitoring.ElapsedMilliseconds < 1500; flushes++)
+                {
+                    // A long session has many snapshots to write when it is flushed.
+                    lock (monitor.AllSnapshots)
+                    {
+                        monitor.AllSnapshots.AddRange(Enumerable.Repeat(new PerformanceSnapshot(), 20000));
+                    }
+                    monitor.FlushSnapshotsToCsvFile(csv);
+                }
+                monitor.Stop();
+
+                Assert.True(File.ReadAllLines(csv).Length > 20000 * flushes);
+            }
+        }
+
+        [Fact]
+        public void TwoProcessCountersEachFollowTheirOwnProcess()
+        {
+            using (var folder = new TestFolder())
+            {
+                string probe = Path.Combine(folder.Path, "counter-probe");
+                File.Copy("/bin/sleep", probe);
+                var first = new ProcessPerformanceCounter("no-such-process", 100);
+                var other = new ProcessPerformanceCounter("counter-probe", 100);
+
+                first.StartCollecting();
+                other.StartCollecting();
+                Thread.Sleep(300);
+                // Stopping the first counter leaves the other one looking for its process.
+                first.StopCollecting();
+                Thread.Sleep(300);
+                double? memory;
+                using (var process = Process.Start(probe, "10"))
+                {
+                    Thread.Sleep(500);
+                    memory = other.CurrentMemoryUsage;
+                    process.Kill();
+                }
+                other.StopCollecting();
+
+                Assert.NotNull(memory);
+            }
+        }
+
+        [Fact]
         public void ProcessCounterMeasuresOnlyARunningProcess()
         {
             // Mono's process counters read 0 by process name (it names instances by process id):

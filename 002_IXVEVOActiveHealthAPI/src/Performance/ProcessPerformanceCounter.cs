@@ -153,11 +153,10 @@ namespace IXVEVO.ActiveHealth.API.Performance
         private PerformanceCounter _memoryCounter;
         private PerformanceCounter _memoryPeakCounter;
         /// <summary>
-        /// Both timers are static, so every instance shares them. Starting a second counter
-        /// replaces the timers of the first.
+        /// Each instance has its own timers, so counters of several processes run side by side.
         /// </summary>
-        private static Timer _samplerTimer;
-        private static Timer _processFinderTimer;
+        private Timer _samplerTimer;
+        private Timer _processFinderTimer;
         private long _sampleInterval;
 
         private double _currentCpu;
@@ -212,9 +211,14 @@ namespace IXVEVO.ActiveHealth.API.Performance
                 {
                     Process[] processesFound = Process.GetProcessesByName(_process);
 
-                    // The process has just appeared: rebuild the counters and start sampling.
-                    if (_processesFound.Length <= 0 && processesFound.Length > 0)
+                    // The process has just appeared, or runs with counters that are not usable (it
+                    // restarted within one interval, or priming failed): rebuild the counters and
+                    // start sampling again.
+                    if ((_processesFound.Length <= 0 || !_processCountersOk) && processesFound.Length > 0)
                     {
+                        if (_samplerTimer != null)
+                            _samplerTimer.Dispose();
+
                         UpdateCounterObjects();
                         _samplerTimer = new Timer(CollectorTick, null, 0, _sampleInterval);
                     }
@@ -279,7 +283,7 @@ namespace IXVEVO.ActiveHealth.API.Performance
                 catch (InvalidOperationException)
                 {
                     // Thrown when the process instance is gone. Values stay null until the finder
-                    // notices the process has returned.
+                    // sees the process running and rebuilds the counters.
                     _processCountersOk = false;
                 }
             }
@@ -312,6 +316,7 @@ namespace IXVEVO.ActiveHealth.API.Performance
             }
             catch (Exception)
             {
+                // The finder tries again on its next pass while the process runs.
                 _processCountersOk = false;
             }
         }
