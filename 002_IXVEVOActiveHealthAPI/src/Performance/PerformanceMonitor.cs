@@ -110,10 +110,11 @@ namespace IXVEVO.ActiveHealth.API.Performance
         /// </summary>
         public void Stop()
         {
-            _openHardwareMonitorComputer.Close();
-
-            _counter.StopCollecting();
+            // The timer goes first, so no tick that fires during Stop reads the closed sensors.
             _snapshotTimer.Dispose();
+            _counter.StopCollecting();
+
+            _openHardwareMonitorComputer.Close();
         }
 
         /// <summary>
