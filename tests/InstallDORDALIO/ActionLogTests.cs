@@ -33,6 +33,14 @@ namespace ActiveHealth.Tests.InstallDORDALIO
             programFiles.File(@"MellaDor/IXVEVO Support Framework/Logs/HealthCheckAC.xml", "<HC_ACheck AC_Server=\"ac.example\">" + issues + "</HC_ACheck>");
         }
 
+        private static XmlDocument ConvertActionLog()
+        {
+            Program.ConvertActionLog();
+            var log = new XmlDocument();
+            log.Load(Path.Combine(Machine.SupportFramework, "Devices", "ActionLog.xml"));
+            return log;
+        }
+
         [Fact]
         public void ConversionWritesUpdatesMessagesIgnoredFailedAndPendingIssues()
         {
@@ -44,10 +52,7 @@ namespace ActiveHealth.Tests.InstallDORDALIO
             HealthCheck("<ISSUE GUID=\"f1\"><STATUS>Detected</STATUS><FREEINFO><TITLE>Disk</TITLE><SEVERITY>Alert</SEVERITY></FREEINFO></ISSUE>"
                 + "<ISSUE GUID=\"p1\"><STATUS>Detected</STATUS><FREEINFO><TITLE>Battery</TITLE><SEVERITY>Warning</SEVERITY></FREEINFO></ISSUE>");
 
-            Program.ConvertActionLog();
-
-            var log = new XmlDocument();
-            log.Load(Path.Combine(Machine.SupportFramework, "Devices", "ActionLog.xml"));
+            var log = ConvertActionLog();
             Assert.Equal("SuccessReboot", log.SelectSingleNode("Actions/Action[@GUID='u1']/Logs/InstallLog/RETURNCODE").InnerText);
             Assert.Equal("12 MB", log.SelectSingleNode("Actions/Action[@GUID='u1']/Size").InnerText);
             Assert.Equal("2024-01-03T10:00:00", log.SelectSingleNode("Actions/Action[@GUID='m1']/Logs/ExcuteLog/START").InnerText);
@@ -64,10 +69,7 @@ namespace ActiveHealth.Tests.InstallDORDALIO
             Log("hc_softpaqs.xml", "<SP><SP GUID=\"u1\"><TITLE>BIOS update</TITLE><START>2024-01-02T10:00:00</START><RETURNCODE>not a result</RETURNCODE></SP></SP>");
             Log("hc_solutions.xml", "<S><S GUID=\"m1\"><TITLE>Clean the fan</TITLE><START>2024-01-03T10:00:00</START><RETURNCODE>1</RETURNCODE></S></S>");
 
-            Program.ConvertActionLog();
-
-            var log = new XmlDocument();
-            log.Load(Path.Combine(Machine.SupportFramework, "Devices", "ActionLog.xml"));
+            var log = ConvertActionLog();
             Assert.Null(log.SelectSingleNode("Actions/Action[@GUID='u1']"));
             Assert.NotNull(log.SelectSingleNode("Actions/Action[@GUID='m1']/Logs/ExcuteLog"));
         }
@@ -94,10 +96,7 @@ namespace ActiveHealth.Tests.InstallDORDALIO
             HealthCheck("<ISSUE GUID=\"s1\"><STATUS>Detected</STATUS><FREEINFO><TITLE>Driver</TITLE><TYPE id=\"1\" WinPackFtpLocation=\"ftp.example/sp1.exe\" spname=\"sp1\" type=\"Driver\" version=\"1.0\" /></FREEINFO></ISSUE>"
                 + "<ISSUE GUID=\"p1\"><STATUS>Detected</STATUS><FREEINFO><TITLE>Battery</TITLE></FREEINFO></ISSUE>");
 
-            Program.ConvertActionLog();
-
-            var log = new XmlDocument();
-            log.Load(Path.Combine(Machine.SupportFramework, "Devices", "ActionLog.xml"));
+            var log = ConvertActionLog();
             Assert.Equal("True", log.SelectSingleNode("Actions/Action[@GUID='p1']/IsPending").InnerText);
         }
 
