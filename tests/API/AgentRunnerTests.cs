@@ -46,7 +46,12 @@ namespace ActiveHealth.Tests.API
         internal static List<FileInfo> Run(IAgentLoader loader, int maxHistoryFileSize = HistoryFile.DEFAULT_HISTORY_FILE_SIZE, int? maxConcurrentAgents = null)
         {
             FileVersioning.Instance.BeginTransaction();
-            var files = new AgentRunner(loader) { MaxHistoryFileSize = maxHistoryFileSize, MaxConcurrentAgents = maxConcurrentAgents ?? System.Environment.ProcessorCount }.Run();
+            var runner = new AgentRunner(loader) { MaxHistoryFileSize = maxHistoryFileSize };
+            if (maxConcurrentAgents != null)
+            {
+                runner.MaxConcurrentAgents = maxConcurrentAgents.Value;
+            }
+            var files = runner.Run();
             FileVersioning.Instance.Commit();
             HistoryFile.ClearTempFiles();
             return files;
@@ -143,7 +148,7 @@ namespace ActiveHealth.Tests.API
             }
         }
 
-        private class ListLoader : IAgentLoader
+        internal class ListLoader : IAgentLoader
         {
             private readonly IXVEVO.ActiveHealth.Commons.Agent[] _agents;
             public ListLoader(params IXVEVO.ActiveHealth.Commons.Agent[] agents) { _agents = agents; }

@@ -145,12 +145,6 @@ namespace ActiveHealth.Tests.Agents
             protected override string GetJsonResult() => AuditLog;
         }
 
-        private class ListLoader : IAgentLoader
-        {
-            public List<Agent> Agents = new List<Agent>();
-            public List<Agent> LoadAgents() => Agents;
-        }
-
         private static string AuditLog(params string[] timestamps)
         {
             return new JObject { ["embedded_controller_audit_log"] = new JObject
@@ -165,7 +159,7 @@ namespace ActiveHealth.Tests.Agents
         {
             UseWmi();
             var agent = new AuditLogBiosphereAgent { AuditLog = AuditLog("24-01-05 09:07:03", "24-01-06 10:00:00", "00-00-00 00:00:00") };
-            var loader = new ListLoader { Agents = { agent } };
+            var loader = new AgentRunnerTests.ListLoader(agent);
 
             Assert.Equal(new long[] { 100, 101, 102 }, Run(loader)["7.5"].Select(entry => (long)entry["5"]).OrderBy(id => id));
 
