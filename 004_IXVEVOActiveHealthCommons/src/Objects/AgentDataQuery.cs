@@ -42,6 +42,9 @@ namespace IXVEVO.ActiveHealth.Commons.Objects
             // The current WMI object we're enumerating on.
             private ManagementBaseObject _baseObject;
 
+            // The result set, disposed with its enumerator once the enumeration ends.
+            private ManagementObjectCollection _result;
+
             // The enumerator used to move forward in our result set.
             private ManagementObjectCollection.ManagementObjectEnumerator _enumerator;
 
@@ -54,10 +57,12 @@ namespace IXVEVO.ActiveHealth.Commons.Objects
             {
                 // With the searcher's default options, errors in the query may appear only while
                 // iterating, which is why MoveNext catches them.
-                ManagementObjectSearcher search = new ManagementObjectSearcher(scope, query);
-                ManagementObjectCollection result = search.Get();              
+                using (ManagementObjectSearcher search = new ManagementObjectSearcher(scope, query))
+                {
+                    _result = search.Get();
+                }
 
-                _enumerator = result.GetEnumerator();
+                _enumerator = _result.GetEnumerator();
             }
 
             /// <summary>
@@ -82,6 +87,11 @@ namespace IXVEVO.ActiveHealth.Commons.Objects
                     {
                         _baseObject = _enumerator.Current;
                     }
+                    else
+                    {
+                        _enumerator.Dispose();
+                        _result.Dispose();
+                    }
 
                     return ret;
                 }
@@ -91,6 +101,8 @@ namespace IXVEVO.ActiveHealth.Commons.Objects
                     // caller sees the same result for a failure and an empty set; the log tells
                     // them apart.
                     LOG.Warn( "Error while iterating on a WMI result set", e );
+                    _enumerator.Dispose();
+                    _result.Dispose();
                     return false;
                 }
             }

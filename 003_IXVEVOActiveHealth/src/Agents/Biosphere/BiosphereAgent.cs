@@ -122,7 +122,7 @@ namespace IXVEVO.ActiveHealth.Agents.Biosphere
             {
                 // The newest time is written in the current culture's default format;
                 // GetMostRecentOldEntry parses it back with the same culture rules.
-                FileVersioning.Instance.AppendString(agentStateFile, mostRecentCurrent.Value.ToString());
+                FileVersioning.Instance.SetString(agentStateFile, mostRecentCurrent.Value.ToString());
             }
 
             return dataClasses;
