@@ -1,4 +1,4 @@
-// Stand-in for the servers BririDex (014) and ContactTechnicalSupport (012) call: the feedback server
+// Stand-in for the servers BririDex and ContactTechnicalSupport call: the feedback server
 // (http://<ServerName>/CustomerFeedback/, the spec CFNPSSpecs2.xml and the survey pages under the UI
 // language), the report endpoints (GET .../helpandsupport/NPSFeedback.html, cts.html and
 // GetAssist.html with a query), the CCLS service (POST .../GetWorkingHours) and the case proxy (POST

@@ -1,5 +1,5 @@
 // Stand-in for the support framework's CustomerFeedback: the launcher of the feedback program,
-// BririDex (014). It starts BririDex.exe from the framework's Modules folder with the command line
+// BririDex. It starts BririDex.exe from the framework's Modules folder with the command line
 // BririDex's Application_Startup reads: HPTCE <feedback type> <source id> <target id> <context id>
 // <context revision>, each value URI-encoded.
 using System;

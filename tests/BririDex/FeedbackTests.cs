@@ -152,7 +152,7 @@ namespace ActiveHealth.Tests.BririDex
         [Fact]
         public void TheWindowThatTheProgramStartsWithIsCompiledIntoIt()
         {
-            string app = Repository.File("014_BririDex", "src", "App.xaml");
+            string app = Repository.File("BririDex", "src", "App.xaml");
             string startupUri = XDocument.Load(app).Root.Attribute("StartupUri").Value;
             // WPF resolves it from the application's root, to the BAML named in lower case.
             string baml = Path.ChangeExtension(new Uri(new Uri("http://root/"), startupUri).AbsolutePath.TrimStart('/'), ".baml").ToLowerInvariant();

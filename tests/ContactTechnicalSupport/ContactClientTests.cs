@@ -182,7 +182,7 @@ namespace ActiveHealth.Tests.ContactTechnicalSupport
         {
             // Under a mask, Inform's code-behind returns before its explicit update, so the phone
             // box's binding must hand the typed number to InformVM.PhoneNumber by itself.
-            string inform = Repository.File("012_ContactTechnicalSupport", "src", "Controls", "Inform.xaml");
+            string inform = Repository.File("ContactTechnicalSupport", "src", "Controls", "Inform.xaml");
             XElement phoneBox = XDocument.Load(inform).Descendants().Single(e => (string)e.Attribute(XNamespace.Get("http://schemas.microsoft.com/winfx/2006/xaml") + "Name") == "PhoneNumberInput");
             Assert.StartsWith("{Binding PhoneNumber,", phoneBox.Attribute("Text").Value);
             Assert.DoesNotContain("Explicit", phoneBox.Attribute("Text").Value);
