@@ -150,11 +150,11 @@ namespace IXVEVO.ActiveHealth.Core
                     if (argumentList.Contains("-uninstall"))
                     {
                         // the uninstall only runs while holding the mutex
-                        Program p = new Program(args, false, true, false);
+                        Program program = new Program(args, false, true, false);
 
-                        if (!p.Uninstall(true))
+                        if (!program.Uninstall(true))
                         {
-                            p.Cleanup(false);
+                            program.Cleanup(false);
                         }
 
                         ActiveHealthApplication.Exit(ActiveHealthApplication.ExitCode.UNINSTALL_SUCCESS);
@@ -174,8 +174,8 @@ namespace IXVEVO.ActiveHealth.Core
             }
             catch (Exception e)
             {
-                string stderr = $"Unhandled Exception. Application will terminate immediately.\n{e?.ToString() ?? "[NULL]"}";
-                WriteLog(stderr, 91);
+                string errorMessage = $"Unhandled Exception. Application will terminate immediately.\n{e?.ToString() ?? "[NULL]"}";
+                WriteLog(errorMessage, 91);
                 ActiveHealthApplication.Exit(ActiveHealthApplication.ExitCode.UNHANDLED_EXCEPTION);
             }
         }
@@ -192,19 +192,19 @@ namespace IXVEVO.ActiveHealth.Core
 
         private static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            string stderr = $"Unhandled Exception. Application will terminate immediately.\nSent from: {sender?.ToString() ?? "[NULL]"}\nIs terminating: {e.IsTerminating}\nException object: {e.ExceptionObject?.ToString() ?? "[NULL]"}\n";
-            WriteLog(stderr, 91);
+            string errorMessage = $"Unhandled Exception. Application will terminate immediately.\nSent from: {sender?.ToString() ?? "[NULL]"}\nIs terminating: {e.IsTerminating}\nException object: {e.ExceptionObject?.ToString() ?? "[NULL]"}\n";
+            WriteLog(errorMessage, 91);
             ActiveHealthApplication.Exit(ActiveHealthApplication.ExitCode.UNHANDLED_EXCEPTION);
         }
 
-        private static void WriteLog(string message, int errorCode)
+        private static void WriteLog(string message, int eventId)
         {
             // since the log cannot be trusted if something goes terribly wrong, double log on a separate file as well
             try
             {
                 string logPath = $@"{Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)}\MellaDor\IXVEVO Active Health\FATAL-{DateTime.Now:dd-MM-yyyy H-mm-ss}.err";
                 File.WriteAllText(logPath, message);
-                EventLog.WriteEntry(SOURCE_NAME, message, EventLogEntryType.Error, errorCode);
+                EventLog.WriteEntry(SOURCE_NAME, message, EventLogEntryType.Error, eventId);
             }
             catch (Exception)
             {

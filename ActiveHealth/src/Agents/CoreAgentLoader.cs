@@ -73,11 +73,11 @@ namespace IXVEVO.ActiveHealth.Core.Agents
             });
         }
 
-        public List<string> GetAgentsToBeRemoved(string agentConfigurationsJson, string countryCode, string platform)
+        public List<string> GetAgentsToBeRemoved(string agentConfigurationString, string countryCode, string platform)
         {
             var removedAgents = new List<string>();
 
-            var agentConfigurations = new AgentConfigurationParser().Parse(agentConfigurationsJson);
+            var agentConfigurations = new AgentConfigurationParser().Parse(agentConfigurationString);
             foreach (var agentConfiguration in agentConfigurations)
             {
                 LOG.Debug("Agent configuration found:\n" + agentConfiguration.ToString());
