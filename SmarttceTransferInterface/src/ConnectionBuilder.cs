@@ -20,7 +20,7 @@ namespace IXVEVO.Smarttce.TransferInterface
         /// The logger is resolved when this type is first used, which also fixes the log4net or
         /// file backend for the whole process.
         /// </summary>
-        private static readonly ILog LOG = IXVEVO.Smarttce.TransferInterface.DependencyManagement.Logging.GetLogger(typeof(ConnectionBuilder));
+        private static readonly ILog LOG = DependencyManagement.Logging.GetLogger(typeof(ConnectionBuilder));
 
         private IApolloProperties _apolloProperties = null;
         private IHadoopProperties _hadoopProperties = null;

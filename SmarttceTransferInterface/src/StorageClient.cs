@@ -179,12 +179,9 @@ namespace IXVEVO.Smarttce.TransferInterface
 
             if (transferSuccess)
             {
-                var copyType = "Copying";
-                var doneMessage = "copied";
-
-                LOG.Debug($"{copyType} file [{fileToUpload.FullName}] to uploaded files folder");
+                LOG.Debug($"Copying file [{fileToUpload.FullName}] to uploaded files folder");
                 _folderManager.CopyToUploaded(fileToUpload.FullName, out fileDestination, moveInsteadOfCopying);
-                LOG.Debug($"Success! File [{fileToUpload.FullName}] {doneMessage} to uploaded files folder");
+                LOG.Debug($"Success! File [{fileToUpload.FullName}] copied to uploaded files folder");
             }
             else
             {
@@ -317,7 +314,7 @@ namespace IXVEVO.Smarttce.TransferInterface
         {
             var normalized = text.Normalize(NormalizationForm.FormD);
 
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
 
             foreach (var c in normalized)
             {
@@ -445,9 +442,9 @@ namespace IXVEVO.Smarttce.TransferInterface
             var ongoingList = File.ReadAllLines(_currentUploadsListFile.FullName).ToList();
             foreach (var entry in ongoingList)
             {
-                var containerSeparator = entry.Split('|');
-                DeleteFile(containerSeparator[0], containerSeparator[1], true);
-                RemoveFromCurrentUploads(containerSeparator[0], containerSeparator[1]);
+                var parts = entry.Split('|');
+                DeleteFile(parts[0], parts[1], true);
+                RemoveFromCurrentUploads(parts[0], parts[1]);
             }
 
         }
@@ -502,7 +499,7 @@ namespace IXVEVO.Smarttce.TransferInterface
             GC.SuppressFinalize(this);
         }
 
-        protected virtual void Dispose(bool b)
+        protected virtual void Dispose(bool disposing)
         {
             _currentUploadsFileLock?.Close();
             _currentUploadsFileLock = null;
