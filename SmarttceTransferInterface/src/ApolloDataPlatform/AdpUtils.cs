@@ -22,9 +22,7 @@ namespace IXVEVO.Smarttce.TransferInterface.ApolloDataPlatform
 
         public static string UtcNowFormattedTimestamp()
         {
-            DateTime now = DateTime.UtcNow;
-            string timestamp = now.ToString(UTC_FORMATTED, CultureInfo.InvariantCulture);
-            return timestamp;
+            return DateTime.UtcNow.ToString(UTC_FORMATTED, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -92,8 +90,7 @@ namespace IXVEVO.Smarttce.TransferInterface.ApolloDataPlatform
         public static string ByteArrayToString(byte[] ba)
         {
             //This converts the hyphen delimited hex string to a none delimited string in lower case:
-            string hex = BitConverter.ToString(ba).Replace("-", "").ToLower();
-            return hex;
+            return BitConverter.ToString(ba).Replace("-", "").ToLower();
         }
     }
 }

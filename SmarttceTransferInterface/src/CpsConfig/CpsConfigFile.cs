@@ -352,7 +352,7 @@ namespace IXVEVO.Smarttce.TransferInterface.CpsConfig
                 // This wraps the WebException so the status and the server's text appear in the
                 // message; reading the text closes the error response.
                 throw new Exception(string.Format("Error while executing a request. Server returned '{0}' with message: {1}",
-                    e.Status.ToString(), e.Response == null ? "" : ReadContentFromResponse((HttpWebResponse)e.Response)), e);
+                    e.Status, e.Response == null ? "" : ReadContentFromResponse((HttpWebResponse)e.Response)), e);
             }
         }
 

@@ -32,7 +32,7 @@ namespace IXVEVO.Smarttce.TransferInterface.CpsConfig
             {
                 LoadDocumentFromString(File.ReadAllText(_file.FullName));
             }
-            }
+        }
 
         private void LoadDocumentFromString(string xmlString)
         {

@@ -22,12 +22,7 @@ namespace IXVEVO.Smarttce.TransferInterface.DependencyManagement.Impl
         /// </summary>
         private bool EnableLog
         {
-            get
-            {
-                bool enableLog = true;
-
-                return enableLog;
-            }
+            get { return true; }
         }
 
         #region ILOG (Members)

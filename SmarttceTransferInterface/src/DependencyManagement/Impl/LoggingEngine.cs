@@ -88,7 +88,7 @@ namespace IXVEVO.Smarttce.TransferInterface.DependencyManagement.Impl
                 return false;
             }
 
-            return true; ;
+            return true;
         }
 
         public bool WriteLine(string msg)
@@ -123,7 +123,7 @@ namespace IXVEVO.Smarttce.TransferInterface.DependencyManagement.Impl
                 return false;
             }
 
-            return true; ;
+            return true;
         }
 
         /// <summary>
@@ -157,7 +157,7 @@ namespace IXVEVO.Smarttce.TransferInterface.DependencyManagement.Impl
                 return false;
             }
 
-            return true; ;
+            return true;
         }
 
         /// <summary>
