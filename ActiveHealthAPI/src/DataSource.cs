@@ -27,7 +27,7 @@ namespace IXVEVO.ActiveHealth.API
 
             // listingCriteria filters while loading. When null, every stored item is loaded.
             historyFile.LoadFromFile<DC>(loadFromOldHistory, listingCriteria);
-            foreach (DC dataClass in historyFile.DeserealizedList)
+            foreach (DC dataClass in historyFile.DeserializedList)
             {
                 Items.Add(dataClass);
             }

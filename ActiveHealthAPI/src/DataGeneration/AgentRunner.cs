@@ -345,13 +345,13 @@ namespace IXVEVO.ActiveHealth.API.DataGeneration
 
             historyFile.LoadFromFile(false);
 
-            if (historyFile.DeserealizedList.Count == 0) //history file is empty
+            if (historyFile.DeserializedList.Count == 0) //history file is empty
             {
                 historyFile.AppendToFile(new List<Unit>() { unit });
             }
             else
             {
-                Unit lastUnit = (Unit)historyFile.DeserealizedList[historyFile.DeserealizedList.Count - 1];
+                Unit lastUnit = (Unit)historyFile.DeserializedList[historyFile.DeserializedList.Count - 1];
                 if (!unit.Equals(lastUnit))
                 {
                     historyFile.AppendToFile(new List<Unit>() { unit });

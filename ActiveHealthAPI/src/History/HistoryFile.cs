@@ -33,7 +33,7 @@ namespace IXVEVO.ActiveHealth.API.History
         private static readonly Dictionary<string, FileInfo> _tempFiles = new Dictionary<string, FileInfo>();
 
         private FileInfo _file;
-        private IList _deserealizedClasses;
+        private IList _deserializedClasses;
         private Type _itemType;
         private string _identifier;
         private int _maxFileSize;
@@ -44,7 +44,7 @@ namespace IXVEVO.ActiveHealth.API.History
         /// The default maximum is 10485760 bytes, which is 10 MB. HPApps agents get the facade,
         /// which has no backing file or item type.
         /// </summary>
-        public static HistoryFile FileForAgent(Commons.Agent agent, int maxFileSize = 10485760 /* 10 MB */ )
+        public static HistoryFile FileForAgent(Commons.Agent agent, int maxFileSize = DEFAULT_HISTORY_FILE_SIZE)
         {
             if (agent is IXVEVO.ActiveHealth.API.Agents.HPApps.HPAppsAgent)
             {
@@ -70,7 +70,7 @@ namespace IXVEVO.ActiveHealth.API.History
             return new HistoryFile(historyFileToUse, agent.DataClassType, agent.Name, maxFileSize);
         }
 
-        public static HistoryFile FileForNameAndType(string name, Type type, int maxFileSize = 10485760 /* 10 MB */ )
+        public static HistoryFile FileForNameAndType(string name, Type type, int maxFileSize = DEFAULT_HISTORY_FILE_SIZE)
         {
             string filePath = Path.Combine(ActiveHealthConstants.HistoryFolder, name + ".json");
             FileInfo historyFileToUse;
@@ -92,9 +92,9 @@ namespace IXVEVO.ActiveHealth.API.History
 
         #region API methods
 
-        public IList DeserealizedList
+        public IList DeserializedList
         {
-            get { return _deserealizedClasses; }
+            get { return _deserializedClasses; }
         }
 
         public FileInfo BackingFile
@@ -185,8 +185,7 @@ namespace IXVEVO.ActiveHealth.API.History
 
         private IList CreateListInstance()
         {
-            Type itemListType = GetItemListType();
-            return (IList)Activator.CreateInstance(itemListType);
+            return (IList)Activator.CreateInstance(GetItemListType());
         }
 
         private void MakeFileWritable()
@@ -219,14 +218,14 @@ namespace IXVEVO.ActiveHealth.API.History
         {
             try
             {
-                _deserealizedClasses = CreateListInstance();
+                _deserializedClasses = CreateListInstance();
                 // This flag records a filtered load, or one with the archives, so that AppendToFile
                 // reloads the live file alone first. Otherwise the rewrite would drop the records
                 // the filter excluded, or copy the archived ones into the live file.
                 _loadedWithCriteria = listingCriteria != null || loadCompressed;
                 _unreadable = false;
 
-                IList temp;
+                IList items;
 
                 if (loadCompressed)
                 {
@@ -250,13 +249,13 @@ namespace IXVEVO.ActiveHealth.API.History
 
                                     JsonSerializer serializer = new JsonSerializer();
 
-                                    temp = (IList)serializer.Deserialize(reader, GetItemListType());
+                                    items = (IList)serializer.Deserialize(reader, GetItemListType());
 
-                                    foreach (var item in temp)
+                                    foreach (var item in items)
                                     {
                                         if (listingCriteria == null || listingCriteria((DC)item))
                                         {
-                                            _deserealizedClasses.Add(item);
+                                            _deserializedClasses.Add(item);
                                         }
                                     }
                                 }
@@ -276,15 +275,15 @@ namespace IXVEVO.ActiveHealth.API.History
                     return;
                 }
 
-                temp = (IList)JsonConvert.DeserializeObject(File.ReadAllText(_file.FullName), GetItemListType());
+                items = (IList)JsonConvert.DeserializeObject(File.ReadAllText(_file.FullName), GetItemListType());
 
-                if (temp != null)
+                if (items != null)
                 {
-                    foreach (var item in temp)
+                    foreach (var item in items)
                     {
                         if (listingCriteria == null || listingCriteria((DC)item))
                         {
-                            _deserealizedClasses.Add(item);
+                            _deserializedClasses.Add(item);
                         }
                     }
                 }
@@ -322,10 +321,10 @@ namespace IXVEVO.ActiveHealth.API.History
                 if (_file.Exists && _file.Length > _maxFileSize)
                 {
                     CompressToOldHistory();
-                    _deserealizedClasses = null;
+                    _deserializedClasses = null;
                 }
 
-                if (_deserealizedClasses == null || _loadedWithCriteria)
+                if (_deserializedClasses == null || _loadedWithCriteria)
                 {
                     // This reload is unfiltered and skips archives, because after compression the
                     // live file holds only what remains uncompressed.
@@ -340,7 +339,7 @@ namespace IXVEVO.ActiveHealth.API.History
 
                 foreach (var item in newData)
                 {
-                    _deserealizedClasses.Add(item);
+                    _deserializedClasses.Add(item);
                 }
 
                 if (!_file.Directory.Exists)
@@ -350,7 +349,7 @@ namespace IXVEVO.ActiveHealth.API.History
 
                 // The whole list is rewritten each time, not appended, so the write cost grows
                 // with the file size until the next compression.
-                File.WriteAllText(_file.FullName, JsonConvert.SerializeObject(_deserealizedClasses, Formatting.Indented,
+                File.WriteAllText(_file.FullName, JsonConvert.SerializeObject(_deserializedClasses, Formatting.Indented,
                     new JsonSerializerSettings {NullValueHandling = NullValueHandling.Ignore}));
             }
         }
