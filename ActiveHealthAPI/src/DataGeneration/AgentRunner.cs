@@ -92,11 +92,10 @@ namespace IXVEVO.ActiveHealth.API.DataGeneration
             _agentThreads = new List<Thread>();
             List<Agent> agents = _agentLoader.LoadAgents();
 
-            string performanceCounterProcessName = "ActiveHealth";
-            ProcessPerformanceCounter performanceCounter = new ProcessPerformanceCounter(performanceCounterProcessName, 1000);
+            ProcessPerformanceCounter performanceCounter = new ProcessPerformanceCounter("ActiveHealth", ProcessPerformanceCounter.DEFAULT_SAMPLE_INTERVAL);
             performanceCounter.StartCollecting();
 
-            DateTime ackStart = DateTime.UtcNow;
+            DateTime agentsStart = DateTime.UtcNow;
 
             // Every thread starts at once. The semaphore limits how many run, not how many threads
             // exist.
@@ -109,7 +108,7 @@ namespace IXVEVO.ActiveHealth.API.DataGeneration
             });
 
             // Joins happen one after another, so the three-minute limit runs from when each Join
-            // starts, not from ackStart. Threads joined later may get more time, and the total
+            // starts, not from agentsStart. Threads joined later may get more time, and the total
             // wait can pass three minutes per agent.
             _agentThreads.ForEach(thread =>
             {
@@ -119,7 +118,7 @@ namespace IXVEVO.ActiveHealth.API.DataGeneration
                 }
             });
 
-            TimeSpan elapsedTime = DateTime.UtcNow - ackStart;
+            TimeSpan elapsedTime = DateTime.UtcNow - agentsStart;
 
             performanceCounter.StopCollecting();
 
@@ -140,7 +139,7 @@ namespace IXVEVO.ActiveHealth.API.DataGeneration
         /// Folder sizes are converted from bytes to megabytes. For example, 5,242,880 bytes becomes
         /// 5.0.
         /// </summary>
-        private void CollectStatus(ProcessPerformanceCounter performanceCounter, int agentCount, TimeSpan ellapsedTime)
+        private void CollectStatus(ProcessPerformanceCounter performanceCounter, int agentCount, TimeSpan elapsedTime)
         {
             string commonDataFolder = ActiveHealthConstants.CommonDataFolderPath;
 
@@ -158,7 +157,7 @@ namespace IXVEVO.ActiveHealth.API.DataGeneration
             status.HistoryFolderSize = FileSystemUtils.FolderSize(new DirectoryInfo(Path.Combine(commonDataFolder, "History"))) / 1024f / 1024f;
             status.LogsFolderSize = FileSystemUtils.FolderSize(new DirectoryInfo(Path.Combine(commonDataFolder, "Logs"))) / 1024f / 1024f;
             status.AgentsRun = agentCount;
-            status.AgentsElapsedTime = (long)ellapsedTime.TotalMilliseconds;
+            status.AgentsElapsedTime = (long)elapsedTime.TotalMilliseconds;
             status.PeakMemoryUsage = performanceCounter.PeakMemoryUsage;
             status.AverageMemoryUsage = performanceCounter.AverageMemoryUsage;
             status.PeakCpuUsage = performanceCounter.PeakCpuUsage;
@@ -222,7 +221,7 @@ namespace IXVEVO.ActiveHealth.API.DataGeneration
                 // Collect new events
                 agent.CollectNewDataClasses(stateFile, _collector);
 
-                var ellapsedTime = DateTime.UtcNow - startTime;
+                var elapsedTime = DateTime.UtcNow - startTime;
 
                 // Counts every data class the agent collected, since Collect counts them under its
                 // DataClassType.
@@ -234,10 +233,10 @@ namespace IXVEVO.ActiveHealth.API.DataGeneration
 
                 if (dataClassCount > 0)
                 {
-                    LOG.InfoFormat("Agent {0} returned {1} new data classes in {2}ms.", agent.Name, dataClassCount, ellapsedTime.TotalMilliseconds);
+                    LOG.InfoFormat("Agent {0} returned {1} new data classes in {2}ms.", agent.Name, dataClassCount, elapsedTime.TotalMilliseconds);
                     lock (_agentResult)
                     {
-                        _agentResult.Add(string.Format(" * {0}: {1} dataclass{2} in {3}ms", agent.Name, dataClassCount, dataClassCount > 1 ? "es" : "", (int)ellapsedTime.TotalMilliseconds));
+                        _agentResult.Add(string.Format(" * {0}: {1} dataclass{2} in {3}ms", agent.Name, dataClassCount, dataClassCount > 1 ? "es" : "", (int)elapsedTime.TotalMilliseconds));
                     }
                 }
                 else
@@ -245,7 +244,7 @@ namespace IXVEVO.ActiveHealth.API.DataGeneration
                     LOG.InfoFormat("Agent {0} returned no new data classes.", agent.Name);
                     lock (_agentResult)
                     {
-                        _agentResult.Add(string.Format(" * {0}: no new dataclass in {1}ms", agent.Name, (int)ellapsedTime.TotalMilliseconds));
+                        _agentResult.Add(string.Format(" * {0}: no new dataclass in {1}ms", agent.Name, (int)elapsedTime.TotalMilliseconds));
                     }
                 }
             }
@@ -520,7 +519,7 @@ namespace IXVEVO.ActiveHealth.API.DataGeneration
                                     // Groups by AppName so each app's items go to that app's
                                     // history file. Only apps listed in AppsMetadata get written,
                                     // and an app with no items appends an empty list.
-                                    var dataClassesByApp = ((List<DataClass>)historyEvents).ToLookup(dc =>
+                                    var dataClassesByApp = historyEvents.ToLookup(dc =>
                                     {
                                         return ((HPApps.HPAppsBaseDataClass)dc).AppName;
                                     }, dc => dc);
