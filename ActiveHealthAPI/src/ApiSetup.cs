@@ -39,7 +39,7 @@ namespace IXVEVO.ActiveHealth.API
 
             List<string> files = new List<string>(Directory.GetFiles(agentsPath));
             // This returns every file in Agents, not only DLLs, and does not check signatures.
-            return files.FindAll(file => !((File.GetAttributes(file) & FileAttributes.Directory) == FileAttributes.Directory));
+            return files.FindAll(file => (File.GetAttributes(file) & FileAttributes.Directory) != FileAttributes.Directory);
         }
     }
 }

@@ -45,11 +45,10 @@ namespace IXVEVO.ActiveHealth.API.Agents
         /// <returns></returns>
         protected virtual string GetAgentDirPath()
         {
-            // Don't delete string.format, it's used by unit tests
-            string directoryName = string.Format("{0}\\Agents", ActiveHealthConstants.BaseExecutablePath);
             // The path is built from ActiveHealthConstants on each call, not in a static field.
             // That keeps a failing constants initializer from breaking this type's load.
-            return directoryName;
+            // Don't delete string.format, it's used by unit tests
+            return string.Format("{0}\\Agents", ActiveHealthConstants.BaseExecutablePath);
         }
 
         protected virtual bool VerifyFileSignature(string file)
@@ -81,7 +80,7 @@ namespace IXVEVO.ActiveHealth.API.Agents
                 List<string> files = new List<string>(Directory.GetFiles(dir.FullName, "*.dll"));
 
                 //now deal only with the successfully processed entries
-                files.FindAll(file => !((File.GetAttributes(file) & FileAttributes.Directory) == FileAttributes.Directory))
+                files.FindAll(file => (File.GetAttributes(file) & FileAttributes.Directory) != FileAttributes.Directory)
                     .ForEach(file =>
                     {
                         LOG.InfoFormat("Checking signature of file {0}", new FileInfo(file).Name);
@@ -128,7 +127,7 @@ namespace IXVEVO.ActiveHealth.API.Agents
         /// </summary>
         private List<Commons.Agent> ListAgentsFromFile(string fileName)
         {
-            List<Commons.Agent> chosenTypes = new List<Commons.Agent>();
+            List<Commons.Agent> agents = new List<Commons.Agent>();
 
             try
             {
@@ -146,8 +145,7 @@ namespace IXVEVO.ActiveHealth.API.Agents
                         && (type.Attributes & TypeAttributes.Abstract) != TypeAttributes.Abstract)
                     {
                         //choose proper activator
-                        chosenTypes.Add((Commons.Agent)Activator.CreateInstance(type));
-                        continue;
+                        agents.Add((Commons.Agent)Activator.CreateInstance(type));
                     }
                 }
 
@@ -162,7 +160,7 @@ namespace IXVEVO.ActiveHealth.API.Agents
                 EventLogUtils.WriteEntryInEvents(message, EventLogEntryType.Error, WindowsEventCodes.UnableToLoadAgentsFromFile);
             }
 
-            return chosenTypes;
+            return agents;
         }
 
         #endregion
