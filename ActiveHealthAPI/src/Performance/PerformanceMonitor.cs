@@ -67,10 +67,10 @@ namespace IXVEVO.ActiveHealth.API.Performance
             AgentDataQuery reader = new AgentDataQuery("SELECT * FROM Win32_VideoController");
             while (reader.MoveNext())
             {
-                int BitsPerPixel = reader.ReadInt("CurrentBitsPerPixel");
+                int bitsPerPixel = reader.ReadInt("CurrentBitsPerPixel");
                 // Only the first controller with a positive current bit depth is used, skipping
                 // adapters that report none.
-                if (BitsPerPixel > 0)
+                if (bitsPerPixel > 0)
                 {
                     // Bytes to MB, e.g. 4294967296 / 1024 / 1024 = 4096.
                     _gRamSize = (int)(reader.ReadLong("AdapterRAM") / 1024 / 1024);
@@ -132,7 +132,7 @@ namespace IXVEVO.ActiveHealth.API.Performance
             double? systemCpuLoad = null;
             double? systemGpuLoad = null;
             double? systemRamInUse = null;
-            double? systemRamInUsePercent = null;
+            double? systemGRamInUsePercent = null;
 
             foreach (IHardware hardware in _openHardwareMonitorComputer.Hardware)
             {
@@ -171,7 +171,7 @@ namespace IXVEVO.ActiveHealth.API.Performance
                             if (sensor.Name == "GPU Core")
                                 systemGpuLoad = sensor.Value;
                             else if (sensor.Name == "GPU Memory")
-                                systemRamInUsePercent = sensor.Value;
+                                systemGRamInUsePercent = sensor.Value;
                         }
                     }
                 }
@@ -207,7 +207,7 @@ namespace IXVEVO.ActiveHealth.API.Performance
                 SystemDiskRead = systemDiskRead.HasValue ? systemDiskRead.Value / 1024 : 0, //in KB/s
                 SystemDiskWrite = systemDiskWrite.HasValue ? systemDiskWrite.Value / 1024 : 0, //in KB/s
                 SystemGpuLoad = systemGpuLoad.HasValue ? systemGpuLoad.Value : 0,
-                SystemGRamInUse = systemRamInUsePercent.HasValue ? systemRamInUsePercent.Value * _gRamSize / 100 : 0,
+                SystemGRamInUse = systemGRamInUsePercent.HasValue ? systemGRamInUsePercent.Value * _gRamSize / 100 : 0,
                 SystemNetworkIn = systemNetworkBytesIn / 1024, //in KB/s
                 SystemNetworkOut = systemNetworkBytesOut / 1024 //in KB/s
             };

@@ -72,7 +72,7 @@ namespace IXVEVO.ActiveHealth.API.Performance
 
                 // Averages divide the running sums by the tick count, using 1 while it is 0 so the
                 // division never fails.
-                return _averageCpu / (_tickCounter == 0 ? 1 : _tickCounter);
+                return _totalCpu / (_tickCounter == 0 ? 1 : _tickCounter);
             }
         }
 
@@ -83,7 +83,7 @@ namespace IXVEVO.ActiveHealth.API.Performance
                 if (!_processCountersOk) 
                     return null;
 
-                return _averageIoRead / (_tickCounter == 0 ? 1 : _tickCounter) / 1024 / 1024;
+                return _totalIoRead / (_tickCounter == 0 ? 1 : _tickCounter) / 1024 / 1024;
             }
         }
 
@@ -94,7 +94,7 @@ namespace IXVEVO.ActiveHealth.API.Performance
                 if (!_processCountersOk) 
                     return null;
 
-                return _averageIoWrite / (_tickCounter == 0 ? 1 : _tickCounter) / 1024 / 1024;
+                return _totalIoWrite / (_tickCounter == 0 ? 1 : _tickCounter) / 1024 / 1024;
             }
         }
 
@@ -105,7 +105,7 @@ namespace IXVEVO.ActiveHealth.API.Performance
                 if (!_processCountersOk) 
                     return null;
 
-                return _averageMemory / (_tickCounter == 0 ? 1 : _tickCounter) / 1024 / 1024;
+                return _totalMemory / (_tickCounter == 0 ? 1 : _tickCounter) / 1024 / 1024;
             }
         }
 
@@ -160,19 +160,19 @@ namespace IXVEVO.ActiveHealth.API.Performance
         private long _sampleInterval;
 
         private double _currentCpu;
-        private double _averageCpu;
+        private double _totalCpu;
         private double _peakCpu;
 
         private double _currentMemory;
-        private double _averageMemory;
+        private double _totalMemory;
         private double _peakMemory;
 
         private double _currentIoRead;
-        private double _averageIoRead;
+        private double _totalIoRead;
         private double _peakIoRead;
 
         private double _currentIoWrite;
-        private double _averageIoWrite;
+        private double _totalIoWrite;
         private double _peakIoWrite;
 
         private long _tickCounter;
@@ -270,10 +270,10 @@ namespace IXVEVO.ActiveHealth.API.Performance
                     _currentIoWrite = ioWrite;
                     _currentMemory = memory;
 
-                    _averageCpu += cpu;
-                    _averageIoRead += ioRead;
-                    _averageIoWrite += ioWrite;
-                    _averageMemory += memory;
+                    _totalCpu += cpu;
+                    _totalIoRead += ioRead;
+                    _totalIoWrite += ioWrite;
+                    _totalMemory += memory;
 
                     _peakMemory = memoryPeak > _peakMemory ? memoryPeak : _peakMemory;
                     _peakCpu = cpu > _peakCpu ? cpu : _peakCpu;
@@ -323,7 +323,7 @@ namespace IXVEVO.ActiveHealth.API.Performance
 
         public void ResetCounters()
         {
-            _averageCpu = _averageIoRead = _averageIoWrite = _averageMemory = _peakMemory = _peakCpu = _peakIoRead = _peakIoWrite = _tickCounter = 0;
+            _totalCpu = _totalIoRead = _totalIoWrite = _totalMemory = _peakMemory = _peakCpu = _peakIoRead = _peakIoWrite = _tickCounter = 0;
         }
     }
 }
