@@ -76,21 +76,21 @@ namespace IXVEVO.ActiveHealth.API.Agents.HPApps
             foreach(var property in _sessionProperties)
             {
                 // Every public AppSession property must carry JsonProperty. If one does not,
-                // property2 is null and the next access throws.
-                var property2 = (JsonPropertyAttribute)Attribute.GetCustomAttribute(property, typeof(JsonPropertyAttribute));
+                // propertyAttribute is null and the next access throws.
+                var propertyAttribute = (JsonPropertyAttribute)Attribute.GetCustomAttribute(property, typeof(JsonPropertyAttribute));
                 if (property.PropertyType == typeof(DateTime))
                 {
                     // Dates become compact local-looking strings, for example 2021-03-04 05:06:07
                     // becomes 20210304T050607, with no time zone.
                     string dateTime = string.Format("{0:yyyyMMdd'T'HHmmss}", property.GetValue(session));
-                    metadataCollection.Add("S." + property2.PropertyName, JToken.FromObject(dateTime));
+                    metadataCollection.Add("S." + propertyAttribute.PropertyName, JToken.FromObject(dateTime));
                 }
                 else if (property.GetValue(session) != null)
                 {
                    // Session keys carry an S. prefix so they cannot collide with field keys. If a
                    // field uses the same name, JObject.Add throws. A null value is left out, as a
                    // null field is.
-                   metadataCollection.Add("S." + property2.PropertyName, JToken.FromObject(property.GetValue(session)));
+                   metadataCollection.Add("S." + propertyAttribute.PropertyName, JToken.FromObject(property.GetValue(session)));
                 }
             }
 
@@ -113,10 +113,10 @@ namespace IXVEVO.ActiveHealth.API.Agents.HPApps
 
             // This JObject is ultimately what gets serialized, in place of this class instance
 
-            var dateTimePropertyAttribute = (JsonPropertyAttribute)Attribute.GetCustomAttribute(typeof(DataClass).GetProperty("Instance"), typeof(JsonPropertyAttribute));
+            var instancePropertyAttribute = (JsonPropertyAttribute)Attribute.GetCustomAttribute(typeof(DataClass).GetProperty("Instance"), typeof(JsonPropertyAttribute));
             // The Instance value is written under DataClass.Instance's JSON name, and the cast to
             // JToken requires Instance to be a JToken.
-            metadataCollection.Add(dateTimePropertyAttribute.PropertyName, (JToken)hpAppsDataClass.Instance);
+            metadataCollection.Add(instancePropertyAttribute.PropertyName, (JToken)hpAppsDataClass.Instance);
 
             metadataCollection.WriteTo(writer);
         }
