@@ -134,8 +134,6 @@ namespace IXVEVO.ActiveHealth.API.Configuration
                td.Actions.Add(execAction);
 
                // Trigger configuration
-               string nowDateTime = DateTime.Now.ToString("yyyy-MM-dd") + "T06:00:00";
-
                // The task starts at 06:00 each day plus a random delay of up to 16 hours, so a run
                // begins between 06:00 and 22:00. Each run is capped at one hour.
                DailyTrigger trigger = new DailyTrigger(1);
