@@ -153,7 +153,7 @@ namespace IXVEVO.ActiveHealth.Commons.Utils
 
         private string GetSetting(String sectionName, String settingName)
         {
-            String fileSection = null;
+            String value = null;
             lock (_FILE_CONTENTS)
             {
                 // Reloads before each lookup so values written by another parser of the same path
@@ -165,10 +165,10 @@ namespace IXVEVO.ActiveHealth.Commons.Utils
                 pair.Section = sectionName;
                 pair.Key = settingName;
 
-                fileSection = (string) _keyPairs[pair];
+                value = (string) _keyPairs[pair];
 
             }
-            return fileSection;
+            return value;
         }
 
 
@@ -176,14 +176,14 @@ namespace IXVEVO.ActiveHealth.Commons.Utils
 
         public bool GetBoolSetting(String sectionName, String settingName, bool defaultValue = false)
         {
-            String fileSection = GetSetting(sectionName, settingName);
-            if (fileSection == null)
+            String value = GetSetting(sectionName, settingName);
+            if (value == null)
                 return defaultValue;
             else
             {
                 bool returnValue;
                 // A present but unparsable value gives false, not defaultValue.
-                if (Boolean.TryParse(fileSection, out returnValue))
+                if (Boolean.TryParse(value, out returnValue))
                     return returnValue;
                 else
                     return false;
@@ -192,14 +192,14 @@ namespace IXVEVO.ActiveHealth.Commons.Utils
 
         public int GetIntSetting(String sectionName, String settingName, int defaultValue = int.MinValue)
         {
-            String fileSection = GetSetting(sectionName, settingName);
-            if (fileSection == null)
+            String value = GetSetting(sectionName, settingName);
+            if (value == null)
                 return defaultValue;
             else
             {
                 int returnValue;
                 // A present but unparsable value gives 0, not defaultValue.
-                if (int.TryParse(fileSection, out returnValue))
+                if (int.TryParse(value, out returnValue))
                     return returnValue;
                 else
                     return 0;
@@ -208,8 +208,8 @@ namespace IXVEVO.ActiveHealth.Commons.Utils
 
         public String GetStringSetting(String sectionName, String settingName, String defaultValue = null)
         {
-            String fileSection = GetSetting(sectionName, settingName);
-            return fileSection ?? defaultValue;
+            String value = GetSetting(sectionName, settingName);
+            return value ?? defaultValue;
         }
 
         private void AddSetting(String sectionName, String settingName, String settingValue)
