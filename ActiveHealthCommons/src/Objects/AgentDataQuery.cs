@@ -32,7 +32,7 @@ namespace IXVEVO.ActiveHealth.Commons.Objects
             /// <summary>
             /// Invokes a method on the objects of the enumerable.
             /// </summary>
-            object InvokeMethod(String p, String[] argList);
+            object InvokeMethod(String methodName, String[] argList);
         }
         /// <summary>
         /// Abstration of a ManagementObject enumerator.
@@ -159,7 +159,7 @@ namespace IXVEVO.ActiveHealth.Commons.Objects
                 return ret;
             }
 
-            public object InvokeMethod( string p, string[] argList )
+            public object InvokeMethod( string methodName, string[] argList )
             {
                 throw new NotImplementedException();
             }

@@ -153,7 +153,7 @@ namespace IXVEVO.ActiveHealth.Commons.Objects
         {
             var activeHealthAccountName = string.IsNullOrEmpty(nameProvider.ActiveHealthAccountName) ? null : $" - {nameProvider.ActiveHealthAccountName}";
 
-            if (nameProvider.LightouseInstalled)
+            if (nameProvider.LighthouseInstalled)
             {
                 var lighthouseAccountName = string.IsNullOrEmpty(nameProvider.LighthouseAccountName) ? null : $" - {nameProvider.LighthouseAccountName}";
 
@@ -268,13 +268,13 @@ namespace IXVEVO.ActiveHealth.Commons.Objects
                         // identical digits in a row anywhere rejects the UUID.
                         for (var i = 0; i < dummyString.Length; i++)
                         {
-                            var dupicateChars = "";
+                            var duplicateChars = "";
                             for (var j = 0; j < duplicateLength; j++)
                             {
-                                dupicateChars += dummyString[i];
+                                duplicateChars += dummyString[i];
                             }
 
-                            if (uuid.Contains(dupicateChars))
+                            if (uuid.Contains(duplicateChars))
                             {
                                 return false; //look for series of duplicated characters in the dummy string
                             }
@@ -371,7 +371,7 @@ namespace IXVEVO.ActiveHealth.Commons.Objects
                 get { return ActiveHealthContext.Instance.IsDordalio; }
             }
 
-            public bool LightouseInstalled
+            public bool LighthouseInstalled
             {
                 get { return LighthouseInformation.Installed; }
             }
@@ -385,7 +385,7 @@ namespace IXVEVO.ActiveHealth.Commons.Objects
 
             bool Dordalio { get; }
 
-            bool LightouseInstalled { get; }
+            bool LighthouseInstalled { get; }
         }
         #endregion
     }

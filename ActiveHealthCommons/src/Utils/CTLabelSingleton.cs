@@ -89,11 +89,11 @@ namespace IXVEVO.ActiveHealth.Commons.Utils
                     return;
                 }
 
-                string commodityKey;
-                // An unknown first character leaves commodityKey null. For example, "Z..." gives
+                string commodityName;
+                // An unknown first character leaves commodityName null. For example, "Z..." gives
                 // "Invalid commodity code -> Z".
-                COMMODITY_CODES.TryGetValue(ctLabel.Substring(0, 1), out commodityKey);
-                CommodityType = commodityKey ?? "Invalid commodity code -> " + ctLabel.Substring(0, 1);
+                COMMODITY_CODES.TryGetValue(ctLabel.Substring(0, 1), out commodityName);
+                CommodityType = commodityName ?? "Invalid commodity code -> " + ctLabel.Substring(0, 1);
                 // With the length fixed at 14, every Substring here stays in range.
                 AssemblyCode = ctLabel.Substring(1, 4) ?? "NA";
                 RevisionLevel = ctLabel.Substring(5, 2) ?? "NA";

@@ -38,12 +38,12 @@ namespace IXVEVO.ActiveHealth.Commons.Utils
             // Now attempt to get the value
             try
             {
-                using (RegistryKey path = rootKey.OpenSubKey(subKey))
+                using (RegistryKey key = rootKey.OpenSubKey(subKey))
                 {
                     // Registry value names match case-insensitively, so upper-casing still finds the
                     // value. A missing value gives null, and a non-string value such as a DWORD fails
                     // the cast and is logged.
-                    return path == null ? null : (string)path.GetValue(keyName.ToUpper());
+                    return key == null ? null : (string)key.GetValue(keyName.ToUpper());
                 }
             }
             catch (Exception e)

@@ -17,12 +17,12 @@ namespace IXVEVO.ActiveHealth.Commons.Utils
                     {
                         if (itemCollection.Count != 0)
                         {
-                            foreach (ManagementObject iterator in itemCollection)
+                            foreach (ManagementObject instance in itemCollection)
                             {
                                 try
                                 {
                                     // Returns the value from the first instance only.
-                                    return iterator[property].ToString();
+                                    return instance[property].ToString();
                                 }
                                 catch (Exception )
                                 {
