@@ -226,7 +226,7 @@ namespace IXVEVO.ActiveHealth.Commons.Objects
                 this._currentEvent[ "Level" ] = currentEvent.Level.ToString();
                 this._currentEvent[ "ProviderName" ] = currentEvent.ProviderName;
                 // Stored as an int, unlike the other fields.
-                this._currentEvent[ "WinEventID" ] = int.Parse( currentEvent.Id.ToString() );
+                this._currentEvent[ "WinEventID" ] = currentEvent.Id;
                 // Needs a creation time: Value throws InvalidOperationException when TimeCreated
                 // is null.
                 this._currentEvent[ "DateTime" ] = currentEvent.TimeCreated.Value;
@@ -328,8 +328,7 @@ namespace IXVEVO.ActiveHealth.Commons.Objects
                 return null;
             }
 
-            string value = baseValue.ToString().Trim();
-            return value;
+            return baseValue.ToString().Trim();
         }
 
         /// <summary>
@@ -508,8 +507,7 @@ namespace IXVEVO.ActiveHealth.Commons.Objects
             }
 
             // Same behaviour as ReadString.
-            string value = baseValue.ToString().Trim();
-            return value;
+            return baseValue.ToString().Trim();
         }
         
         /// <summary>

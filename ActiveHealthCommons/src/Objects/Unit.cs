@@ -164,7 +164,7 @@ namespace IXVEVO.ActiveHealth.Commons.Objects
             {
                 // Concatenating with a null suffix still yields "DORDALIO", so this branch always
                 // returns at least the prefix.
-                return $"{(DORDALIO_ACCOUNT_PREFIX + activeHealthAccountName) ?? ""}";
+                return DORDALIO_ACCOUNT_PREFIX + activeHealthAccountName;
             }
 
 

@@ -53,7 +53,7 @@ namespace IXVEVO.ActiveHealth.Commons.Properties
                 // Unit.DataProviderName.
                 if (LighthouseInformation.Installed)
                 {
-                    return $"IXVEVO Active Health - TPM";
+                    return "IXVEVO Active Health - TPM";
                 }
                 else if (ActiveHealthContext.Instance.SourceName != null)
                 {
@@ -80,7 +80,7 @@ namespace IXVEVO.ActiveHealth.Commons.Properties
             get
             {
                 var versionInfo = FileVersionInfo.GetVersionInfo(Assembly.GetAssembly(typeof(ActiveHealthConstants)).Location);
-                return $"{versionInfo.FileMajorPart }.{ versionInfo.FileMinorPart}";
+                return $"{versionInfo.FileMajorPart}.{versionInfo.FileMinorPart}";
             }
         }
 

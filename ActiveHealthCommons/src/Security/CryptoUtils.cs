@@ -35,11 +35,10 @@ namespace IXVEVO.ActiveHealth.Commons.Security
          */
         public static Byte[] EncryptBytes(byte[] input)
         {
-            byte[] encryptedData = System.Security.Cryptography.ProtectedData.Protect(
+            return System.Security.Cryptography.ProtectedData.Protect(
                 input,
                 entropy,
                 DataProtectionScope.CurrentUser);
-            return encryptedData;
         }
 
         /// <summary>

@@ -161,9 +161,7 @@ namespace IXVEVO.ActiveHealth.Commons.Utils
 
             // Except uses T's equality and drops duplicates, so repeated items are returned only
             // once.
-            var differences = newData.Except(oldData).ToList();
-
-            return differences;
+            return newData.Except(oldData).ToList();
         }
 
 

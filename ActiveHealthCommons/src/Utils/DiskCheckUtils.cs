@@ -65,7 +65,7 @@ namespace IXVEVO.ActiveHealth.Commons.Utils
                 // Data is regenerated on the first call in this process, then whenever the file is
                 // stale. Age comes from the file's write time, not from memory.
                 if (_diskDictionary == null ||
-                    (_diskDictionary != null && IsTooOld(dataFile)))
+                    IsTooOld(dataFile))
                 {
                     LOG.Debug("Generating new data...");
                     // The tool gets no output path, only the data folder as its working directory,
@@ -151,7 +151,7 @@ namespace IXVEVO.ActiveHealth.Commons.Utils
                 }
 
                 List<string> entries = null;
-                bool isEvenLine = (((lineNum % 2) == 0)==false);
+                bool isEvenLine = lineNum % 2 != 0;
                 try
                 {
                     if (isEvenLine)

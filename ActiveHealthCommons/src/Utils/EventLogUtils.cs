@@ -30,7 +30,7 @@ namespace IXVEVO.ActiveHealth.Commons.Utils
         public static void WriteEntryInEvents(String msg, EventLogEntryType entryType, WindowsEventCodes code)
         {
             // The enum's numeric value becomes the event ID, e.g. ManufactureDate writes 6.
-            int codeNumber = int.Parse(Enum.Format(typeof(WindowsEventCodes), code, "D"));
+            int codeNumber = (int)code;
 
             try
             {
