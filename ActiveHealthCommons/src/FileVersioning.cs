@@ -165,13 +165,13 @@ namespace IXVEVO.ActiveHealth.Commons
 
             LOG.DebugFormat( "Added string: {0}", file.FullName );
 
-            string precedentValue;
+            string previousValue;
             lock( _stringsToWrite )
             {
-                if( _stringsToWrite.TryGetValue( file.FullName, out precedentValue ) )
+                if( _stringsToWrite.TryGetValue( file.FullName, out previousValue ) )
                 {
                     // Joined with Environment.NewLine, e.g. "a" then "b" gives "a\r\nb".
-                    _stringsToWrite[ file.FullName ] = precedentValue + Environment.NewLine + newValue;
+                    _stringsToWrite[ file.FullName ] = previousValue + Environment.NewLine + newValue;
                 }
                 else
                 {

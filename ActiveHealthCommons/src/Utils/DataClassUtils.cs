@@ -97,7 +97,7 @@ namespace IXVEVO.ActiveHealth.Commons.Utils
             if (oldEntries == null || newEntries == null)
                 throw new Exception("None of the lists can be null");
 
-            var returnStruct = new MergedLists<T>();
+            var merged = new MergedLists<T>();
 
             foreach(T newEntry in newEntries)
             {
@@ -105,18 +105,18 @@ namespace IXVEVO.ActiveHealth.Commons.Utils
                 T oldEntry = oldEntries.Find(e=>newEntry.ID == e.ID);
                 if (oldEntry==null)
                 {
-                    returnStruct.ToReturn.Add(newEntry);
-                    returnStruct.ToWrite.Add(newEntry);
+                    merged.ToReturn.Add(newEntry);
+                    merged.ToWrite.Add(newEntry);
                 }
                 else if (newEntry.Equals(oldEntry))
                 {
-                    returnStruct.ToWrite.Add(newEntry);
+                    merged.ToWrite.Add(newEntry);
                     oldEntries.Remove(oldEntry);
                 }
                 else
                 {
-                    returnStruct.ToWrite.Add(newEntry);
-                    returnStruct.ToReturn.Add(newEntry);
+                    merged.ToWrite.Add(newEntry);
+                    merged.ToReturn.Add(newEntry);
                     oldEntries.Remove(oldEntry);
                 }
             }
@@ -130,11 +130,11 @@ namespace IXVEVO.ActiveHealth.Commons.Utils
                 if (item.Detected == DATA_CLASS_DETECTED)
                 {
                     item.Detected = DATA_CLASS_MISSING;
-                    returnStruct.ToReturn.Add(item);
+                    merged.ToReturn.Add(item);
                 }
             }
 
-            return returnStruct;
+            return merged;
         }
 
 

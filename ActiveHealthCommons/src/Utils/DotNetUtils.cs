@@ -18,16 +18,16 @@ namespace IXVEVO.ActiveHealth.Commons.Utils
             {
                 try
                 {
-                    RegistryKey key4_5 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\v4\\Client");        
+                    RegistryKey key4 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\v4\\Client");        
 
                     // Both branches read the v4 Client key. A present "Release" value is what
                     // separates "4.5" from "4.0"; an "Install" value that is not an int never
                     // counts as 1.
-                    if (key4_5 != null && key4_5.GetValue("Install", 0) as int? == 1 && key4_5.GetValue("Release") != null)
+                    if (key4 != null && key4.GetValue("Install", 0) as int? == 1 && key4.GetValue("Release") != null)
                     {
                         return "4.5";
                     }
-                    else if (key4_5 != null && key4_5.GetValue("Install", 0) as int? == 1)
+                    else if (key4 != null && key4.GetValue("Install", 0) as int? == 1)
                     {
                         return "4.0";
                     }
