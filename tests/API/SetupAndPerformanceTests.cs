@@ -38,7 +38,7 @@ namespace ActiveHealth.Tests.API
                 monitor.SnapshotGenerated += snapshot => Interlocked.Increment(ref generated);
 
                 monitor.Start(Process.GetCurrentProcess().ProcessName, 100);
-                Thread.Sleep(500);
+                Poll.Until(() => Volatile.Read(ref generated) >= 2);
                 monitor.Stop();
                 string csv = Path.Combine(folder.Path, "performance.csv");
                 monitor.SaveCsvFile(csv);
@@ -96,7 +96,7 @@ namespace ActiveHealth.Tests.API
                 double? memory;
                 using (var process = Process.Start(probe, "10"))
                 {
-                    Thread.Sleep(500);
+                    Poll.Until(() => other.CurrentMemoryUsage != null);
                     memory = other.CurrentMemoryUsage;
                     process.Kill();
                 }
@@ -116,7 +116,7 @@ namespace ActiveHealth.Tests.API
             Assert.Null(running.CurrentMemoryUsage);
 
             running.StartCollecting();
-            Thread.Sleep(500);
+            Poll.Until(() => running.AverageCpuUsage != null && running.PeakMemoryUsage != null);
             running.StopCollecting();
             missing.StartCollecting();
             Thread.Sleep(300);
