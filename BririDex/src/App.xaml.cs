@@ -46,7 +46,7 @@ namespace BririDex
             if (DebugLog.IsDebug)
             {
                 DebugLog.LogDebugMessage("============Begin " + System.Windows.Forms.Application.ProductName + " v" +
-                                     System.Windows.Forms.Application.ProductVersion.ToString() + "============");
+                                     System.Windows.Forms.Application.ProductVersion + "============");
                 DebugLog.LogDebugMessage(Environment.CommandLine);
             }
 
@@ -62,7 +62,7 @@ namespace BririDex
                 Environment.Exit(0);
             }
 
-                string[] args = Environment.GetCommandLineArgs();
+            string[] args = Environment.GetCommandLineArgs();
 
             // Needs at least six arguments after the executable path: key, feedback type, source
             // id, target id, context id and context revision (args[1] to args[6]).
@@ -83,10 +83,10 @@ namespace BririDex
             saveData = new PayloadVM();
             // Each value is URI-decoded after trimming, so encoded spaces and separators from the
             // caller come back as plain text.
-            saveData.FeedbackType = GlobalObject.decodeURI(args[2].ToString().Trim());
-            _cfFeedbackType2 = GlobalObject.decodeURI(args[2].ToString().Trim());
-            saveData.SourceId = GlobalObject.decodeURI(args[3].ToString().Trim());
-            pcTargetId = GlobalObject.decodeURI(args[4].ToString().Trim());
+            saveData.FeedbackType = GlobalObject.decodeURI(args[2].Trim());
+            _cfFeedbackType2 = GlobalObject.decodeURI(args[2].Trim());
+            saveData.SourceId = GlobalObject.decodeURI(args[3].Trim());
+            pcTargetId = GlobalObject.decodeURI(args[4].Trim());
             _version = ";Version=" + getHPSFVersion();
             // "SysConfig" asks for the target id to be built from local system facts instead of
             // being taken from the argument.
@@ -108,18 +108,18 @@ namespace BririDex
                 // after the first '=' becomes the locale id; with no '=' the index throws and the
                 // locale stays empty.
                 saveData.PcTargetId = pcTargetId;
-                String[] LocaleAry = pcTargetId.Split('=');
+                String[] localeParts = pcTargetId.Split('=');
                 try
                 {
-                    _localeId = LocaleAry[1];
+                    _localeId = localeParts[1];
                 }
                 catch
                 {
                     //do nothing 
                 }
             }
-            saveData.ContextId_newSourcePoint = GlobalObject.decodeURI(args[5].ToString().Trim());
-            saveData.ContextRevision_newContext = GlobalObject.decodeURI(args[6].ToString().Trim());
+            saveData.ContextId_newSourcePoint = GlobalObject.decodeURI(args[5].Trim());
+            saveData.ContextRevision_newContext = GlobalObject.decodeURI(args[6].Trim());
 
             string strManufacturer = String.Empty;
             try
@@ -168,8 +168,8 @@ namespace BririDex
                 {
                     // A parent process whose name contains "hpsfreport" also counts as prompted
                     // feedback; any failure here leaves the flag unchanged.
-                    Process p = ProcessExtensions.GetParentProcess(Process.GetCurrentProcess());
-                    if (p != null && p.ProcessName.ToLowerInvariant().Contains("hpsfreport"))
+                    Process parent = ProcessExtensions.GetParentProcess(Process.GetCurrentProcess());
+                    if (parent != null && parent.ProcessName.ToLowerInvariant().Contains("hpsfreport"))
                         Report.IsPromptedFeedback = true;
                 }
             }
@@ -218,10 +218,10 @@ namespace BririDex
                     string sContents = reader.ReadToEnd();
                     reader.Close();
 
-                    string sTempContents = sContents.ToLower();
+                    string lowerContents = sContents.ToLower();
 
                     //PCBRAND is defined as PCBRAND=[""|SEDNA|COMPAQ|...]We check for substring value first to avoid finding  pcbrandfilename
-                    int pcBrandPos = sTempContents.IndexOf(searchStr.ToLower());
+                    int pcBrandPos = lowerContents.IndexOf(searchStr.ToLower());
 
                     // A match at position 0, an entry on the file's first line, is read too.
                     if (pcBrandPos >= 0)
@@ -248,8 +248,7 @@ namespace BririDex
 
         private static String getOSName()
         {
-            string osInfo = OSInformation.OSVersionString;
-            return osInfo;
+            return OSInformation.OSVersionString;
         }
 
         internal static String getGBU()
@@ -277,8 +276,7 @@ namespace BririDex
                 ManagementScope scope = new ManagementScope("\\\\localhost\\root\\" + nSpace);
                 ObjectQuery objectQuery = new ObjectQuery(query);
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, objectQuery);
-                ManagementObjectCollection collection = searcher.Get();
-                return collection;
+                return searcher.Get();
             }
             catch
             {
@@ -295,14 +293,14 @@ namespace BririDex
             }
             catch
             {
-                String RegistryKey = Environment.GetEnvironmentVariable("programfiles");
+                String programFiles = Environment.GetEnvironmentVariable("programfiles");
                 if (SharedCommon.Is64BitSystem)
                 {
                     // On 64-bit systems the path is built under the 32-bit Program Files folder.
-                    RegistryKey = Environment.GetEnvironmentVariable("ProgramFiles(x86)");
+                    programFiles = Environment.GetEnvironmentVariable("ProgramFiles(x86)");
                 }
 
-                return RegistryKey+ "\\MellaDor\\HP Support Framework\\Resources";
+                return programFiles + "\\MellaDor\\HP Support Framework\\Resources";
             }
         }
 
@@ -460,9 +458,9 @@ namespace BririDex
         {
             // The usage report is posted only if a close path set NeedToSendReport during the
             // session.
-            if (BririDex.Model.Report.NeedToSendReport)
+            if (Report.NeedToSendReport)
             {
-                BririDex.Model.Report.PostIISLog();
+                Report.PostIISLog();
             }
         }
     }
