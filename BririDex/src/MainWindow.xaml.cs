@@ -26,7 +26,7 @@ namespace BririDex
     {
         #region Data Members
 
-        public WebBrowserWindow wbo;
+        public WebBrowserWindow browserWindow;
         private int _originalZoom = 0;
         #endregion//Data Members
         private RelayCommand _closeCommand;
@@ -65,18 +65,18 @@ namespace BririDex
             }
             else
             {
-                // The browser view is created only when a network is available; if not, wbo stays
-                // null, and closing follows the non-browser path.
+                // The browser view is created only when a network is available; if not,
+                // browserWindow stays null, and closing follows the non-browser path.
                 if (NetworkInterface.GetIsNetworkAvailable())
                 {
                     try
                     {
-                        wbo = new WebBrowserWindow(resourceWindow.MainContentControl);
+                        browserWindow = new WebBrowserWindow(resourceWindow.MainContentControl);
                         this.DataContext = this;
                     }
                     catch
                     {
-                        wbo = null;
+                        browserWindow = null;
                     }
                 }
 
@@ -142,9 +142,9 @@ namespace BririDex
 
 			// With a browser view, the browser decides on the report; without one, a report is
 			// queued only when the CIP opt-in value is "1".
-			if (wbo != null)
+			if (browserWindow != null)
 			{
-				wbo.PreSendReport();
+				browserWindow.PreSendReport();
 			}
             else if (HPSFReporting.CIPOptin == "1")
             {
@@ -166,8 +166,7 @@ namespace BririDex
         private void ZoomValueChanged(double newValue)
         {
  
-            WebBrowserWindow tmpWbo = wbo;
-            if(wbo == null || wbo.WebBrowser == null || wbo.WebBrowser.Document == null) {
+            if(browserWindow == null || browserWindow.WebBrowser == null || browserWindow.WebBrowser.Document == null) {
                 return;
             }
 
@@ -177,9 +176,9 @@ namespace BririDex
             {
                 try
                 {
-                    IHTMLWindow2 C = (IHTMLWindow2)tmpWbo.WebBrowser.Document.Window.DomWindow;
-                    IHTMLScreen2 s = (IHTMLScreen2)C.screen;
-                    _originalZoom = s.deviceXDPI * 100 / 96;
+                    IHTMLWindow2 window = (IHTMLWindow2)browserWindow.WebBrowser.Document.Window.DomWindow;
+                    IHTMLScreen2 screen = (IHTMLScreen2)window.screen;
+                    _originalZoom = screen.deviceXDPI * 100 / 96;
                 }
                 catch
                 {
@@ -192,8 +191,8 @@ namespace BririDex
             object uniformZoom = (int)(newValue *  _originalZoom / 0.85);
             try
             {
-                IWebBrowser2 axIWeb = ((IWebBrowser2)tmpWbo.WebBrowser.ActiveXInstance);
-                axIWeb.ExecWB(OLECMDID.OLECMDID_OPTICAL_ZOOM, OLECMDEXECOPT.OLECMDEXECOPT_DONTPROMPTUSER, ref uniformZoom, IntPtr.Zero);
+                IWebBrowser2 browser = (IWebBrowser2)browserWindow.WebBrowser.ActiveXInstance;
+                browser.ExecWB(OLECMDID.OLECMDID_OPTICAL_ZOOM, OLECMDEXECOPT.OLECMDEXECOPT_DONTPROMPTUSER, ref uniformZoom, IntPtr.Zero);
             }
             catch
             {
@@ -221,9 +220,9 @@ namespace BririDex
         {
            // Closing can also run PreSendReport after OnCloseApp has already called it when
            // Shutdown closes this window.
-           if(!e.Cancel && wbo != null)
+           if(!e.Cancel && browserWindow != null)
            {
-               wbo.PreSendReport();
+               browserWindow.PreSendReport();
            }
 
            base.OnClosing(e);
