@@ -44,7 +44,7 @@ namespace BririDex.Model
             Report.SubmitClicked = true;
             Report.DynamicQuery = GetQueryString(app.saveData);
             Report.NeedToSendReport = false;
-            Report.PostIISLogAsyn();
+            Report.PostIISLogAsync();
 
             Application.Current.Shutdown();
         }

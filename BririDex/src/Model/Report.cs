@@ -30,7 +30,7 @@ namespace BririDex.Model
         public static bool SubmitClicked { get; set; }
         public static string DynamicQuery { get; set; }
 
-        public static bool AlreadySended { get; set; }
+        public static bool AlreadySent { get; set; }
 
         private static string _template = "default";
         public static string Template
@@ -42,7 +42,7 @@ namespace BririDex.Model
             }
         }
 
-        internal static void PostIISLogAsyn()
+        internal static void PostIISLogAsync()
         {
             // Runs on a separate thread so the WMI, UI Automation and network calls don't block
             // the caller.
@@ -56,8 +56,8 @@ namespace BririDex.Model
             {
                 // The check and set are not atomic, so two threads entering at once could both
                 // send.
-                if (AlreadySended) return;
-                AlreadySended = true;
+                if (AlreadySent) return;
+                AlreadySent = true;
 
                 int maxExceptionLength = 200;
                 // Caps the error text at 200 characters to keep the query string short.
@@ -136,7 +136,6 @@ namespace BririDex.Model
         {
             get
             {
-                string uuid = "";
                 try
                 {
                     using (var regKey = Registry.LocalMachine.OpenSubKey(@"Software\" + SharedCommon.Set64BitPath() + @"MellaDor\System Properties"))
@@ -153,7 +152,7 @@ namespace BririDex.Model
                 {
                 }
 
-                return uuid;
+                return "";
             }
         }
 
@@ -169,12 +168,12 @@ namespace BririDex.Model
                     var osArch = "";
                     var systemVersion = "";
 
-                    foreach (ManagementObject obj in objOsSearcher.Get())
+                    foreach (ManagementObject os in objOsSearcher.Get())
                     {
                         // If several objects are returned, the last one's values are used.
-                        osSKU = obj["OperatingSystemSKU"].ToString() + ".";
-                        osArch = obj["OSArchitecture"].ToString();
-                        systemVersion = obj["Version"].ToString();
+                        osSKU = os["OperatingSystemSKU"].ToString() + ".";
+                        osArch = os["OSArchitecture"].ToString();
+                        systemVersion = os["Version"].ToString();
                     }
 
                     // Environment.OSVersion is the fallback when the WMI version string is missing
@@ -234,10 +233,10 @@ namespace BririDex.Model
                     }
                 }
 
-                var myComputer = new ManagementObjectSearcher("Select * from Win32_ComputerSystemProduct");
+                var productSearcher = new ManagementObjectSearcher("Select * from Win32_ComputerSystemProduct");
                 try
                 {
-                    foreach (ManagementObject mo in myComputer.Get())
+                    foreach (ManagementObject mo in productSearcher.Get())
                     {
                         if (mo["SKUNumber"] != null && !string.IsNullOrEmpty(mo["SKUNumber"].ToString()))
                         {
@@ -247,13 +246,13 @@ namespace BririDex.Model
                         {
                             // Falls back to the SystemSKU in root\wmi when SKUNumber is absent or
                             // empty.
-                            var myComputer2 = new ManagementObjectSearcher(@"root\wmi", "Select * from MS_SystemInformation");
-                            foreach (ManagementObject mo2 in myComputer2.Get())
+                            var skuSearcher = new ManagementObjectSearcher(@"root\wmi", "Select * from MS_SystemInformation");
+                            foreach (ManagementObject mo2 in skuSearcher.Get())
                             {
                                 sValue = mo2["SystemSKU"].ToString();
                             }
 
-                            myComputer2.Dispose();
+                            skuSearcher.Dispose();
                         }
                     }
 
@@ -267,7 +266,7 @@ namespace BririDex.Model
                 }
                 finally
                 {
-                    myComputer.Dispose();
+                    productSearcher.Dispose();
                 }
 
                 return sValue;
@@ -343,10 +342,10 @@ namespace BririDex.Model
                 var element = window.FindFirst(TreeScope.Subtree, new PropertyCondition(AutomationElement.AutomationIdProperty, "SerialNumberValue"));
                 if (element != null)
                 {
-                    var ss = (string)element.GetCurrentPropertyValue(AutomationElement.HelpTextProperty);
-                    int start = ss.IndexOf("[");
-                    int end = ss.IndexOf(" ", start + 2);
-                    return ss.Substring(start + 2, end - start - 2);
+                    var helpText = (string)element.GetCurrentPropertyValue(AutomationElement.HelpTextProperty);
+                    int start = helpText.IndexOf("[");
+                    int end = helpText.IndexOf(" ", start + 2);
+                    return helpText.Substring(start + 2, end - start - 2);
                 }
             }
             catch
@@ -367,10 +366,10 @@ namespace BririDex.Model
                 var element = window.FindFirst(TreeScope.Subtree, new PropertyCondition(AutomationElement.AutomationIdProperty, "ProductNumberValue"));
                 if (element != null)
                 {
-                    var ss = (string)element.GetCurrentPropertyValue(AutomationElement.HelpTextProperty);
-                    int start = ss.IndexOf("[");
-                    int end = ss.IndexOf(" ]", start + 2);
-                    return ss.Substring(start + 2, end - start - 2);
+                    var helpText = (string)element.GetCurrentPropertyValue(AutomationElement.HelpTextProperty);
+                    int start = helpText.IndexOf("[");
+                    int end = helpText.IndexOf(" ]", start + 2);
+                    return helpText.Substring(start + 2, end - start - 2);
                 }
             }
             catch

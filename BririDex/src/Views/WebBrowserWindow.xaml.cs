@@ -514,7 +514,7 @@ namespace BririDex.Views {
             Report.DynamicQuery = GetQueryString();
             Report.NeedToSendReport = false;
 
-            Report.PostIISLogAsyn();
+            Report.PostIISLogAsync();
             IsWebBrowserVisible = Visibility.Collapsed;
             IsThankYouVisible = Visibility.Visible;
             _owner.Height = 400;
