@@ -67,8 +67,8 @@ namespace BririDex.Views {
             _placementTarget = placementTarget;
             var win = Window.GetWindow(placementTarget);
             _owner = win as MainWindow;
-            win.LocationChanged += (param0, param1) => this.OnSizeLocationChanged();
-            _placementTarget.SizeChanged += (param0, param1) => this.OnSizeLocationChanged();
+            win.LocationChanged += (sender, args) => this.OnSizeLocationChanged();
+            _placementTarget.SizeChanged += (sender, args) => this.OnSizeLocationChanged();
             wbMain.Navigating += new WebBrowserNavigatingEventHandler(wbMain_Navigating);
             wbMain.DocumentCompleted += new WebBrowserDocumentCompletedEventHandler(wbMain_DocumentCompleted);
             wbMain.IsWebBrowserContextMenuEnabled = false;
@@ -91,7 +91,7 @@ namespace BririDex.Views {
             }
             else
             {
-                win.IsVisibleChanged += (param0, param1) =>
+                win.IsVisibleChanged += (sender, args) =>
                     {
                         try
                         {
@@ -160,22 +160,22 @@ namespace BririDex.Views {
                 // window, plus padding. For example, 300 + (400 - 300) + 20 = 420. Both height and
                 // width are capped at the work area.
                 double borderAdditionalHeight = isThankYouPage ? 10 : 20;
-                double _height = currentDoc.Body.ScrollRectangle.Height + (_owner.Height - this.Height) + borderAdditionalHeight;
-                double _width = _CFConfig.CurrentTemplate.Width;
+                double height = currentDoc.Body.ScrollRectangle.Height + (_owner.Height - this.Height) + borderAdditionalHeight;
+                double width = _CFConfig.CurrentTemplate.Width;
                 double maxWidth = System.Windows.SystemParameters.WorkArea.Width;
                 double maxHeight = System.Windows.SystemParameters.WorkArea.Height;
-                if (_width > maxWidth)
-                    _width = maxWidth;
-                if (_height > maxHeight)
-                    _height = maxHeight;
+                if (width > maxWidth)
+                    width = maxWidth;
+                if (height > maxHeight)
+                    height = maxHeight;
 
                 // This asks OnSizeLocationChanged to measure once more after the owner has been
                 // resized.
                 if(setLocation)
                     reResize = true;
 
-                _owner.Height = _height;
-                _owner.Width = _width;
+                _owner.Height = height;
+                _owner.Width = width;
 
                 // Content taller than the capped height stays reachable by scrolling.
                 currentDoc.Body.SetAttribute("scroll", "auto");
@@ -188,7 +188,7 @@ namespace BririDex.Views {
                     // The screen's working area is in device pixels, and M11 converts it to WPF
                     // units. For example, 1920 px at 150% gives 1280, and half of that is 640.
                     _owner.Left = screen.Bounds.X + screen.WorkingArea.Width * mw.CompositionTarget.TransformFromDevice.M11 / 2 - _owner.ActualWidth / 2;
-                    _owner.Top = screen.Bounds.Y + screen.@WorkingArea.Height * mw.CompositionTarget.TransformFromDevice.M11 / 2 - _owner.ActualHeight / 2;
+                    _owner.Top = screen.Bounds.Y + screen.WorkingArea.Height * mw.CompositionTarget.TransformFromDevice.M11 / 2 - _owner.ActualHeight / 2;
                 }
             }
             catch
@@ -227,7 +227,7 @@ namespace BririDex.Views {
                         _owner.Visibility = Visibility.Visible;
 
                         // With UI language "de-DE" the address is CFBaseURL + "de-DE/" + FileName.
-                        wbMain.Navigate((ServerUtil.CFBaseURL + SupportAssistantCommon.UILanguage + "/" + _CFConfig.CurrentTemplate.FileName));
+                        wbMain.Navigate(ServerUtil.CFBaseURL + SupportAssistantCommon.UILanguage + "/" + _CFConfig.CurrentTemplate.FileName);
                         wbMainThankYou.Navigate(ServerUtil.CFBaseURL + SupportAssistantCommon.UILanguage + "/" + _CFConfig.CurrentTemplate.ClosurePage);
                     }));
                 }
@@ -256,13 +256,13 @@ namespace BririDex.Views {
             }
         }
 
-        private Visibility _webBrowervisible;
+        private Visibility _webBrowserVisible;
         public Visibility IsWebBrowserVisible
         {
-            get { return _webBrowervisible; }
+            get { return _webBrowserVisible; }
             set
             {
-                _webBrowervisible = value;
+                _webBrowserVisible = value;
                 OnPropertyChanged("IsWebBrowserVisible");
             }
         }
@@ -326,11 +326,11 @@ namespace BririDex.Views {
                     //for loop, do initial check for text area
                     foreach (string key in _CFConfig.CurrentTemplate.TextGroups.Keys)
                     {
-                        HtmlElement promotitleArea = currentDoc.GetElementById(_CFConfig.CurrentTemplate.TextGroups[key]);
+                        HtmlElement counterLabel = currentDoc.GetElementById(_CFConfig.CurrentTemplate.TextGroups[key]);
                         // The label's starting text, which still holds %count%, is kept in an
                         // attribute because each tick overwrites InnerText and would otherwise
                         // lose the placeholder.
-                        promotitleArea.SetAttribute("originalText", promotitleArea.InnerText);
+                        counterLabel.SetAttribute("originalText", counterLabel.InnerText);
                     }
                     watchTimer = new System.Windows.Forms.Timer();
                     watchTimer.Interval = 500;
@@ -387,9 +387,9 @@ namespace BririDex.Views {
                     Environment.Exit(0);
                 }
                 //Remove footer on thank you page
-                HtmlElementCollection paragraphS = currentDocThankYou.GetElementsByTagName("p");
+                HtmlElementCollection paragraphs = currentDocThankYou.GetElementsByTagName("p");
                 // This relies on the closing page having at least four p elements.
-                paragraphS[3].InnerText = "";
+                paragraphs[3].InnerText = "";
 
             }
             catch (Exception ex)
@@ -416,8 +416,8 @@ namespace BririDex.Views {
                 foreach (string keyTextGroup in _CFConfig.CurrentTemplate.TextGroups.Keys)
                 {
                     HtmlElement textArea = currentDoc.GetElementById(keyTextGroup);
-                    HtmlElement promotitleArea = currentDoc.GetElementById(_CFConfig.CurrentTemplate.TextGroups[keyTextGroup]);
-                    promotitleArea.InnerText = promotitleArea.GetAttribute("originalText").Replace("%count%", (int.Parse(_CFConfig.CurrentTemplate.FeedbackLimit) - textArea.GetAttribute("value").Length).ToString());
+                    HtmlElement counterLabel = currentDoc.GetElementById(_CFConfig.CurrentTemplate.TextGroups[keyTextGroup]);
+                    counterLabel.InnerText = counterLabel.GetAttribute("originalText").Replace("%count%", (int.Parse(_CFConfig.CurrentTemplate.FeedbackLimit) - textArea.GetAttribute("value").Length).ToString());
                 }
             }
             catch
@@ -433,10 +433,10 @@ namespace BririDex.Views {
         private void Body_KeyDown(object sender, HtmlElementEventArgs e)
         {
             // Disable refresh
-            if (e.KeyPressedCode == 116)
+            if (e.KeyPressedCode == (int)Keys.F5)
                 e.ReturnValue = false;
 
-            if (Keyboard.IsKeyDown(Key.Escape) || (Keyboard.Modifiers == ModifierKeys.Alt && e.KeyPressedCode == 115))
+            if (Keyboard.IsKeyDown(Key.Escape) || (Keyboard.Modifiers == ModifierKeys.Alt && e.KeyPressedCode == (int)Keys.F4))
             {
                 // The report flag has to be set before the owner closes.
                 this.PreSendReport();
@@ -594,11 +594,11 @@ namespace BririDex.Views {
                 }
 
                 var source = (HwndSource)PresentationSource.FromVisual(_owner);
-                var matrix = source.CompositionTarget;
+                var target = source.CompositionTarget;
                 // MoveWindow works in physical pixels, so both points are converted from WPF units
                 // to device units.
-                topleft = matrix.TransformToDevice.Transform(topleft);
-                bottomright = matrix.TransformToDevice.Transform(bottomright);
+                topleft = target.TransformToDevice.Transform(topleft);
+                bottomright = target.TransformToDevice.Transform(bottomright);
 
                 var topleftInScreen = new Win32.POINT(topleft);
                 Win32.ClientToScreen(source.Handle, ref topleftInScreen);
