@@ -105,8 +105,8 @@ namespace BririDex.Model
         {
             // A new CfProcessing is created on every click, so no state carries over between
             // clicks.
-            CfProcessing shower = new CfProcessing();
-            shower.ShowOnlinePrivacy();
+            CfProcessing processor = new CfProcessing();
+            processor.ShowOnlinePrivacy();
         }
 
         /// <summary>
@@ -786,7 +786,7 @@ namespace BririDex.Model
         private string _resourceTitle = null;
         private string _feedbackText = null;
         private UserControl _currentusercontrol = null;
-        private UserControl _currenoverlaycontrol = null;
+        private UserControl _currentoverlaycontrol = null;
         private Visibility _overlayvisible = Visibility.Hidden;
         private RelayCommand _closeCommand;
 
@@ -850,7 +850,7 @@ namespace BririDex.Model
             // The sender carries the visibility as a boxed bool. Other sender types are ignored.
             if (sender is bool)
             {
-                if ((bool)sender == true)
+                if ((bool)sender)
                 {
                     IsOverLayVisible = Visibility.Visible;
                 }
@@ -972,15 +972,15 @@ namespace BririDex.Model
             {
                 // Until an overlay content event arrives, the overlay shows a new PrivacyOverlay,
                 // created on the first read.
-                if (_currenoverlaycontrol == null)
+                if (_currentoverlaycontrol == null)
                 {
-                    _currenoverlaycontrol = new PrivacyOverlay();
+                    _currentoverlaycontrol = new PrivacyOverlay();
                 }
-                return _currenoverlaycontrol;
+                return _currentoverlaycontrol;
             }
             set
             {
-                _currenoverlaycontrol = value;
+                _currentoverlaycontrol = value;
                 OnPropertyChanged("OverlayContent");
             }
         }
@@ -1019,7 +1019,7 @@ namespace BririDex.Model
     {
         string _ok = null;
         bool _privacyVisibility = false;
-        string _privacyOverylayTitle = null;
+        string _privacyOverlayTitle = null;
         string _cfPrivacyStatement = null;
         string _privacyStatement = null;
         string _privacyLinkText = null;
@@ -1069,20 +1069,20 @@ namespace BririDex.Model
         /// <summary>
         /// property privacy overlay title(window title)
         /// </summary>
-        public string PrivacyOverylayTitle
+        public string PrivacyOverlayTitle
         {
             get
             {
-                if (_privacyOverylayTitle == null)
+                if (_privacyOverlayTitle == null)
                 {
-                    _privacyOverylayTitle = Translations.Instance.GetTranslationFromKey("Cust_Fbck_loc_privacy_title");
+                    _privacyOverlayTitle = Translations.Instance.GetTranslationFromKey("Cust_Fbck_loc_privacy_title");
                 }
-                return _privacyOverylayTitle;
+                return _privacyOverlayTitle;
             }
             set
             {
-                _privacyOverylayTitle = value;
-                OnPropertyChanged("PrivacyOverylayTitle");
+                _privacyOverlayTitle = value;
+                OnPropertyChanged("PrivacyOverlayTitle");
             }
         }
 
@@ -1092,8 +1092,8 @@ namespace BririDex.Model
         /// <param name="obj">reserved not used</param>
         private void LinkToOnlinePrivacy(object obj)
         {
-            CfProcessing shower = new CfProcessing();
-            shower.ShowOnlinePrivacy();
+            CfProcessing processor = new CfProcessing();
+            processor.ShowOnlinePrivacy();
         }
 
         /// <summary>
