@@ -65,7 +65,7 @@ namespace BririDex.Model
                 CurrentTemplate = Templates[rndTemplate];
 
                 // The report's Auto flag depends on this name differing from "default".
-                Model.Report.Template = CurrentTemplate.Name;
+                Report.Template = CurrentTemplate.Name;
 
                 if (DebugLog.IsDebug) DebugLog.LogDebugMessage("Web template URL: " + specUrl);
                 if (DebugLog.IsDebug) DebugLog.LogDebugMessage("Current template name: " + this.CurrentTemplate.Name);
@@ -148,11 +148,11 @@ namespace BririDex.Model
 
                 }
 
-                foreach (XmlNode TxtNode in cfTemplateNode.SelectNodes("TextGroups/TextArea"))
+                foreach (XmlNode textNode in cfTemplateNode.SelectNodes("TextGroups/TextArea"))
                 {
                     // Maps a text area id to its counter id; duplicate ids throw as with the radio
                     // groups.
-                    TextGroups.Add(TxtNode.Attributes["id"].Value, TxtNode.Attributes["counterId"].Value);
+                    TextGroups.Add(textNode.Attributes["id"].Value, textNode.Attributes["counterId"].Value);
                 }
             }
         }

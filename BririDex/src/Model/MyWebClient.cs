@@ -10,9 +10,9 @@ namespace BririDex.Model
 	{
         protected override WebRequest GetWebRequest(Uri uri)
         {
-            WebRequest cwr = base.GetWebRequest(uri);
-            cwr.Timeout = 5000;
-            return cwr;
+            WebRequest request = base.GetWebRequest(uri);
+            request.Timeout = 5000;
+            return request;
         }
 	}
 }

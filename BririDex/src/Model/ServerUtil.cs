@@ -24,8 +24,7 @@ namespace BririDex.Model
                     return ServerUtil.serverLocation;
                 }
 
-                string serverName = string.Empty;
-                serverName = ServerUtil.GetValueAsString(@"Software\" + IXVEVO.SupportFramework.Common.AppProperties.SharedCommon.Set64BitPath() + @"MellaDor\CPSS8", "ServerName");
+                string serverName = ServerUtil.GetValueAsString(@"Software\" + IXVEVO.SupportFramework.Common.AppProperties.SharedCommon.Set64BitPath() + @"MellaDor\CPSS8", "ServerName");
                 if (string.IsNullOrEmpty(serverName))
                 {
                     // Used when the registry has no ServerName value or it is empty.
