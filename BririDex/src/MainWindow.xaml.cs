@@ -113,7 +113,7 @@ namespace BririDex
                 if (value != _zoomValue) { _zoomValue = value; OnPropertyChanged("ZoomViewer"); ZoomValueChanged(_zoomValue); }
             }
         }
-        #endregion|Zoom Viewer
+        #endregion
 
 
 		#region CloseCommand
