@@ -22,55 +22,55 @@ namespace ContactTechnicalSupport.Model
         /// </summary>
         internal static string GetActiveCheckCount()
         {
-            var SecItem = new System.Collections.Generic.List<string>();
-            var WarnItem = new System.Collections.Generic.List<string>();
+            var alertTitles = new System.Collections.Generic.List<string>();
+            var warningTitles = new System.Collections.Generic.List<string>();
             if (File.Exists(SupportAssistantCommon.LogsPath + "HealthCheckAC.xml"))
             {
-                var hca = new XmlDocument();
-                hca.Load(SupportAssistantCommon.LogsPath + "HealthCheckAC.xml");
+                var activeCheck = new XmlDocument();
+                activeCheck.Load(SupportAssistantCommon.LogsPath + "HealthCheckAC.xml");
 
                 // The persistence file is optional; a null document means no issue is treated as
                 // postponed or deleted by date.
-                XmlDocument hcp = null;
+                XmlDocument persistence = null;
                 if (File.Exists(_LogsPath + "HC_Persistance.xml"))
                 {
-                    hcp = new XmlDocument();
-                    hcp.Load(_LogsPath + "HC_Persistance.xml");
+                    persistence = new XmlDocument();
+                    persistence.Load(_LogsPath + "HC_Persistance.xml");
                 }
 
-                XmlDocument his = null;
+                XmlDocument solutions = null;
                 if (File.Exists(_LogsPath + "hc_solutions.xml"))
                 {
-                    his = new XmlDocument();
-                    his.Load(_LogsPath + "hc_solutions.xml");
+                    solutions = new XmlDocument();
+                    solutions.Load(_LogsPath + "hc_solutions.xml");
                 }
 
-                XmlNodeList xml_prob_issue = hca.SelectNodes("HC_ACheck/ISSUE");
-                for (int i = 0; i < xml_prob_issue.Count; i++)
+                XmlNodeList issues = activeCheck.SelectNodes("HC_ACheck/ISSUE");
+                for (int i = 0; i < issues.Count; i++)
                 {
                     // An ISSUE without a GUID attribute or STATUS child throws here, and the
                     // exception is not caught in this method.
-                    string strGuidVal = xml_prob_issue[i].Attributes["GUID"].Value;
+                    string guid = issues[i].Attributes["GUID"].Value;
 
-                    string detectionStatus = xml_prob_issue[i].SelectSingleNode("STATUS").InnerText;
+                    string detectionStatus = issues[i].SelectSingleNode("STATUS").InnerText;
 
                     //ignored or installed or remind me later items are not counted in Active check count.
-                    if (!IsIgnoredIssue(strGuidVal, hcp, false))
+                    if (!IsIgnoredIssue(guid, persistence, false))
                     {
                         // Only issues with FREEINFO/TYPE are counted. These are counted even when
                         // STATUS is not "Detected", so the status test affects nothing else.
-                        bool isHPA = xml_prob_issue[i].SelectSingleNode("FREEINFO/TYPE") != null;
+                        bool isHPA = issues[i].SelectSingleNode("FREEINFO/TYPE") != null;
                         if (detectionStatus == "Detected" || isHPA)
                         {
                             if (isHPA)
                             {
-                                if (xml_prob_issue[i].SelectSingleNode("FREEINFO/SEVERITY") != null && xml_prob_issue[i].SelectSingleNode("FREEINFO/SEVERITY").InnerText == "Alert")
+                                if (issues[i].SelectSingleNode("FREEINFO/SEVERITY") != null && issues[i].SelectSingleNode("FREEINFO/SEVERITY").InnerText == "Alert")
                                 {
-                                    SecItem.Add(((XmlElement)xml_prob_issue[i]).SelectSingleNode("FREEINFO/TITLE").InnerText);
+                                    alertTitles.Add(issues[i].SelectSingleNode("FREEINFO/TITLE").InnerText);
                                 }
-                                else if (xml_prob_issue[i].SelectSingleNode("FREEINFO/SEVERITY") != null && xml_prob_issue[i].SelectSingleNode("FREEINFO/SEVERITY").InnerText == "Warning")
+                                else if (issues[i].SelectSingleNode("FREEINFO/SEVERITY") != null && issues[i].SelectSingleNode("FREEINFO/SEVERITY").InnerText == "Warning")
                                 {
-                                    WarnItem.Add(((XmlElement)xml_prob_issue[i]).SelectSingleNode("FREEINFO/TITLE").InnerText);
+                                    warningTitles.Add(issues[i].SelectSingleNode("FREEINFO/TITLE").InnerText);
                                 }
                             }
                         }
@@ -79,9 +79,9 @@ namespace ContactTechnicalSupport.Model
             }
 
             // Titles are deduplicated, so two issues sharing a title count once.
-            var SecCount = SecItem.Select(d => d).Distinct();
-            var WarnCount = WarnItem.Select(d => d).Distinct();
-            return SecCount.Count() + "-" + WarnCount.Count();
+            var distinctAlerts = alertTitles.Distinct();
+            var distinctWarnings = warningTitles.Distinct();
+            return distinctAlerts.Count() + "-" + distinctWarnings.Count();
         }
 
         /// <summary>
@@ -97,15 +97,15 @@ namespace ContactTechnicalSupport.Model
             var retryTimes = GetRetryTimes();
             // The fallback retry limit is 2 but is used only if GetRetryTimes returns null, which
             // it never does; in practice the limit is the configured value or 3.
-            var hpsfLove = 2;
+            var retryLimit = 2;
             if (retryTimes != null)
             {
-                hpsfLove = retryTimes.Value;
+                retryLimit = retryTimes.Value;
             }
             // Failure means the GUID is in HPSF_Failed.xml or its Retry count has reached the
             // limit. Because any listed GUID already counts as failed, the retry count only
             // matters when the file is unreadable by IsFailedIssue.
-            isFailed = IsFailedIssue(guid) || (GetFailedIssueRetryCount(guid) >= hpsfLove);
+            isFailed = IsFailedIssue(guid) || (GetFailedIssueRetryCount(guid) >= retryLimit);
             if (!includePending)
             {
                 isProcessing = IsPendingIssue(guid);
@@ -120,17 +120,17 @@ namespace ContactTechnicalSupport.Model
 
                     DateTimeFormatInfo dateTimeFormat = new System.Globalization.CultureInfo("en-US").DateTimeFormat;
                     // Today at midnight, so the comparison below works on whole days.
-                    DateTime dt_t = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, dateTimeFormat.Calendar);
+                    DateTime today = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, dateTimeFormat.Calendar);
 
                     // Date must parse in invariant culture; a malformed value throws out of the
                     // count.
-                    DateTime dt_h = DateTime.Parse(xmlPersNode.Attributes["Date"].Value, System.Globalization.CultureInfo.InvariantCulture);
+                    DateTime storedDate = DateTime.Parse(xmlPersNode.Attributes["Date"].Value, System.Globalization.CultureInfo.InvariantCulture);
                     var xmlState = (xmlPersNode.Attributes["Activity"] == null || string.IsNullOrEmpty(xmlPersNode.Attributes["Activity"].Value)) ? "" : xmlPersNode.Attributes["Activity"].Value.ToLowerInvariant();
                     // With no Activity attribute, a date more than five years ahead marks the
                     // entry deleted. For example, a stored date of 2099-01-01 would qualify.
                     if (xmlPersNode.Attributes["Activity"] == null)
                     {
-                        if (dt_h > dt_t.AddYears(5))
+                        if (storedDate > today.AddYears(5))
                         {
                             xmlState = "deleted";
                         }
@@ -144,10 +144,10 @@ namespace ContactTechnicalSupport.Model
                         }
                     }
 
-                    DateTime dt = new DateTime(dt_h.Year, dt_h.Month, dt_h.Day);
+                    DateTime storedDay = new DateTime(storedDate.Year, storedDate.Month, storedDate.Day);
                     // A future date means "remind me later" is still in effect, so the issue is
                     // hidden until that day passes.
-                    isIgnored = (dt > dt_t || xmlState == "deleted" || xmlState == "installedinpostponedList".ToLowerInvariant());
+                    isIgnored = (storedDay > today || xmlState == "deleted" || xmlState == "installedinpostponedList".ToLowerInvariant());
                 }
             }
 
@@ -162,7 +162,6 @@ namespace ContactTechnicalSupport.Model
         {
             try
             {
-                int retrytimes = 3;
                 string path = "";
                 string appPath = IXVEVO.SupportFramework.Common.AppProperties.SupportAssistantCommon.MainAppPath;
                 if (!string.IsNullOrEmpty(appPath))
@@ -173,31 +172,30 @@ namespace ContactTechnicalSupport.Model
                 // 64-bit systems, plain Program Files otherwise.
                 if (string.IsNullOrEmpty(path))
                 {
-                    var fpath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+                    var programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
                     if (string.IsNullOrEmpty(SharedCommon.Set64BitPath()))
                     {
-                        fpath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+                        programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
                     }
 
-                    path = Path.Combine(fpath, "MellaDor\\HP Support Framework\\Resources\\HPSF_Config.dll");
+                    path = Path.Combine(programFiles, "MellaDor\\HP Support Framework\\Resources\\HPSF_Config.dll");
                 }
                 var assembly = System.Reflection.Assembly.LoadFile(path);
-                Stream strm = assembly.GetManifestResourceStream("HPSF_Config.HPSF_CONFIG.xml");
+                Stream stream = assembly.GetManifestResourceStream("HPSF_Config.HPSF_CONFIG.xml");
 
-                StreamReader reader = new StreamReader(strm);
+                StreamReader reader = new StreamReader(stream);
                 XmlDocument xmlDocument = new XmlDocument();
                 xmlDocument.LoadXml(reader.ReadToEnd());
                 reader.Close();
                 reader.Dispose();
-                strm.Close();
-                strm.Dispose();
+                stream.Close();
+                stream.Dispose();
 
                 XmlNodeList rootNode = xmlDocument.SelectNodes("/HPSF_CONFIG/MAINTAIN");
                 XmlNode rootElement = rootNode[0];
                 XmlNode analysisNode = rootElement["Analysis"];
 
-                retrytimes = Convert.ToInt32(analysisNode["HPSFRetry"].InnerText);
-                return retrytimes;
+                return Convert.ToInt32(analysisNode["HPSFRetry"].InnerText);
             }
             catch
             { }
