@@ -47,7 +47,7 @@ namespace ContactTechnicalSupport.Model
             errorInfo.ShowMessageInOfficialRelease = false;
             // Null means the ContactOption registry key is missing; an empty string means the
             // WebService value is absent or not an absolute URI. Both fail here.
-            string webServiceUrl = GetWebServiceRUL();
+            string webServiceUrl = GetWebServiceURL();
 
             if (String.IsNullOrEmpty(webServiceUrl))
             {
@@ -62,7 +62,7 @@ namespace ContactTechnicalSupport.Model
             {
                 // Checked before any request is built, so no callback is registered and no wait
                 // happens when offline.
-                if (SharedCommon.IsNetworkAvailable == false)
+                if (!SharedCommon.IsNetworkAvailable)
                 {
                     errorInfo.ErrorCode = ErrorCode.UNKNOWN;
                     errorInfo.Message = "Network is not available";
@@ -79,7 +79,7 @@ namespace ContactTechnicalSupport.Model
                 // The request is two asynchronous stages, stream then response. Each stage gets
                 // its own time-out registration, so the total wait can reach twice
                 // GetCCLSTimeout().
-                IAsyncResult asyncResult = (IAsyncResult)request.BeginGetRequestStream(new AsyncCallback(GetRequestStreamCallback), request);
+                IAsyncResult asyncResult = request.BeginGetRequestStream(new AsyncCallback(GetRequestStreamCallback), request);
                 // executeOnlyOnce is true, so the wait fires once; timeout is true only if the
                 // stream stage has not completed within the limit.
                 ThreadPool.RegisterWaitForSingleObject(asyncResult.AsyncWaitHandle, ResponseTimeoutCallback, request, GetCCLSTimeout(), true);
@@ -132,7 +132,7 @@ namespace ContactTechnicalSupport.Model
         /// Exposes the exact JSON body that would be posted, built fresh on each read, so DateTime
         /// and Offset reflect the moment of reading.
         /// </summary>
-        public  string GetWorkingHoursParameters
+        public string GetWorkingHoursParameters
         {
             get
             {
@@ -147,7 +147,7 @@ namespace ContactTechnicalSupport.Model
         /// </summary>
         public static int GetCCLSTimeout()
         {
-            int cclTimeout = 60000;
+            int cclsTimeout = 60000;
             try
             {
                 RegistryKey localRegistryKey = Registry.LocalMachine.OpenSubKey(@"Software\" + SharedCommon.Set64BitPath() + @"MellaDor\HPActiveSupport\HPSF\ContactOption");
@@ -164,16 +164,16 @@ namespace ContactTechnicalSupport.Model
                     // digit string overflows ToInt32 or the multiplication; the overflow exception
                     // is swallowed and the default is kept.
                     if (Regex.IsMatch(timeOut, @"^[0-9]+$"))
-                        cclTimeout = Convert.ToInt32(timeOut) * 1000;
+                        cclsTimeout = Convert.ToInt32(timeOut) * 1000;
                 }
             }
             catch (Exception)
             {
             }
 
-            return cclTimeout;
+            return cclsTimeout;
         }
-        private static string GetWebServiceRUL()
+        private static string GetWebServiceURL()
         {
             RegistryKey localRegistryKey = Registry.LocalMachine.OpenSubKey(@"Software\" + SharedCommon.Set64BitPath() + @"MellaDor\HPActiveSupport\HPSF\ContactOption");
             if (localRegistryKey == null)
@@ -215,7 +215,7 @@ namespace ContactTechnicalSupport.Model
             {
                 HttpWebRequest request = (HttpWebRequest)asynchronousResult.AsyncState;
 
-                Stream usrLoginPostData = request.EndGetRequestStream(asynchronousResult);
+                Stream requestStream = request.EndGetRequestStream(asynchronousResult);
 
                 // Prepare POST body
                 string postString = PrepareParameters();
@@ -229,12 +229,12 @@ namespace ContactTechnicalSupport.Model
                 }
 
                 // Send post data
-                usrLoginPostData.Write(postData, 0, postData.Length);
+                requestStream.Write(postData, 0, postData.Length);
                 // The stream is closed before BeginGetResponse because the request body must be
                 // complete before a response can be requested.
-                usrLoginPostData.Close();
+                requestStream.Close();
 
-                IAsyncResult asyncResult = (IAsyncResult)request.BeginGetResponse(new AsyncCallback(GetResponseCallback), request);
+                IAsyncResult asyncResult = request.BeginGetResponse(new AsyncCallback(GetResponseCallback), request);
                 ThreadPool.RegisterWaitForSingleObject(asyncResult.AsyncWaitHandle, ResponseTimeoutCallback, request, GetCCLSTimeout(), true);
             }
             catch (Exception ex)
@@ -282,8 +282,7 @@ namespace ContactTechnicalSupport.Model
         {
             GetWorkingHoursParameters parameters = new GetWorkingHoursParameters();
 
-            string serialized = JsonHelper.JsonSerializer<GetWorkingHoursParameters>(parameters);
-            return serialized;
+            return JsonHelper.JsonSerializer<GetWorkingHoursParameters>(parameters);
         }
 
         // The following method is invoked by the ServicePointManager to verify the server's certificate

@@ -31,7 +31,7 @@ namespace ContactTechnicalSupport.Model
         private ManualResetEvent _allDone = new ManualResetEvent(false);
         private bool _timeout = false;
         private string _exceptionMessage;
-        private string _incomingChannels;
+        private string _incomingChannel;
         private CareforceCase _CFCase;
 
         public SFDCClient()
@@ -42,10 +42,10 @@ namespace ContactTechnicalSupport.Model
         /// Returns SUCCEED only when a case number came back. For CallMe it also needs
         /// ReturnMessage "success" (any case) and a wait time.
         /// </summary>
-        public ErrorInfo GetCase(string incomingChannels, out CareforceCase cfCase)
+        public ErrorInfo GetCase(string incomingChannel, out CareforceCase cfCase)
         {
             cfCase = null;
-            _incomingChannels = incomingChannels;
+            _incomingChannel = incomingChannel;
             IISReport.CFStatus = "0";
 
             ErrorInfo error = new ErrorInfo();
@@ -250,7 +250,7 @@ namespace ContactTechnicalSupport.Model
             parameters.lastName = HttpUtility.UrlEncode(RegistrationInfo.Instance.LastName);
             parameters.email = HttpUtility.UrlEncode(RegistrationInfo.Instance.Email);
             parameters.description = HttpUtility.UrlEncode(RegistrationInfo.Instance.ProblemDescription);
-            parameters.incomingChannel = _incomingChannels;
+            parameters.incomingChannel = _incomingChannel;
             if (UIFeature.PhoneRequirement == PhoneRequirements.Mandatory ||
                 UIFeature.PhoneRequirement == PhoneRequirements.Optional)
             {
