@@ -138,11 +138,11 @@ namespace ContactTechnicalSupport.Model
             {
                 try
                 {
-                    string UEFIDiag = ServiceInterface.Instance.GetUEFIDiagnosticResult();
+                    string uefiDiagXml = ServiceInterface.Instance.GetUEFIDiagnosticResult();
                     XmlDocument xdoc = new XmlDocument();
-                    if (!String.IsNullOrEmpty(UEFIDiag))
+                    if (!String.IsNullOrEmpty(uefiDiagXml))
                     {
-                        xdoc.LoadXml(UEFIDiag);
+                        xdoc.LoadXml(uefiDiagXml);
 
                         Configuration.Instance.Load(false);
 
@@ -179,9 +179,7 @@ namespace ContactTechnicalSupport.Model
                             }
                             // Each pair starts with '|', so the first character is dropped. For
                             // example "|0-a0+Battery|0-p0+..." becomes "0-a0+Battery|0-p0+...".
-                            string uefiResultData = sb.ToString().Substring(1);
-
-                            return uefiResultData;
+                            return sb.ToString().Substring(1);
 
                         }
                     }
@@ -567,23 +565,23 @@ namespace ContactTechnicalSupport.Model
             {
                 try
                 {
-                    string Query = "SELECT Capacity FROM Win32_PhysicalMemory";
-                    ManagementObjectSearcher searcher = new ManagementObjectSearcher(Query);
-                    double MemSize = 0;
-                    foreach (ManagementObject WniPART in searcher.Get())
+                    string query = "SELECT Capacity FROM Win32_PhysicalMemory";
+                    ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
+                    double memorySize = 0;
+                    foreach (ManagementObject memoryModule in searcher.Get())
                     {
-                        MemSize += Convert.ToDouble(WniPART.Properties["Capacity"].Value);
+                        memorySize += Convert.ToDouble(memoryModule.Properties["Capacity"].Value);
                     }
                     string[] sizes = { "B", "KB", "MB", "GB", "TB" };
-                    double len = MemSize;
+                    double len = memorySize;
                     int order = 0;
                     // Scales by 1024 until the value is below 1024, and {0:0} rounds the result.
                     // For example, 8589934592 bytes gives "8GB".
-                    while (order < sizes.Length && MemSize >= 1024)
+                    while (order < sizes.Length && memorySize >= 1024)
                     {
-                        len = MemSize / 1024;
+                        len = memorySize / 1024;
                         order++;
-                        MemSize = MemSize / 1024;
+                        memorySize = memorySize / 1024;
                     }
                     // Dispose is skipped if an exception is thrown above. The catch returns ""
                     // anyway.
@@ -738,9 +736,9 @@ namespace ContactTechnicalSupport.Model
                     string osArch = "";
                     string osServiceMajor = "";
                     string osVersion = "";
-                    // wmiCall returns null on failure, and enumerating null throws, so the outer
+                    // WmiCall returns null on failure, and enumerating null throws, so the outer
                     // catch returns "".
-                    ManagementObjectCollection moc = wmiCall("cimv2", "Select * from Win32_OperatingSystem");
+                    ManagementObjectCollection moc = WmiCall("cimv2", "Select * from Win32_OperatingSystem");
                     foreach (ManagementObject mo in moc)
                     {
                         osSKU = mo["OperatingSystemSKU"].ToString();
@@ -908,8 +906,7 @@ namespace ContactTechnicalSupport.Model
                                         string realssid = ssid.Replace("\0", "");
                                         if ((!String.IsNullOrEmpty(realssid)) && ((network.flags & Wlan.WlanAvailableNetworkFlags.Connected) == Wlan.WlanAvailableNetworkFlags.Connected))
                                         {
-                                            uint n = network.wlanSignalQuality;
-                                            wifiStrength = n.ToString() + "%";
+                                            wifiStrength = network.wlanSignalQuality.ToString() + "%";
                                             // This break leaves only the network loop. A later
                                             // interface can still overwrite the strength with its
                                             // own connected network.
@@ -1052,19 +1049,19 @@ namespace ContactTechnicalSupport.Model
                     {
                         // The folder starts as Program Files (x86). On 32-bit Windows it falls
                         // back to Program Files.
-                        string sysDriveLetter = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+                        string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
                         if (String.IsNullOrEmpty(SharedCommon.Set64BitPath()))
                         {
-                            sysDriveLetter = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+                            programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
                         }
 
-                        string RegKeyFile = Path.Combine(sysDriveLetter, @"Velvito-Packard\Recovery\RM.ini");
-                        if (File.Exists(RegKeyFile))
+                        string rmIniFile = Path.Combine(programFiles, @"Velvito-Packard\Recovery\RM.ini");
+                        if (File.Exists(rmIniFile))
                         {
                             // The API fills this preallocated buffer in place. The text ends at
                             // the first NUL, so the part before it is compared with "yes".
                             string value = new string(' ', 128);
-                            GetPrivateProfileString("RMCreator", "MediaCreated", "", value, 128, RegKeyFile);
+                            GetPrivateProfileString("RMCreator", "MediaCreated", "", value, 128, rmIniFile);
                             if (!String.IsNullOrEmpty(value))
                             {
                                 string str = value.Split(new char[] { '\0' })[0];
@@ -1181,22 +1178,22 @@ namespace ContactTechnicalSupport.Model
             for (int i = sessionNumber, n = 0; (i >= 0) && (n < 5); i--, n++)
             {
                 // A session whose values are missing still adds its name with an empty value.
-                string guidsession = (string)rk.GetValue("dguidesession" + i, "");
-                string guidtitle = (string)rk.GetValue("guidetitle" + i, "");
+                string guideSession = (string)rk.GetValue("dguidesession" + i, "");
+                string guideTitle = (string)rk.GetValue("guidetitle" + i, "");
 
                 // remove + from value if any invalid characters
-                guidsession = guidsession.Replace('+', '#');
-                guidtitle = guidtitle.Replace('+', '#');
+                guideSession = guideSession.Replace('+', '#');
+                guideTitle = guideTitle.Replace('+', '#');
 
                 if (n == 0)
                 {
-                    result.Append("guidesession" + n.ToString() + "+" + guidsession);
-                    result.Append("|guidetitle" + n.ToString() + "+" + guidtitle);
+                    result.Append("guidesession" + n.ToString() + "+" + guideSession);
+                    result.Append("|guidetitle" + n.ToString() + "+" + guideTitle);
                 }
                 else
                 {
-                    result.Append("|guidesession" + n.ToString() + "+" + guidsession);
-                    result.Append("|guidetitle" + n.ToString() + "+" + guidtitle);
+                    result.Append("|guidesession" + n.ToString() + "+" + guideSession);
+                    result.Append("|guidetitle" + n.ToString() + "+" + guideTitle);
                 }
             }
 
@@ -1228,39 +1225,39 @@ namespace ContactTechnicalSupport.Model
             try
             {
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from Win32_ComputerSystemProduct");
-                foreach (ManagementObject objvol in searcher.Get())
+                foreach (ManagementObject product in searcher.Get())
                 {
-                    if (objvol["Name"] != null) _productName = objvol["Name"].ToString();
+                    if (product["Name"] != null) _productName = product["Name"].ToString();
 
-                    if (objvol["IdentifyingNumber"] != null && !String.IsNullOrEmpty(objvol["IdentifyingNumber"].ToString()))
+                    if (product["IdentifyingNumber"] != null && !String.IsNullOrEmpty(product["IdentifyingNumber"].ToString()))
                     {
-                        _serialNumber = objvol["IdentifyingNumber"].ToString();
+                        _serialNumber = product["IdentifyingNumber"].ToString();
                     }
                     else
                     {
                         // If the product reports no IdentifyingNumber, the serial number comes
                         // from the BIOS instead.
-                        ManagementObjectSearcher searcher2 = new ManagementObjectSearcher("Select * from Win32_BIOS");
-                        foreach (ManagementObject objvol2 in searcher2.Get())
+                        ManagementObjectSearcher biosSearcher = new ManagementObjectSearcher("Select * from Win32_BIOS");
+                        foreach (ManagementObject bios in biosSearcher.Get())
                         {
-                            _serialNumber = objvol2["SerialNumber"].ToString();
+                            _serialNumber = bios["SerialNumber"].ToString();
                         }
-                        searcher2.Dispose();
+                        biosSearcher.Dispose();
                     }
-                    if (objvol["SKUNumber"] != null && !String.IsNullOrEmpty(objvol["SKUNumber"].ToString()))
+                    if (product["SKUNumber"] != null && !String.IsNullOrEmpty(product["SKUNumber"].ToString()))
                     {
-                        _productNumber = objvol["SKUNumber"].ToString();
+                        _productNumber = product["SKUNumber"].ToString();
                     }
                     else
                     {
                         // If the product reports no SKUNumber, the product number comes from
                         // MS_SystemInformation in root\wmi.
-                        ManagementObjectSearcher searcher3 = new ManagementObjectSearcher("root\\wmi", "Select * from MS_SystemInformation");
-                        foreach (ManagementObject objvol3 in searcher3.Get())
+                        ManagementObjectSearcher systemInfoSearcher = new ManagementObjectSearcher("root\\wmi", "Select * from MS_SystemInformation");
+                        foreach (ManagementObject systemInfo in systemInfoSearcher.Get())
                         {
-                            _productNumber = objvol3["SystemSKU"].ToString();
+                            _productNumber = systemInfo["SystemSKU"].ToString();
                         }
-                        searcher3.Dispose();
+                        systemInfoSearcher.Dispose();
                     }
                 }
                 searcher.Dispose();
@@ -1273,15 +1270,14 @@ namespace ContactTechnicalSupport.Model
         /// <summary>
         /// Returns null on failure, so callers must handle null. The searcher is never disposed.
         /// </summary>
-        private ManagementObjectCollection wmiCall(string nSpace, string query)
+        private ManagementObjectCollection WmiCall(string wmiNamespace, string query)
         {
             try
             {
-                ManagementScope msc = new ManagementScope("\\\\localhost\\root\\" + nSpace);
+                ManagementScope msc = new ManagementScope("\\\\localhost\\root\\" + wmiNamespace);
                 ObjectQuery oq = new ObjectQuery(query);
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher(msc, oq);
-                ManagementObjectCollection queryCollection = searcher.Get();
-                return queryCollection;
+                return searcher.Get();
             }
             catch
             {
