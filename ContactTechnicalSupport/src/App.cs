@@ -132,7 +132,7 @@ namespace ContactTechnicalSupport
             try
             {
                 // Sets UIFeature.CTSType, which every later branch here and in App_Exit reads.
-                IndentifyServiceType(e.Args);
+                IdentifyServiceType(e.Args);
 
                 if (DebugLog.IsDebug)
                 {
@@ -183,13 +183,13 @@ namespace ContactTechnicalSupport
                 }
 
                 // Prevent CTS Running in init state when rescue client has running.
-                bool cts_created;
+                bool createdNew;
                 // The single-instance check comes after the LMIChatCallback branch, so a
                 // post-session callback can run while a contact window is already open.
-                _activeHandle = new EventWaitHandle(false, EventResetMode.AutoReset, "Global\\ContactTechnicalSupportEvent", out cts_created);
+                _activeHandle = new EventWaitHandle(false, EventResetMode.AutoReset, "Global\\ContactTechnicalSupportEvent", out createdNew);
                 // If the event already existed, another instance owns it. Signalling it brings
                 // that window to the front, and this process exits.
-                if (!cts_created)
+                if (!createdNew)
                 {
                     // hint=only one cts window.
                     ((EventWaitHandle)_activeHandle).Set();
@@ -337,7 +337,7 @@ namespace ContactTechnicalSupport
                 {
                     DebugLog.LogDebugMessage(@"[App] [App_Exit] Callback DORDALIO");
                 }                                
-                UIFeature.ActiveDORDALIO();
+                UIFeature.ActivateDORDALIO();
 
                 // Unregister global named event
                 if (DebugLog.IsDebug)
@@ -392,7 +392,7 @@ namespace ContactTechnicalSupport
         /// </summary>
         /// <param name="args"></param>
         // ************************************************************************
-        // Method Name:  IndentifyServiceType
+        // Method Name:  IdentifyServiceType
         //
         // Purpose:  Identify service type according to start parameters.
         //
@@ -402,7 +402,7 @@ namespace ContactTechnicalSupport
         // Output:
         //      None
         // ************************************************************************
-        private void IndentifyServiceType(string[] args)
+        private void IdentifyServiceType(string[] args)
         {
             // Any missing or empty argument list maps to NONE, which makes startup exit.
             if (args == null || args.Length == 0)
@@ -596,17 +596,17 @@ namespace ContactTechnicalSupport
                 Reporting hpsfReport = new Reporting();
 
                 // Get the process contact & problem data
-                string applicationName = "n/a";
+                string notAvailable = "n/a";
                 // Null or empty values become "n/a" in the report.
                 string contactInfo = UIFeature.OptionRealType;
                 GetAssistData data = new GetAssistData();
-                data.Contact = string.IsNullOrEmpty(contactInfo) ? applicationName : contactInfo;
-                data.Problem = string.IsNullOrEmpty(_problemDescription) ? applicationName : _problemDescription;
+                data.Contact = string.IsNullOrEmpty(contactInfo) ? notAvailable : contactInfo;
+                data.Problem = string.IsNullOrEmpty(_problemDescription) ? notAvailable : _problemDescription;
                 data.NewRequest = _newRequest;
                 data.Analysis = 0;   // 0 ~ by user Diagnose.
 
-                TimeSpan aTimeSpan = DateTime.Now - _serviceStartTime;
-                data.Duration = string.Format("{0:D2}.{1:D2}.{2:D2}.{3:D2}", aTimeSpan.Days, aTimeSpan.Hours, aTimeSpan.Minutes, aTimeSpan.Seconds);
+                TimeSpan duration = DateTime.Now - _serviceStartTime;
+                data.Duration = string.Format("{0:D2}.{1:D2}.{2:D2}.{3:D2}", duration.Days, duration.Hours, duration.Minutes, duration.Seconds);
 
                 // Use the HPSCementReporting to send the report
                 int retval = hpsfReport.sendReport(data);
@@ -621,9 +621,9 @@ namespace ContactTechnicalSupport
                 }
                 return true;
             }
-            catch (Exception Ex)
+            catch (Exception ex)
             {
-                new HPSFException(HPSFException.SeverityLevel.Error, HPSFException.ExceptionType.Application, Ex).ReportExceptionData();
+                new HPSFException(HPSFException.SeverityLevel.Error, HPSFException.ExceptionType.Application, ex).ReportExceptionData();
                 return false;
             }
         }    

@@ -140,10 +140,10 @@ namespace ContactTechnicalSupport.Model
         /// Does nothing unless an HPSF process is already running; otherwise it starts HPSF.exe
         /// with the selected device.
         /// </summary>
-        public static void ActiveDORDALIO()
+        public static void ActivateDORDALIO()
         {
-            Process[] localByName = Process.GetProcessesByName("HPSF");
-            if (localByName.Length == 0)
+            Process[] processes = Process.GetProcessesByName("HPSF");
+            if (processes.Length == 0)
             {
                 return;
             }
