@@ -84,7 +84,7 @@ namespace ContactTechnicalSupport.Controls
                 return;
             }
 
-            TextBox txt2 = sender as TextBox;
+            TextBox textBox = sender as TextBox;
 
             TextChange[] arr = new TextChange[e.Changes.Count];
             e.Changes.CopyTo(arr, 0);
@@ -98,7 +98,7 @@ namespace ContactTechnicalSupport.Controls
             {
                 bool isPhone = true;
                 // Takes only the added text; a single bad character rejects the whole insertion.
-                string newText = txt2.Text.Substring(offset, addedLength);
+                string newText = textBox.Text.Substring(offset, addedLength);
                 foreach (char number in newText)
                 {
                     if (!Char.IsNumber(number) &&
@@ -115,15 +115,15 @@ namespace ContactTechnicalSupport.Controls
                 {
                     // Setting Text here raises TextChanged again. That second pass finds no new
                     // characters to reject.
-                    txt2.Text = txt2.Text.Remove(offset, addedLength);
-                    txt2.Select(offset, 0);
+                    textBox.Text = textBox.Text.Remove(offset, addedLength);
+                    textBox.Select(offset, 0);
                 }
             }
 
             // notify view mode, phone number has changed, if current textbox is enable.
             if (viewModel != null)
             {
-                string text = txt2.Text.Trim();
+                string text = textBox.Text.Trim();
                 // Only a non-empty value is checked; the format is not validated.
                 viewModel.PhoneNumberIsValid = !string.IsNullOrEmpty(text);
             }
@@ -204,13 +204,13 @@ namespace ContactTechnicalSupport.Controls
             TextChange[] arr = new TextChange[e.Changes.Count];
             e.Changes.CopyTo(arr, 0);
             int offset = arr[0].Offset;
-            int aLength = arr[0].AddedLength;
-            if (aLength > 0)
+            int addedLength = arr[0].AddedLength;
+            if (addedLength > 0)
             {
                 // Puts the caret just after the inserted text, clamped to the limit. Example:
                 // limit 40, insert 5 characters at 38 gives a caret at 40.
-                int tem = (offset + aLength) > lenLimitation ? lenLimitation : offset + aLength;
-                tb.Select(tem, 0);
+                int caret = (offset + addedLength) > lenLimitation ? lenLimitation : offset + addedLength;
+                tb.Select(caret, 0);
             }
         }
 

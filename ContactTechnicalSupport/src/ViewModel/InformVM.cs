@@ -33,7 +33,7 @@ namespace ContactTechnicalSupport.ViewModel
             Email = info.Email;
             PhoneNumber = info.Phone;
             ProblemDescription = info.ProblemDescription;
-            _phoneNumberIsValid = !string.IsNullOrEmpty(StringFormat.SaftTrim(PhoneNumber));
+            _phoneNumberIsValid = !string.IsNullOrEmpty(StringFormat.SafeTrim(PhoneNumber));
         }
 
         public string FirstName { get; set; }
@@ -91,8 +91,8 @@ namespace ContactTechnicalSupport.ViewModel
 
         private bool CanGoNext()
         {
-            bool filled = !string.IsNullOrEmpty(StringFormat.SaftTrim(FirstName)) && !string.IsNullOrEmpty(StringFormat.SaftTrim(LastName)) &&
-                !string.IsNullOrEmpty(StringFormat.SaftTrim(Email)) && !string.IsNullOrEmpty(StringFormat.SaftTrim(ProblemDescription));
+            bool filled = !string.IsNullOrEmpty(StringFormat.SafeTrim(FirstName)) && !string.IsNullOrEmpty(StringFormat.SafeTrim(LastName)) &&
+                !string.IsNullOrEmpty(StringFormat.SafeTrim(Email)) && !string.IsNullOrEmpty(StringFormat.SafeTrim(ProblemDescription));
             return filled && AcceptTerms && (UIFeature.PhoneRequirement != PhoneRequirements.Mandatory || PhoneNumberIsValid);
         }
 
@@ -103,11 +103,11 @@ namespace ContactTechnicalSupport.ViewModel
                 return;
             }
             RegistrationInfo info = RegistrationInfo.Instance;
-            info.FirstName = StringFormat.SaftTrim(FirstName);
-            info.LastName = StringFormat.SaftTrim(LastName);
-            info.Email = StringFormat.SaftTrim(Email);
-            info.Phone = PhoneNumberVisibility == Visibility.Visible ? StringFormat.SaftTrim(PhoneNumber) : info.Phone;
-            info.ProblemDescription = StringFormat.SaftTrim(ProblemDescription);
+            info.FirstName = StringFormat.SafeTrim(FirstName);
+            info.LastName = StringFormat.SafeTrim(LastName);
+            info.Email = StringFormat.SafeTrim(Email);
+            info.Phone = PhoneNumberVisibility == Visibility.Visible ? StringFormat.SafeTrim(PhoneNumber) : info.Phone;
+            info.ProblemDescription = StringFormat.SafeTrim(ProblemDescription);
             info.Save();
             (Application.Current as App).ProblemDescription = info.ProblemDescription;
             _mainWindow.Next(ContactPageID.STEP_2);

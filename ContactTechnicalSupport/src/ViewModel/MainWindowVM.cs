@@ -141,8 +141,7 @@ namespace ContactTechnicalSupport.ViewModel
             {
                 case ContactPageID.CCLS_QUERY:
                     _currentPageID = ContactPageID.CCLS_QUERY;
-                    CCLSQueryVM cCLSQueryVM = new CCLSQueryVM(this);
-                    WindowContent = cCLSQueryVM;
+                    WindowContent = new CCLSQueryVM(this);
                     break;
                 case ContactPageID.STEP_1:
                     _currentPageID = ContactPageID.STEP_1;
@@ -157,8 +156,7 @@ namespace ContactTechnicalSupport.ViewModel
                     break;
                 case ContactPageID.STEP_2:
                     _currentPageID = ContactPageID.STEP_2;
-                    TransferVM transferVM = new TransferVM(this);
-                    WindowContent = transferVM;
+                    WindowContent = new TransferVM(this);
                     _informPage = null;
                     break;
                 case ContactPageID.STEP_3:
@@ -169,8 +167,8 @@ namespace ContactTechnicalSupport.ViewModel
                 // Exception and outside-hours pages are shown as overlays, leaving _currentPageID
                 // and WindowContent as they were.
                 case ContactPageID.EXCEPTION:
-                    Controls.Exception excepetionControl = new Controls.Exception() { DataContext = new ExceptionVM(this) };
-                    Navigator.SetOverlayContent(excepetionControl);
+                    Controls.Exception exceptionControl = new Controls.Exception() { DataContext = new ExceptionVM(this) };
+                    Navigator.SetOverlayContent(exceptionControl);
                     Navigator.SetOverlayVisibility(true);
                     break;
                 case ContactPageID.OUTSIDE_WORKING_HOURS:

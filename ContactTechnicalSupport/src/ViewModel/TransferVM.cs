@@ -73,8 +73,7 @@ namespace ContactTechnicalSupport.ViewModel
                 {
                     Application.Current.Dispatcher.Invoke(new Action(() =>
                     {
-                        ExceptionInfo exception = new ExceptionInfo(new ErrorInfo("incomingChannel is empty", ErrorCode.UNKNOWN, false), ContactPageID.END);
-                        _mainWindow.ExceptionDetail = exception;
+                        _mainWindow.ExceptionDetail = new ExceptionInfo(new ErrorInfo("incomingChannel is empty", ErrorCode.UNKNOWN, false), ContactPageID.END);
                         _mainWindow.Next(ContactPageID.EXCEPTION);
                     }));
                     return;
@@ -115,8 +114,7 @@ namespace ContactTechnicalSupport.ViewModel
                 {
                     Application.Current.Dispatcher.Invoke(new Action(() =>
                     {
-                        ExceptionInfo exception = new ExceptionInfo(ei, ContactPageID.END);
-                        _mainWindow.ExceptionDetail = exception;
+                        _mainWindow.ExceptionDetail = new ExceptionInfo(ei, ContactPageID.END);
                         _mainWindow.Next(ContactPageID.EXCEPTION);
                     }));
                 }
@@ -143,19 +141,19 @@ namespace ContactTechnicalSupport.ViewModel
         /// </summary>
         private string GetIncomingChannel()
         {
-            string takeIT = RegistrationInfo.Instance.OptionSelect.Command;
-            if (string.IsNullOrEmpty(takeIT))
+            string command = RegistrationInfo.Instance.OptionSelect.Command;
+            if (string.IsNullOrEmpty(command))
                 return string.Empty;
 
-            int begin = takeIT.IndexOf("/title=\"");
+            int begin = command.IndexOf("/title=\"");
             if (begin < 0)
                 return string.Empty;
             begin += "/title=\"".Length;
-            int end = takeIT.IndexOf("\"", begin);
+            int end = command.IndexOf("\"", begin);
             // A missing closing quote makes end -1, so the difference is negative and an empty
             // string is returned.
             if (end - begin > 0)
-                return takeIT.Substring(begin, end - begin);
+                return command.Substring(begin, end - begin);
             return string.Empty;
         }
 
