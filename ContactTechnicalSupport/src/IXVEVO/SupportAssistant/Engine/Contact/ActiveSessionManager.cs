@@ -21,7 +21,7 @@ namespace IXVEVO.SupportAssistant.Engine.Contact
         {
             // The path is fixed per machine, so every instance reads and writes the same file.
             _filePath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) +
-                "\\" + @"MellaDor\IXVEVO Support Framework\ActiveSessions.xml";
+                @"\MellaDor\IXVEVO Support Framework\ActiveSessions.xml";
 
         }
 
@@ -62,13 +62,12 @@ namespace IXVEVO.SupportAssistant.Engine.Contact
                 {
                     // A group matches only when its TestMode equals the current test mode, keeping
                     // test and live cases apart for the same device and type.
-                    testModeMatch = (item.TestMode == true && SupportAssistantCommon.IsTestMode == true) ||
-                        (item.TestMode == false && SupportAssistantCommon.IsTestMode == false);
+                    testModeMatch = item.TestMode == SupportAssistantCommon.IsTestMode;
 
                     //check the Contact option type first
                     if (item.Type == activeSession.ContactOptionInfo.Type && deviceSerialNumber == item.DeviceSerialNumber)
                     {
-                        if (testModeMatch == true)
+                        if (testModeMatch)
                         {
 
                             // Adds to the first matching group and saves at once; duplicate case
@@ -175,8 +174,8 @@ namespace IXVEVO.SupportAssistant.Engine.Contact
                     XmlSerializer activeSessionsSerializer = new XmlSerializer(typeof(ActiveSessionManager));
                     try
                     {
-                        ActiveSessionManager _activeSessionsManager = (ActiveSessionManager)activeSessionsSerializer.Deserialize(fs);
-                        _activeSessionGroupList = _activeSessionsManager.ActiveSessionGroupList;
+                        ActiveSessionManager loaded = (ActiveSessionManager)activeSessionsSerializer.Deserialize(fs);
+                        _activeSessionGroupList = loaded.ActiveSessionGroupList;
                     }
                     catch (InvalidOperationException)
                     {

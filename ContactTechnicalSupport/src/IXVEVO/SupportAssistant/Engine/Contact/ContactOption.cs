@@ -344,9 +344,9 @@ namespace IXVEVO.SupportAssistant.Engine.Contact
         {
             if (obj is ContactOption)
             {
-                ContactOption temp = obj as ContactOption;
+                ContactOption other = obj as ContactOption;
                 int thisVal = Convert.ToInt32(this.Sort);
-                int objVal = Convert.ToInt32(temp.Sort);
+                int objVal = Convert.ToInt32(other.Sort);
 
                 return thisVal.CompareTo(objVal);
             }
@@ -407,11 +407,11 @@ namespace IXVEVO.SupportAssistant.Engine.Contact
 
                     bool dayTimeMatch = CheckDatetime(workingHoursOfDay, supportCenterTime);
 
-                    if (monthMatch == true)
+                    if (monthMatch)
                     {
-                        if (dayOfWeekMatch == true)
+                        if (dayOfWeekMatch)
                         {
-                            if (dayTimeMatch == true)
+                            if (dayTimeMatch)
                             {
                                 isInside = true;
                                 break;
@@ -420,7 +420,7 @@ namespace IXVEVO.SupportAssistant.Engine.Contact
                     }
                 }
 
-                if (isInside == true)
+                if (isInside)
                 {
                     if (string.IsNullOrEmpty(_exclusionsGroup))
                     {
@@ -502,7 +502,7 @@ namespace IXVEVO.SupportAssistant.Engine.Contact
         /// </summary>
         private DateTime GetSupportCenterTime()
         {
-            DateTime serverCenterTime = Convert.ToDateTime(DateTime.Now, new CultureInfo("en-US"));
+            DateTime supportCenterTime = Convert.ToDateTime(DateTime.Now, new CultureInfo("en-US"));
             try
             {
                 DateTime utcTime = Convert.ToDateTime(DateTime.UtcNow, new CultureInfo("en-US"));
@@ -519,10 +519,10 @@ namespace IXVEVO.SupportAssistant.Engine.Contact
                         zoneMinute = -zoneMinute;
                     }
 
-                    serverCenterTime = utcTime.AddHours(zoneHour);
-                    serverCenterTime = serverCenterTime.AddMinutes(zoneMinute);
+                    supportCenterTime = utcTime.AddHours(zoneHour);
+                    supportCenterTime = supportCenterTime.AddMinutes(zoneMinute);
 
-                    return serverCenterTime;
+                    return supportCenterTime;
                 }
             }
             catch (Exception)
@@ -530,7 +530,7 @@ namespace IXVEVO.SupportAssistant.Engine.Contact
                 //return local time if exception happens
             }
 
-            return serverCenterTime;
+            return supportCenterTime;
         }
 
         /// <summary>
@@ -654,11 +654,11 @@ namespace IXVEVO.SupportAssistant.Engine.Contact
                     endTime = currentTime;
                 }
 
-                DateTime therenEndTime = new DateTime(endTime.Year, endTime.Month, endTime.Day, hour, minute, 0);
+                DateTime rangeEndTime = new DateTime(endTime.Year, endTime.Month, endTime.Day, hour, minute, 0);
 
                 // Both ends inclusive, compared to whole minutes, so 17:00:30 is outside a
                 // 0800-1700 range.
-                if (beginTime <= currentTime && currentTime <= therenEndTime)
+                if (beginTime <= currentTime && currentTime <= rangeEndTime)
                 {
                     return true;
                 }

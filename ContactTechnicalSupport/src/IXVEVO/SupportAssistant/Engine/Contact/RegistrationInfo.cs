@@ -114,13 +114,13 @@ namespace IXVEVO.SupportAssistant.Engine.Contact
                         // when it does not deserialize.
                         try
                         {
-                            using (FileStream Load_fs = new FileStream(decryptedFilePath, FileMode.Open, FileAccess.Read))
+                            using (FileStream stream = new FileStream(decryptedFilePath, FileMode.Open, FileAccess.Read))
                             {
                                 // XmlSerializer fills only public read/write properties. CountryISO
                                 // has no setter, so it is never stored and always comes from the
                                 // registry.
                                 XmlSerializer xs = new XmlSerializer(typeof(RegistrationInfo));
-                                regInfo = (RegistrationInfo)xs.Deserialize(Load_fs);
+                                regInfo = (RegistrationInfo)xs.Deserialize(stream);
                             }
                         }
                         finally
@@ -178,12 +178,12 @@ namespace IXVEVO.SupportAssistant.Engine.Contact
                 string plainFilePath = GetTempFileName();
 
                 // save source file
-                using (FileStream Save_fs = new FileStream(plainFilePath, FileMode.Create, FileAccess.Write))
+                using (FileStream stream = new FileStream(plainFilePath, FileMode.Create, FileAccess.Write))
                 {
                     XmlSerializer xs = new XmlSerializer(typeof(RegistrationInfo));
                     // Writes every public read/write property of this instance as plain XML. It is
                     // encrypted in the next step.
-                    xs.Serialize(Save_fs, this);
+                    xs.Serialize(stream, this);
                 }
 
                 //50361 - Security - Official Exe or File can be Replaced
@@ -347,19 +347,19 @@ namespace IXVEVO.SupportAssistant.Engine.Contact
         private static string GetTempFileName()
         {
             string tempPath = Path.GetTempPath();
-            string FilePath = "";
+            string filePath = "";
             do
             {
                 Random random = new Random();
                 // Next excludes its upper bound, so the suffix is in the range 100000–999998.
                 string randomNumber = random.Next(100000, 999999).ToString();
                 string fileName = "RegistrationInfo" + randomNumber + ".xml";
-                FilePath = Path.Combine(tempPath, fileName);
+                filePath = Path.Combine(tempPath, fileName);
             }
-            while (File.Exists(FilePath));
+            while (File.Exists(filePath));
 
             // Only a path is returned; the file itself is not created here.
-            return FilePath;
+            return filePath;
         }
 
         /// <summary>
