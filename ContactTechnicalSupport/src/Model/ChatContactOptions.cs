@@ -242,8 +242,7 @@ namespace ContactTechnicalSupport.Model
                 }
                 // Each group becomes "Prefix Phone Suffix"; null parts leave blank spaces, and
                 // groups are separated by new lines.
-                string temp = phone.Prefix+" "+ phone.Phone+" "+ phone.Suffix;
-                strPhoneNumber.Append(temp);              
+                strPhoneNumber.Append(phone.Prefix+" "+ phone.Phone+" "+ phone.Suffix);
             }
 
             return strPhoneNumber.ToString();

@@ -103,10 +103,10 @@ namespace ContactTechnicalSupport.Model
                 }
             }
 
-            string UILanguage = SupportAssistantCommon.UILanguage;
+            string uiLanguage = SupportAssistantCommon.UILanguage;
             // Keeps the first two characters of the UI language, e.g. "en-US" gives "en". A
             // one-character value would throw here.
-            this.Language = string.IsNullOrEmpty(UILanguage) ? "" : UILanguage.Substring(0, 2);
+            this.Language = string.IsNullOrEmpty(uiLanguage) ? "" : uiLanguage.Substring(0, 2);
 
             RegistryKey deviceRegistryKey = Registry.LocalMachine.OpenSubKey(@"Software\" + SharedCommon.Set64BitPath() + @"MellaDor\HPActiveSupport\Devices\" + RegistrationInfo.Instance.SelectDeviceSN);
             string productNameOid = string.Empty, productSeriesOid = string.Empty, productBigSeriesOid = string.Empty;
@@ -149,15 +149,15 @@ namespace ContactTechnicalSupport.Model
             // The base offset plus one hour when daylight saving is in effect now. E.g. base
             // +05:30 gives "+0530"; base -08:00 in summer gives "-0700".
             TimeSpan span = TimeZoneInfo.Local.BaseUtcOffset;
-            int offSetHours = span.Hours;
+            int offsetHours = span.Hours;
             if (TimeZoneInfo.Local.IsDaylightSavingTime(System.DateTime.Now))
             {
-                offSetHours = span.Hours + 1;
+                offsetHours = span.Hours + 1;
             }
             // Hours are formatted with their sign, so negative offsets already carry "-" and only
             // zero or positive ones get "+".
-            this.Offset = string.Format("{0:D2}{1:D2}", offSetHours, System.Math.Abs(span.Minutes));
-            if (offSetHours > 0 || offSetHours == 0)
+            this.Offset = string.Format("{0:D2}{1:D2}", offsetHours, System.Math.Abs(span.Minutes));
+            if (offsetHours >= 0)
             {
                 this.Offset = "+" + this.Offset;
             }

@@ -29,7 +29,7 @@ namespace ContactTechnicalSupport.Model
             {
                 // Sending requires terms acceptance, CIP.ini holding 1, or the LMIChatReboot
                 // support type.
-                if (AcceptTermsAndConditions || getCIP() || UIFeature.CTSType == CTSTypes.LMIChatReboot)
+                if (AcceptTermsAndConditions || GetCIP() || UIFeature.CTSType == CTSTypes.LMIChatReboot)
                 {
                     string url = "http://reports.example/helpandsupport/cts.html";
                     var ctsParameters = GetCTSReportParameters();
@@ -82,10 +82,10 @@ namespace ContactTechnicalSupport.Model
                 }
             }
 
-            RegistryKey lanKey = Registry.LocalMachine.OpenSubKey(string.Format("Software\\{0}MellaDor\\HPActiveSupport\\HPHC", SharedCommon.Set64BitPath()));
-            if (lanKey != null)
+            RegistryKey langKey = Registry.LocalMachine.OpenSubKey(string.Format("Software\\{0}MellaDor\\HPActiveSupport\\HPHC", SharedCommon.Set64BitPath()));
+            if (langKey != null)
             {
-                string lang = (string)lanKey.GetValue("Lang", "");
+                string lang = (string)langKey.GetValue("Lang", "");
                 if (!string.IsNullOrEmpty(lang))
                 {
                     ctsParameters.Append("Ll=" + lang + "&");
@@ -125,12 +125,12 @@ namespace ContactTechnicalSupport.Model
             }
 
             // noCO is reported once: after it is appended, the device's value is deleted.
-            RegistryKey noCOKeyPath = Registry.LocalMachine.OpenSubKey(string.Format("Software\\{0}MellaDor\\HPActiveSupport\\Devices\\{1}", SharedCommon.Set64BitPath(), RegistrationInfo.Instance.SelectDeviceSN));
-            if (noCOKeyPath != null)
+            RegistryKey deviceKey = Registry.LocalMachine.OpenSubKey(string.Format("Software\\{0}MellaDor\\HPActiveSupport\\Devices\\{1}", SharedCommon.Set64BitPath(), RegistrationInfo.Instance.SelectDeviceSN));
+            if (deviceKey != null)
             {
                 // The cast requires a DWORD value; any other registry type throws and aborts the
                 // report through the caller's catch.
-                int noCO = (int)noCOKeyPath.GetValue("noCO", 0);
+                int noCO = (int)deviceKey.GetValue("noCO", 0);
                 if (noCO > 0)
                 {
                     ctsParameters.Append("noCO=" + noCO.ToString() + "&");
@@ -143,16 +143,16 @@ namespace ContactTechnicalSupport.Model
             return ctsParameters.ToString();
         }
 
-        private static bool getCIP()
+        private static bool GetCIP()
         {
             try
             {
                 // CIP.ini must contain an integer; 1 enables reporting, and unreadable or other
                 // content means off.
-                string CIPPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\MellaDor\HP Ceement\CIP.ini";
-                if (File.Exists(CIPPath))
+                string cipPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\MellaDor\HP Ceement\CIP.ini";
+                if (File.Exists(cipPath))
                 {
-                    return Convert.ToInt32(File.ReadAllText(CIPPath, Encoding.UTF8)) == 1;
+                    return Convert.ToInt32(File.ReadAllText(cipPath, Encoding.UTF8)) == 1;
                 }
                 return false;
             }

@@ -31,15 +31,13 @@ namespace ContactTechnicalSupport.Model
         {
             DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(T));
             MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(jsonString));
-            T obj = (T)ser.ReadObject(ms);
-            return obj;
+            return (T)ser.ReadObject(ms);
         }
 
         public static T JsonDeserialize<T>(Stream stream)
         {
             DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(T));
-            T obj = (T)ser.ReadObject(stream);
-            return obj;
+            return (T)ser.ReadObject(stream);
         }
     }
 }

@@ -117,8 +117,8 @@ namespace ContactTechnicalSupport.Model
             int index = 0;
             do
             {
-                Process[] localByName = Process.GetProcessesByName("CallingCard");
-                if (localByName.Length > 0)
+                Process[] processes = Process.GetProcessesByName("CallingCard");
+                if (processes.Length > 0)
                 {
                     return true;
                 }
@@ -160,9 +160,9 @@ namespace ContactTechnicalSupport.Model
                 DebugLog.LogDebugMessage("[RescueClientMgr] [MonitorRescueClientCallback]");
             }
 
-            Thread serverThr = new Thread(NamedPipeServerThread);
-            serverThr.IsBackground = true;
-            serverThr.Start();
+            Thread serverThread = new Thread(NamedPipeServerThread);
+            serverThread.IsBackground = true;
+            serverThread.Start();
         }
 
         public static void RescueClientCallbackHandler(string postSessionValue)
@@ -184,8 +184,8 @@ namespace ContactTechnicalSupport.Model
                 if (ctsKey == null)
                     return;
 
-                string lmichatKey = (string)ctsKey.GetValue("CTS", "");
-                if (!string.IsNullOrEmpty(lmichatKey))
+                string existingValue = (string)ctsKey.GetValue("CTS", "");
+                if (!string.IsNullOrEmpty(existingValue))
                 {
                     ctsKey.Close();
                     return;
