@@ -747,10 +747,10 @@ namespace ContactTechnicalSupport.Model
                         osVersion = mo["Version"].ToString();
                     }
                     // 99 marks a field that could not be determined.
-                    int OSSys = 99;
-                    int OSServMajor = 99;
-                    int OSSKU = 99;
-                    int OSArch = 99;
+                    int systemCode = 99;
+                    int servicePackCode = 99;
+                    int skuCode = 99;
+                    int archCode = 99;
                     int osFamily = System.Environment.OSVersion.Version.Major;
                     int osRel = System.Environment.OSVersion.Version.Minor;
 
@@ -768,40 +768,40 @@ namespace ContactTechnicalSupport.Model
                     }
 
                     if (osFamily < 6)
-                        OSSys = 0;
+                        systemCode = 0;
                     else if ((osFamily == 6) && (osRel == 0))
-                        OSSys = 1;
+                        systemCode = 1;
                     else if ((osFamily == 6) && (osRel == 1))
-                        OSSys = 2;
+                        systemCode = 2;
                     else if ((osFamily == 6) && (osRel == 2))
-                        OSSys = 3;
+                        systemCode = 3;
                     else if ((osFamily == 6) && (osRel == 3))
-                        OSSys = 4;
-                    else OSSys = 5;
+                        systemCode = 4;
+                    else systemCode = 5;
 
                     if (osArch.Contains("32"))
-                        OSArch = 32;
+                        archCode = 32;
                     else if (osArch.Contains("64"))
-                        OSArch = 64;
-                    else OSArch = 99;
+                        archCode = 64;
+                    else archCode = 99;
 
                     try
                     {
-                        OSServMajor = Convert.ToInt32(osServiceMajor);
+                        servicePackCode = Convert.ToInt32(osServiceMajor);
                     }
                     catch
                     {
-                        OSServMajor = 99;
+                        servicePackCode = 99;
                     }
                     try
                     {
-                        OSSKU = Convert.ToInt32(osSKU);
+                        skuCode = Convert.ToInt32(osSKU);
                     }
                     catch
                     {
-                        OSSKU = 99;
+                        skuCode = 99;
                     }
-                    return OSSys.ToString() + "." + OSSKU.ToString() + "." + OSArch.ToString() + "." + OSServMajor.ToString();
+                    return systemCode.ToString() + "." + skuCode.ToString() + "." + archCode.ToString() + "." + servicePackCode.ToString();
                 }
                 catch (Exception)
                 {
