@@ -422,29 +422,29 @@ namespace ContactTechnicalSupport
                         // "/New" reads both values from the registered option command instead.
                         string productNumber = (args.Length < 2) ? string.Empty : args[1];
                         string serialNumber = (args.Length >= 3) ? args[2] : string.Empty;
-                        string getExecArgs = string.Empty;
-                        string[] getExecArgsList;
+                        string execArgs = string.Empty;
+                        string[] execArgsList;
 
                         // get information from command file.
                         if (string.IsNullOrEmpty(productNumber))
                         {
                             // GetExecutableArguments takes the text after the quoted executable
                             // path, for example " /new -1 siw_wks".
-                            getExecArgs = GetExecutableArguments(RegistrationInfo.Instance.OptionSelect.Command).Trim();
-                            getExecArgsList = getExecArgs.Split(' ');
-                            if (getExecArgsList != null && getExecArgsList.Length > 1 && getExecArgsList[0].ToLowerInvariant() == "/new")
+                            execArgs = GetExecutableArguments(RegistrationInfo.Instance.OptionSelect.Command).Trim();
+                            execArgsList = execArgs.Split(' ');
+                            if (execArgsList != null && execArgsList.Length > 1 && execArgsList[0].ToLowerInvariant() == "/new")
                             {
-                                productNumber = getExecArgsList[1].Trim();
+                                productNumber = execArgsList[1].Trim();
                                 // Only the serial number read from the command text is
                                 // lower-cased; the serial taken from the launch arguments keeps
                                 // its case.
-                                serialNumber = (getExecArgsList.Length > 2) ? getExecArgsList[2].Trim().ToLowerInvariant() : string.Empty;
+                                serialNumber = (execArgsList.Length > 2) ? execArgsList[2].Trim().ToLowerInvariant() : string.Empty;
                             }
                             else
                             {
                                 // If the text does not start with "/new", the whole argument
                                 // string is passed on as the product number.
-                                productNumber = getExecArgs;
+                                productNumber = execArgs;
                             }
                         }
 

@@ -108,7 +108,7 @@ namespace ContactTechnicalSupport.ViewModel
             bool isMainWindowFirstCreated;
             // Named machine-wide auto-reset event; isMainWindowFirstCreated reports whether this
             // process created it, but that result is not used here.
-            _mainWindowHandle = new EventWaitHandle(false, EventResetMode.AutoReset, @"Global\" + "ContactMainWindowEvent", out isMainWindowFirstCreated);
+            _mainWindowHandle = new EventWaitHandle(false, EventResetMode.AutoReset, @"Global\ContactMainWindowEvent", out isMainWindowFirstCreated);
 
             // Types that need the case looked up start at the query page; reboot and callback chat
             // resume at connecting; all others start at step 1.
