@@ -69,29 +69,16 @@ namespace IXVEVO.SupportFramework.Common.Utilities
         {
             get
             {
-                object thisLock = FlushEnterLock;
-                Monitor.Enter(thisLock);
-                try
+                lock (FlushEnterLock)
                 {
                     return m_FlushEntered;
-
-                }
-                finally
-                {
-                    Monitor.Exit(thisLock);
                 }
             }
             set
             {
-                object thisLock = FlushEnterLock;
-                Monitor.Enter(thisLock);
-                try
+                lock (FlushEnterLock)
                 {
                     m_FlushEntered = value;
-                }
-                finally
-                {
-                    Monitor.Exit(thisLock);
                 }
             }
         }
@@ -238,9 +225,7 @@ namespace IXVEVO.SupportFramework.Common.Utilities
             try
             {
 
-                object thisLock = MessageLock;
-                Monitor.Enter(thisLock);
-                try
+                lock (MessageLock)
                 {
                     using (System.IO.StreamWriter writer = new System.IO.StreamWriter(m_logFileFullName, true))
                     {
@@ -256,10 +241,6 @@ namespace IXVEVO.SupportFramework.Common.Utilities
                         writer.Flush();
                         writer.Close();
                     }
-                }
-                finally
-                {
-                    Monitor.Exit(thisLock);
                 }
 
             }
@@ -313,7 +294,7 @@ namespace IXVEVO.SupportFramework.Common.Utilities
 
         public static void LogDebugMessage(string logMessage, IndentType indent = IndentType.None)
         {
-            if (m_IsDebug == false)
+            if (!m_IsDebug)
                 return;
             if (indent == IndentType.Indent)
             {
@@ -330,19 +311,12 @@ namespace IXVEVO.SupportFramework.Common.Utilities
             }
             try
             {
-                object thisLock = MessageLock;
-                Monitor.Enter(thisLock);
-
-                try
+                lock (MessageLock)
                 {
                     if (logMessage != null)
                     {
                         m_Messages.Add(DateTime.Now.ToString() + ": " + m_IndentStr + logMessage);
                     }
-                }
-                finally
-                {
-                    Monitor.Exit(thisLock);
                 }
             }
             catch
