@@ -176,7 +176,7 @@ namespace IXVEVO.SupportFramework.Common.Utilities
                 bool isReflectionInvoked = false;
                 bool isConstructor = false;
 
-                Assembly ass = null;
+                Assembly assembly = null;
                 Type type = null;
                 FieldInfo theField = null;
                 PropertyInfo theProperty = null;
@@ -215,7 +215,7 @@ namespace IXVEVO.SupportFramework.Common.Utilities
                     }
                     else
                     {
-                        LastParameterSet = new object[] { args as object };
+                        LastParameterSet = new object[] { args };
                     }
                 }
                 // The member cache key includes only the argument count, not the argument types.
@@ -230,7 +230,7 @@ namespace IXVEVO.SupportFramework.Common.Utilities
                 {
                     if (AssemblyReferences.ContainsKey(assemblyName))
                     {
-                        ass = (Assembly)AssemblyReferences[assemblyName];
+                        assembly = (Assembly)AssemblyReferences[assemblyName];
                     }
                     else
                     {
@@ -245,7 +245,7 @@ namespace IXVEVO.SupportFramework.Common.Utilities
                             // without trying the other locations.
                             if (Validation.VerifyHPSignature(assemblyName))
                             {
-                                ass = Assembly.LoadFrom(assemblyName);
+                                assembly = Assembly.LoadFrom(assemblyName);
                             }
                             else
                             {
@@ -258,7 +258,7 @@ namespace IXVEVO.SupportFramework.Common.Utilities
                         {
                             if (Validation.VerifyHPSignature(assemblyName + ".dll"))
                             {
-                                ass = Assembly.LoadFrom(assemblyName + ".dll");
+                                assembly = Assembly.LoadFrom(assemblyName + ".dll");
                             }
                             else
                             {
@@ -271,7 +271,7 @@ namespace IXVEVO.SupportFramework.Common.Utilities
                         {
                             if (Validation.VerifyHPSignature(assemblyName + ".exe"))
                             {
-                                ass = Assembly.LoadFrom(assemblyName + ".exe");
+                                assembly = Assembly.LoadFrom(assemblyName + ".exe");
                             }
                             else
                             {
@@ -297,7 +297,7 @@ namespace IXVEVO.SupportFramework.Common.Utilities
                                     {
                                         if (Validation.VerifyHPSignature(gacFile))
                                         {
-                                            ass = Assembly.LoadFrom(gacFile);
+                                            assembly = Assembly.LoadFrom(gacFile);
                                         }
                                         else
                                         {
@@ -309,7 +309,7 @@ namespace IXVEVO.SupportFramework.Common.Utilities
                                     catch
                                     {
                                     }
-                                    if (ass != null)
+                                    if (assembly != null)
                                     {
                                         break;
                                     }
@@ -317,7 +317,7 @@ namespace IXVEVO.SupportFramework.Common.Utilities
                             }
                         }
                     }
-                    if (ass == null)
+                    if (assembly == null)
                     {
                         if (debugLogFlag == 1)
                             DebugLog.LogDebugMessage(calledFrom + assemblyName + " is not loaded. Returning null", DebugLog.IndentType.Outdent);
@@ -327,12 +327,12 @@ namespace IXVEVO.SupportFramework.Common.Utilities
                     // lookup is not remembered, so the next call searches the disk again.
                     if (!AssemblyReferences.ContainsKey(assemblyName))
                     {
-                        AssemblyReferences.Add(assemblyName, ass);
+                        AssemblyReferences.Add(assemblyName, assembly);
                     }
 
                     if (debugLogFlag == 1)
                         DebugLog.LogDebugMessage(calledFrom + "Getting class type " + className, DebugLog.IndentType.None);
-                    type = ass.GetType(className, false);
+                    type = assembly.GetType(className, false);
                 }
                 if (type == null)
                 {
