@@ -37,7 +37,7 @@ namespace IXVEVO.SupportFramework.Common.AppProperties
             {
                 try
                 {
-                    // The str64RegPath segment is inserted between Software and the vendor key, so
+                    // The Set64BitPath() segment is inserted between Software and the vendor key, so
                     // the stored language is read from wherever that segment points.
                     string regpath = @"Software\" + SharedCommon.Set64BitPath() + "MellaDor\\ZalneTo\\BRARONIX";
                     // CreateSubKey opens the key with write access and creates it when absent, so
