@@ -115,10 +115,10 @@ namespace InstallDORDALIO.ActionLogConversion
                     if (xmlFailedUpdates.DocumentElement != null && xmlFailedUpdates.DocumentElement.SelectSingleNode("GUID[@Value='" + guid + "']") != null)
                     {
                         string persistanceTime = xmlFailedUpdates.DocumentElement.SelectSingleNode("GUID[@Value='" + guid + "']").Attributes["Date"].Value;
-                        DateTime Time = DateTime.Parse(persistanceTime, CultureInfo.InvariantCulture);
+                        DateTime persistanceDate = DateTime.Parse(persistanceTime, CultureInfo.InvariantCulture);
                         // ToList takes a copy first, so removing from updateItems does not change
                         // the sequence being enumerated.
-                        updateItems.Where(o => DateTime.Parse(o.PersistantTime, CultureInfo.InvariantCulture) < Time).
+                        updateItems.Where(o => DateTime.Parse(o.PersistantTime, CultureInfo.InvariantCulture) < persistanceDate).
                             ToList().ForEach(o => { updateItems.Remove(o); });
                     }
                     //Collect current SoftPaq information only
@@ -207,10 +207,10 @@ namespace InstallDORDALIO.ActionLogConversion
                     {
                         actionItem.Result = ActionItem.IssueResult.FailUnknownReturnCode;
                     }
-                    DateTime persistanceTime2 = DateTime.Parse(persistanceTime, CultureInfo.InvariantCulture);
+                    DateTime messageDate = DateTime.Parse(persistanceTime, CultureInfo.InvariantCulture);
                     //if the message item has been added before, it will not be added again
-                    List<ActionItem> messageDic = appliedMessages.FindAll(o => o.Guid == guid).FindAll(o => DateTime.Parse(o.PersistantTime, CultureInfo.InvariantCulture).Date == persistanceTime2.Date);
-                    if (messageDic.Count == 0)
+                    List<ActionItem> sameDayMessages = appliedMessages.FindAll(o => o.Guid == guid).FindAll(o => DateTime.Parse(o.PersistantTime, CultureInfo.InvariantCulture).Date == messageDate.Date);
+                    if (sameDayMessages.Count == 0)
                     {
                         appliedMessages.Add(actionItem);
                     }
@@ -324,7 +324,6 @@ namespace InstallDORDALIO.ActionLogConversion
             XmlNode node = GetNodeFromIssueList(guid) ?? GetNodeFromHealthCheckAC(guid);
             if (node != null)
             {
-                string newGuid = guid;
                 string strSP = File.Exists(SupportAssistantCommon.LogsPath + "HealthCheckAC.xml") ? (string)System.Xml.Linq.XElement.Load(SupportAssistantCommon.LogsPath + "HealthCheckAC.xml").Attribute("AC_Server") : string.Empty;
                 string symptom = string.Empty;
                 string additionalinfo = string.Empty;
@@ -378,7 +377,7 @@ namespace InstallDORDALIO.ActionLogConversion
                     autoSolution = "_UPDATE_";
                 }
 
-                actionItem.Guid = newGuid;
+                actionItem.Guid = guid;
                 actionItem.PersistantTime = actionTime;
                 actionItem.Activity = activity;
                 actionItem.Symptom = symptom;
@@ -903,11 +902,11 @@ namespace InstallDORDALIO.ActionLogConversion
                 return 0;
             });
 
-            List<ActionItem> filterd_list = new List<ActionItem>();
+            List<ActionItem> filteredList = new List<ActionItem>();
             foreach (ActionItem item in list)
             {
                 List<ActionItem> similarItems = new List<ActionItem>();
-                foreach (ActionItem tmp in filterd_list)
+                foreach (ActionItem tmp in filteredList)
                 {
                     if (tmp.Symptom == item.Symptom)
                     {
@@ -916,11 +915,11 @@ namespace InstallDORDALIO.ActionLogConversion
                 }
                 if (similarItems.Count == 0)
                 {
-                    filterd_list.Add(item);
+                    filteredList.Add(item);
                 }
             }
             list.Clear();
-            list.AddRange(filterd_list);
+            list.AddRange(filteredList);
         }
 
         /// <summary>
