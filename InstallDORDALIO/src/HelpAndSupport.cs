@@ -116,8 +116,8 @@ class HelpAndSupport
             {
                 regkey = Registry.LocalMachine.CreateSubKey(OEMKeyPath);
             }
-            string strredircturl = (string)regkey.GetValue("RedirectUrl", "");
-            if (strredircturl == "")
+            string strRedirectUrl = (string)regkey.GetValue("RedirectUrl", "");
+            if (strRedirectUrl == "")
             {
                 sbInstall.AppendLine("Setting esc page keys");
                 regkey.SetValue("RedirectUrl", "mshelp://OEM/?id=hp.psg.escalation");
@@ -125,7 +125,7 @@ class HelpAndSupport
             }
             else
             {
-                sbInstall.AppendLine("Esc page key is already set to " + strredircturl);
+                sbInstall.AppendLine("Esc page key is already set to " + strRedirectUrl);
             }
         }
         catch (Exception ex)

@@ -140,8 +140,8 @@ namespace InstallDORDALIO
             try
             {
 
-                foreach (ManagementObject objWmiArray in wmiCall("wmi", "Select * from MS_SystemInformation"))
-                    return objWmiArray["SystemProductName"].ToString();
+                foreach (ManagementObject wmiObject in wmiCall("wmi", "Select * from MS_SystemInformation"))
+                    return wmiObject["SystemProductName"].ToString();
             }
             catch
             {
@@ -180,9 +180,9 @@ namespace InstallDORDALIO
                     {
                         byte[] bytes = new byte[resourceStream.Length];
                         resourceStream.Read(bytes, 0, bytes.Length);
-                        using (var fileStream = new BinaryWriter(File.Open(HPLogoSourcePath, FileMode.Create)))
+                        using (var writer = new BinaryWriter(File.Open(HPLogoSourcePath, FileMode.Create)))
                         {
-                            fileStream.Write(bytes);
+                            writer.Write(bytes);
                         }
                     }
                     Program.LogMessage("Extracted logo for help and support");
