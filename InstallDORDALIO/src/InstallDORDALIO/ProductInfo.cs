@@ -97,7 +97,7 @@ namespace InstallDORDALIO
                     {
                         return false;
                     }
-                    return CharctersIsPresent('b', 'g');
+                    return CharactersArePresent('b', 'g');
                 }
             }
 
@@ -109,7 +109,7 @@ namespace InstallDORDALIO
                     {
                         return false;
                     }
-                    return CharctersIsPresent('a', 'H');
+                    return CharactersArePresent('a', 'H');
                 }
             }
 
@@ -121,7 +121,7 @@ namespace InstallDORDALIO
                     {
                         return false;
                     }
-                    return CharctersIsPresent('7', 'R') || CharctersIsPresent('5', 'G');
+                    return CharactersArePresent('7', 'R') || CharactersArePresent('5', 'G');
                 }
             }
 
@@ -153,18 +153,18 @@ namespace InstallDORDALIO
                 }
             }
 
-            private bool CharctersIsPresent(char one, char two)
+            private bool CharactersArePresent(char one, char two)
             {
                 try
                 {
-                    int Length = 0;
+                    int lastPair = 0;
 
                     if (FByteString.Length % 2 == 0)
-                        Length = FByteString.Length - 2;
+                        lastPair = FByteString.Length - 2;
                     else
-                        Length = FByteString.Length - 3;
+                        lastPair = FByteString.Length - 3;
 
-                    for (int i = 0; i <= Length; i += 2)
+                    for (int i = 0; i <= lastPair; i += 2)
                     {
                         if (FByteString[i] == one && FByteString[i + 1] == two)
                             return true;
