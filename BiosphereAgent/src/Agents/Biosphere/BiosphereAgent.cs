@@ -115,7 +115,7 @@ namespace IXVEVO.ActiveHealth.Agents.Biosphere
                 EventLogUtils.WriteEntryInEvents("Error while retrieving Biosphere data: " + e.ToString(), EventLogEntryType.Warning, WindowsEventCodes.Biosphere);
                 // A parse failure discards every entry gathered so far and does not write state,
                 // so the same entries are tried again on the next run.
-                return  new List<DataClass>();
+                return new List<DataClass>();
             }
 
             if (mostRecentCurrent != null)
@@ -132,14 +132,14 @@ namespace IXVEVO.ActiveHealth.Agents.Biosphere
         /// Collects all new data classes.
         /// </summary>
         /// <param name="agentStateFile">
-        /// Optional parameter that someCommons can use to store the agent state.
+        /// Optional parameter that agents can use to store the agent state.
         /// </param>
-        /// <param name="dataClassColector">
+        /// <param name="collector">
         /// Object to use while processing.
         /// </param>
-        public override void CollectNewDataClasses(FileInfo agentStateFile, IDataClassCollector dataClassColector)
+        public override void CollectNewDataClasses(FileInfo agentStateFile, IDataClassCollector collector)
         {
-            GetNewDataClasses(agentStateFile).ForEach(dataClass => dataClassColector.Collect(this, dataClass, true));
+            GetNewDataClasses(agentStateFile).ForEach(dataClass => collector.Collect(this, dataClass, true));
         }
 
         /// <summary>
@@ -173,9 +173,9 @@ namespace IXVEVO.ActiveHealth.Agents.Biosphere
 
             // The Version constructor throws if CaslVersion is null or not in dotted numeric form.
             Version currentVersion = new Version(CaslUtils.CaslVersion);
-            Version minunumVersion = new Version("6.3.0.0");
+            Version minimumVersion = new Version("6.3.0.0");
 
-            return currentVersion >= minunumVersion;
+            return currentVersion >= minimumVersion;
         }
 
         /// <summary>
