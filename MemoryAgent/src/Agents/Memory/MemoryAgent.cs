@@ -6,7 +6,6 @@ using IXVEVO.ActiveHealth.Commons.Objects;
 using IXVEVO.ActiveHealth.Commons.Utils;
 using IXVEVO.ActiveHealth.DataClasses.Memory;
 using log4net;
-using MemoryDataClass = IXVEVO.ActiveHealth.DataClasses.Memory.MemoryDataClass;
 
 namespace IXVEVO.ActiveHealth.Agents.Memory
 {
@@ -34,7 +33,7 @@ namespace IXVEVO.ActiveHealth.Agents.Memory
         }
 
         /// <inheritdoc/>
-        public override void CollectNewDataClasses(System.IO.FileInfo agentStateFile, IDataClassCollector dataClassColector)
+        public override void CollectNewDataClasses(System.IO.FileInfo agentStateFile, IDataClassCollector collector)
         {
             AgentDataQuery wmiOs, wmiPfu;
 
@@ -47,7 +46,7 @@ namespace IXVEVO.ActiveHealth.Agents.Memory
             }
             catch (Exception e)
             {
-                string message = $"Error while fetching values from WMI{": " + e.Message}";
+                string message = $"Error while fetching values from WMI: {e.Message}";
                 LOG.Warn(message, e);
                 EventLogUtils.WriteEntryInEvents(message, EventLogEntryType.Warning, WindowsEventCodes.Memory_Wmi);
                 return;
@@ -94,7 +93,7 @@ namespace IXVEVO.ActiveHealth.Agents.Memory
             }
 
             // collect
-            dataClassColector.Collect(this, memoryDataClass, true);
+            collector.Collect(this, memoryDataClass, true);
         }
 
         /// <summary>
