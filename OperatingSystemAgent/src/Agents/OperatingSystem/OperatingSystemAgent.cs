@@ -18,41 +18,41 @@ namespace IXVEVO.ActiveHealth.Agents.OperatingSystem
         public override string Name => "OperatingSystem";
         public override Type DataClassType => typeof (OperatingSystemDataClass);
 
-        public override WindowsEventCodes DefaultErrorCode => WindowsEventCodes.OperatingSystem + 0;
+        public override WindowsEventCodes DefaultErrorCode => WindowsEventCodes.OperatingSystem;
  
 
-        public override void CollectNewDataClasses(FileInfo agentStateFile, IDataClassCollector dataClassColector)
+        public override void CollectNewDataClasses(FileInfo agentStateFile, IDataClassCollector collector)
         {
             // Null when no earlier state exists; the comparison below then treats the reading as
             // new.
             var lastDataClass = DataClassUtils.DeserializeFromJson<OperatingSystemDataClass>(agentStateFile);
 
-            AgentDataQuery _os;
+            AgentDataQuery wmiOs;
             try
             {
-                _os = GetWmiQueryResult();
+                wmiOs = GetWmiQueryResult();
             }
             catch (Exception e)
             {
                 var message = $@"Error while fetching values from WMI: {e.Message}";
                 LOG.Warn(message, e);
-                EventLogUtils.WriteEntryInEvents(message, EventLogEntryType.Warning, WindowsEventCodes.OperatingSystem + 1);
+                EventLogUtils.WriteEntryInEvents(message, EventLogEntryType.Warning, WindowsEventCodes.OperatingSystem_Wmi);
                 // On failure nothing is saved or collected, so the previous state stays the
                 // baseline for the next run.
                 return;
             }
 
             // Only the first result row is read.
-            _os.MoveNext();
+            wmiOs.MoveNext();
             // WMI reports Locale as a hexadecimal string, so for example "0409" becomes 1033.
             var newDataClass = new OperatingSystemDataClass
             {
-                Manufacturer = _os.ReadString("Manufacturer"),
-                Name = _os.ReadString("Caption"),
-                Version = _os.ReadString("Version"),
-                Locale = int.Parse(_os.ReadString("Locale"), NumberStyles.HexNumber),
-                TimeZone = _os.ReadInt("CurrentTimeZone"),
-                BootDevice = _os.ReadString("BootDevice"),
+                Manufacturer = wmiOs.ReadString("Manufacturer"),
+                Name = wmiOs.ReadString("Caption"),
+                Version = wmiOs.ReadString("Version"),
+                Locale = int.Parse(wmiOs.ReadString("Locale"), NumberStyles.HexNumber),
+                TimeZone = wmiOs.ReadInt("CurrentTimeZone"),
+                BootDevice = wmiOs.ReadString("BootDevice"),
                 LatestDotNetVersion = DotNetUtils.LatestVersion,
                 DateTime = DateTime.Now
             };
@@ -62,7 +62,7 @@ namespace IXVEVO.ActiveHealth.Agents.OperatingSystem
                 return;
 
             FileVersioning.Instance.AddJsonSerializable(agentStateFile, newDataClass);
-            dataClassColector.Collect(this, newDataClass, true);
+            collector.Collect(this, newDataClass, true);
         }
 
         protected virtual AgentDataQuery GetWmiQueryResult()
