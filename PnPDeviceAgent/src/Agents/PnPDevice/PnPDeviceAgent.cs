@@ -107,7 +107,7 @@ namespace IXVEVO.ActiveHealth.Agents.PnPDevice
 
                         dataClass = new PnPDeviceDataClass
                         {
-                            Detected = "detected",
+                            Detected = DataClassUtils.DATA_CLASS_DETECTED,
                             DeviceName = deviceName,
                             DevicePnPID = wmiResult.ReadString("DeviceID"),
                             DeviceService = wmiResult.ReadString("Service"),
@@ -147,7 +147,7 @@ namespace IXVEVO.ActiveHealth.Agents.PnPDevice
             // one.
             results.ToReturn.ForEach(delegate(PnPDeviceDataClass entry)
             {
-                if (entry.Detected == "missing")
+                if (entry.Detected == DataClassUtils.DATA_CLASS_MISSING)
                     entry.DateTime = DateTime.Now;
             });
             if (results.ToWrite.Count > 0)
@@ -161,15 +161,15 @@ namespace IXVEVO.ActiveHealth.Agents.PnPDevice
                 agentStateFile.Delete();
             }
 
-            return results.ToReturn.ConvertAll(delegate(PnPDeviceDataClass obj) { return (DataClass)obj; });
+            return results.ToReturn.ConvertAll(delegate(PnPDeviceDataClass item) { return (DataClass)item; });
         }
 
-        public override void CollectNewDataClasses(FileInfo agentStateFile, IDataClassCollector dataClassColector)
+        public override void CollectNewDataClasses(FileInfo agentStateFile, IDataClassCollector collector)
         {
             var newDataClasses = GetNewDataClasses(agentStateFile);
             newDataClasses.ForEach(delegate(DataClass dataClass)
             {
-                dataClassColector.Collect(this, dataClass, true);
+                collector.Collect(this, dataClass, true);
             });
         }
 
