@@ -11,7 +11,6 @@ using IXVEVO.ActiveHealth.Commons.Objects;
 using IXVEVO.ActiveHealth.Commons.Utils;
 using IXVEVO.ActiveHealth.DataClasses.RealTimeClock;
 using log4net;
-using ServiceController = System.ServiceProcess.ServiceController;
 
 namespace IXVEVO.ActiveHealth.Agents.RealTimeClock
 {
@@ -90,7 +89,7 @@ namespace IXVEVO.ActiveHealth.Agents.RealTimeClock
             return process.StandardOutput.ReadToEnd();
         }
 
-        public override void CollectNewDataClasses(FileInfo agentStateFile, IDataClassCollector dataClassColector)
+        public override void CollectNewDataClasses(FileInfo agentStateFile, IDataClassCollector collector)
         {
             var newDataClass = new RealTimeClockDataClass();
             var oldDataClass = DataClassUtils.DeserializeFromJson<RealTimeClockDataClass>(agentStateFile);
@@ -103,7 +102,7 @@ namespace IXVEVO.ActiveHealth.Agents.RealTimeClock
                 newDataClass.W32TimeServiceRunning = false;
 
                 FileVersioning.Instance.AddJsonSerializable(agentStateFile, newDataClass);
-                dataClassColector.Collect(this, newDataClass, true);
+                collector.Collect(this, newDataClass, true);
                 return;
             }
 
@@ -160,10 +159,10 @@ namespace IXVEVO.ActiveHealth.Agents.RealTimeClock
 
             // Equality ignores DateTime, so a sample that differs only in time is neither stored
             // nor collected.
-            if (oldDataClass == null || (oldDataClass != null && !newDataClass.Equals(oldDataClass)))
+            if (oldDataClass == null || !newDataClass.Equals(oldDataClass))
             {
                 FileVersioning.Instance.AddJsonSerializable(agentStateFile, newDataClass);
-                dataClassColector.Collect(this, newDataClass, true);
+                collector.Collect(this, newDataClass, true);
             }
         }
 
@@ -206,10 +205,10 @@ namespace IXVEVO.ActiveHealth.Agents.RealTimeClock
             Regex lastSyncErrorRegex = new Regex(@"([0-9]+)");
             // Only the first run of digits is kept; no digits gives 0, and more digits than an int
             // holds throws.
-            MatchCollection lastSyncEroorMatchCollection = lastSyncErrorRegex.Matches(dictionary[15]);
-            if (lastSyncEroorMatchCollection.Count > 0)
+            MatchCollection lastSyncErrorMatches = lastSyncErrorRegex.Matches(dictionary[15]);
+            if (lastSyncErrorMatches.Count > 0)
             {
-                lastSyncError = int.Parse(lastSyncEroorMatchCollection[0].ToString());
+                lastSyncError = int.Parse(lastSyncErrorMatches[0].ToString());
             }
             return lastSyncError;
         }
@@ -217,10 +216,10 @@ namespace IXVEVO.ActiveHealth.Agents.RealTimeClock
         private long CalculateTimeSinceLastGoodSync(Dictionary<int, string> dictionary)
         {
             // Drops the last character, e.g. "12.7s" -> "12.7", which rounds to 13.
-            var temp = dictionary[16].Substring(0, dictionary[16].Length - 1);
+            var seconds = dictionary[16].Substring(0, dictionary[16].Length - 1);
             return
                 long.Parse(
-                    Math.Round(float.Parse(temp, CultureInfo.InvariantCulture)).ToString());
+                    Math.Round(float.Parse(seconds, CultureInfo.InvariantCulture)).ToString());
         }
 
         private string CalculateSyncSource(Dictionary<int, string> dictionary)
@@ -233,10 +232,10 @@ namespace IXVEVO.ActiveHealth.Agents.RealTimeClock
         {
             // Same suffix stripping as above, e.g. "-0.4s" rounds to 0; outside the int range the
             // parse throws.
-            var temp = dictionary[10].Substring(0, dictionary[10].Length - 1);
+            var seconds = dictionary[10].Substring(0, dictionary[10].Length - 1);
             return
                 int.Parse(
-                    Math.Round(float.Parse(temp, CultureInfo.InvariantCulture)).ToString());
+                    Math.Round(float.Parse(seconds, CultureInfo.InvariantCulture)).ToString());
         }
     }
 }
