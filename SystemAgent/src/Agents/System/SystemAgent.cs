@@ -31,7 +31,7 @@ namespace IXVEVO.ActiveHealth.Agents.System
             get { return WindowsEventCodes.System; }
         }
 
-        public override void CollectNewDataClasses(FileInfo agentStateFile, IDataClassCollector dataClassColector)
+        public override void CollectNewDataClasses(FileInfo agentStateFile, IDataClassCollector collector)
         {
             // Null when no earlier snapshot was stored, which makes the first valid snapshot
             // always counted as a change and sent.
@@ -49,7 +49,7 @@ namespace IXVEVO.ActiveHealth.Agents.System
                     FileVersioning.Instance.AddJsonSerializable(agentStateFile, latestSystemDataClass);
 
                     // enqueue the new change and update the counters in the state file
-                    dataClassColector.Collect(this, latestSystemDataClass, true);
+                    collector.Collect(this, latestSystemDataClass, true);
                 }
             }
         }
@@ -122,10 +122,10 @@ namespace IXVEVO.ActiveHealth.Agents.System
                 return null;
             }
 
-            string IdentifyingNumber = GetIdentifyingNumber();
+            string identifyingNumber = GetIdentifyingNumber();
             // The manufacture date is derived from the product identifying number, not from the
             // base board serial read above.
-            DateTime? MfgDateTime = TimeUtils.DecodeManufactureDateTimeFromSerialNumber(IdentifyingNumber);
+            DateTime? mfgDateTime = TimeUtils.DecodeManufactureDateTimeFromSerialNumber(identifyingNumber);
 
             SystemDataClass systemDataObservation;
             // We only expect one result
@@ -140,7 +140,7 @@ namespace IXVEVO.ActiveHealth.Agents.System
                 // DateTime is not part of equality, so the local collection time alone never makes
                 // a snapshot count as changed.
                 systemDataObservation.DateTime = DateTime.Now;
-                systemDataObservation.MfgDate = MfgDateTime;
+                systemDataObservation.MfgDate = mfgDateTime;
 
                 systemDataObservation.Processor1 = processor1Name;
                 systemDataObservation.Processor2 = processor2Name;
@@ -180,20 +180,17 @@ namespace IXVEVO.ActiveHealth.Agents.System
 
         protected virtual AgentDataQuery GetProcessorsQueryResult()
         {
-            AgentDataQuery queryResult = new AgentDataQuery("SELECT Name FROM Win32_Processor");
-            return queryResult;
+            return new AgentDataQuery("SELECT Name FROM Win32_Processor");
         }
 
         protected virtual AgentDataQuery GetComputerSystemQueryResult()
         {
-            AgentDataQuery queryResult = new AgentDataQuery("SELECT * FROM Win32_ComputerSystem");
-            return queryResult;
+            return new AgentDataQuery("SELECT * FROM Win32_ComputerSystem");
         }
 
         protected virtual AgentDataQuery GetBaseBoardQueryResult()
         {
-            AgentDataQuery queryResult = new AgentDataQuery("SELECT * FROM Win32_BaseBoard");
-            return queryResult;
+            return new AgentDataQuery("SELECT * FROM Win32_BaseBoard");
         }
 
         protected virtual string GetIdentifyingNumber()
@@ -216,24 +213,24 @@ namespace IXVEVO.ActiveHealth.Agents.System
         /// </summary>
         protected virtual DateTime? ReadBodFromWin8RegistryEntry()
         {
-            DateTime? BodFromWin8 = null;
+            DateTime? bodFromWin8 = null;
             try
             {
-                byte[] TimeStamp = (byte[])Registry.GetValue(Registry.LocalMachine + @"\Software\Microsoft\Windows\CurrentVersion\OOBE\Stats", "EndTimeStamp", RegistryValueKind.Binary);
+                byte[] timeStamp = (byte[])Registry.GetValue(Registry.LocalMachine + @"\Software\Microsoft\Windows\CurrentVersion\OOBE\Stats", "EndTimeStamp", RegistryValueKind.Binary);
                 // Each part is a 2-byte value in machine byte order: year at bytes 0-1, month at
                 // 2-3 and day at 6-7, with bytes 4-5 skipped.
-                byte[] yearArray = { TimeStamp[0], TimeStamp[1] };
-                byte[] monthArray = { TimeStamp[2], TimeStamp[3] };
-                byte[] dayArray = { TimeStamp[6], TimeStamp[7] };
+                byte[] yearArray = { timeStamp[0], timeStamp[1] };
+                byte[] monthArray = { timeStamp[2], timeStamp[3] };
+                byte[] dayArray = { timeStamp[6], timeStamp[7] };
                 UInt16 day = BitConverter.ToUInt16(dayArray, 0);
                 UInt16 month = BitConverter.ToUInt16(monthArray, 0);
                 UInt16 year = BitConverter.ToUInt16(yearArray, 0);
                 // An out-of-range year, month or day makes this throw, and that is caught below as
                 // null.
-                BodFromWin8 = new DateTime(year, month, day);
+                bodFromWin8 = new DateTime(year, month, day);
             }
             catch (Exception) { }
-            return BodFromWin8;
+            return bodFromWin8;
         }
 
         /// <summary>
