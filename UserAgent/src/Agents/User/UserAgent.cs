@@ -14,14 +14,14 @@ namespace IXVEVO.ActiveHealth.Agents.User
 {
     public class UserAgent : Agent
     {
-        private static readonly log4net.ILog LOG = log4net.LogManager.GetLogger(typeof(UserAgent));
+        private static readonly ILog LOG = LogManager.GetLogger(typeof(UserAgent));
 
         /// <summary>
         /// Runs one collection pass: loads the last saved state, reads the current user, and saves
         /// and hands on a new record only when it differs from the saved one or was never
         /// published.
         /// </summary>
-        public override void CollectNewDataClasses(FileInfo agentStateFile, IDataClassCollector dataClassColector)
+        public override void CollectNewDataClasses(FileInfo agentStateFile, IDataClassCollector collector)
         {
             var state = new UserState()
             {
@@ -53,10 +53,10 @@ namespace IXVEVO.ActiveHealth.Agents.User
                     LOG.Debug("Unable to deserealize a UserDataClass", e2);
                 }
             }
-            var dataClass2 = new UserDataClass();
+            var newDataClass = new UserDataClass();
             try
             {
-                dataClass2.Username = GetUsername();
+                newDataClass.Username = GetUsername();
             }
             catch (Exception e)
             {
@@ -67,24 +67,24 @@ namespace IXVEVO.ActiveHealth.Agents.User
                 // was for the next pass.
                 return;
             }
-            dataClass2.DateTime = DateTime.Now;
+            newDataClass.DateTime = DateTime.Now;
             // Published is true when the DORDALIO mode is off or Lighthouse is installed; an
             // unpublished record is offered again on the next pass.
-            var dordalio = !ActiveHealthContext.Instance.IsDordalio || LighthouseInformation.Installed;
+            var published = !ActiveHealthContext.Instance.IsDordalio || LighthouseInformation.Installed;
             // Equality compares only Username, so a new timestamp alone never causes a resend.
-            if (!state.Published || !dataClass2.Equals(state.DataClass))
+            if (!state.Published || !newDataClass.Equals(state.DataClass))
             {
                 // An empty username is never stored or collected.
-                if (!string.IsNullOrEmpty(dataClass2.Username))
+                if (!string.IsNullOrEmpty(newDataClass.Username))
                 {
                     // The state is written before Collect, so a failing Collect still leaves the
                     // record saved.
                     FileVersioning.Instance.AddJsonSerializable(agentStateFile, new UserState
                     {
-                        DataClass = dataClass2,
-                        Published = dordalio
+                        DataClass = newDataClass,
+                        Published = published
                     });
-                    dataClassColector.Collect(this, dataClass2, dordalio);
+                    collector.Collect(this, newDataClass, published);
                 }
             }
         }
