@@ -127,15 +127,9 @@ namespace BririDex.Model
         /// <param name="obj">reserved not used</param>
         private void CloseApp(object obj)
         {
-            // As MainWindowVM.HandleAppExit: the report flags are set before the application
-            // shuts down, so the exit report is sent.
-            if (HPSFReporting.CIPOptin == "1")
-            {
-                Report.SubmitClicked = false;
-                Report.NeedToSendReport = true;
-            }
-
-            Application.Current.Shutdown();
+            // The main window's close: the report flags are set before the application shuts
+            // down, so the exit report is sent.
+            MainWindowVM.HandleAppExit();
         }
 
         /// <summary>
@@ -801,7 +795,7 @@ namespace BririDex.Model
         {
             get
             {
-                return _closeCommand ?? (_closeCommand = new RelayCommand((param) => this.HandleAppExit()));
+                return _closeCommand ?? (_closeCommand = new RelayCommand((param) => HandleAppExit()));
             }
         }
 
@@ -876,7 +870,7 @@ namespace BririDex.Model
         /// <summary>
         /// Handle application exit, CloseApplicaiton command.
         /// </summary>
-        private void HandleAppExit()
+        internal static void HandleAppExit()
         {
             // Report flags are set only when CIPOptin is "1", and they must be set before Shutdown
             // so they are in place while the application closes.
