@@ -15,6 +15,8 @@ namespace IXVEVO.ActiveHealth.API.Agents.HPApps
     {
         //reflection is fun.
         private PropertyInfo[] _sessionProperties = typeof(AppSession).GetProperties();
+        // DataClass.Instance's JSON name, under which a record's instance is written and read.
+        private string _instanceName = ((JsonPropertyAttribute)Attribute.GetCustomAttribute(typeof(DataClass).GetProperty("Instance"), typeof(JsonPropertyAttribute))).PropertyName;
 
         public override bool CanConvert(Type objectType)
         {
@@ -34,7 +36,6 @@ namespace IXVEVO.ActiveHealth.API.Agents.HPApps
             }
 
             // the S. keys go back into the session, the Instance key into Instance, the rest into Fields
-            var instancePropertyAttribute = (JsonPropertyAttribute)Attribute.GetCustomAttribute(typeof(DataClass).GetProperty("Instance"), typeof(JsonPropertyAttribute));
             var sessionCollection = new JObject();
             var hpAppsDataClass = new HPAppsBaseDataClass();
             foreach (var property in JObject.Load(reader).Properties())
@@ -43,7 +44,7 @@ namespace IXVEVO.ActiveHealth.API.Agents.HPApps
                 {
                     sessionCollection.Add(property.Name.Substring(2), property.Value);
                 }
-                else if (property.Name == instancePropertyAttribute.PropertyName)
+                else if (property.Name == _instanceName)
                 {
                     hpAppsDataClass.Instance = (int)property.Value;
                 }
@@ -113,10 +114,9 @@ namespace IXVEVO.ActiveHealth.API.Agents.HPApps
 
             // This JObject is ultimately what gets serialized, in place of this class instance
 
-            var instancePropertyAttribute = (JsonPropertyAttribute)Attribute.GetCustomAttribute(typeof(DataClass).GetProperty("Instance"), typeof(JsonPropertyAttribute));
             // The Instance value is written under DataClass.Instance's JSON name, and the cast to
             // JToken requires Instance to be a JToken.
-            metadataCollection.Add(instancePropertyAttribute.PropertyName, (JToken)hpAppsDataClass.Instance);
+            metadataCollection.Add(_instanceName, (JToken)hpAppsDataClass.Instance);
 
             metadataCollection.WriteTo(writer);
         }
