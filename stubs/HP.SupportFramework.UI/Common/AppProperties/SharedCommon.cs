@@ -1,5 +1,6 @@
-// SharedCommon: machine facts the support framework's programs share. Set64BitPath is InstallDORDALIO's (and
-// stands for the copies in ContactTechnicalSupport), joined here; the other members stand in for the framework's.
+// SharedCommon: machine facts the support framework's programs share. Set64BitPath is
+// InstallDORDALIO's (and stands for the copies in ContactTechnicalSupport), joined here; the other
+// members stand in for the framework's.
 using Microsoft.Win32;
 using System;
 using System.Diagnostics;

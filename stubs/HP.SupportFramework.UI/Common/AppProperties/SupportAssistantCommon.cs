@@ -1,6 +1,6 @@
 // SupportAssistantCommon: the support application's properties. MainAppPath, UILanguage and LogsPath
-// are InstallDORDALIO's (ActionLogCommon), joined here; the other members stand in for the framework's and read
-// what the support application keeps in the registry.
+// are InstallDORDALIO's (ActionLogCommon), joined here; the other members stand in for the
+// framework's and read what the support application keeps in the registry.
 using Microsoft.Win32;
 using System;
 using System.Diagnostics;
